@@ -1,0 +1,59 @@
+using AlriDor.AS.ASClasses;
+using AlriDor.Data;
+using AlriDor.KSDataAPI;
+using AlriDor.KSDataAPI.WCFLib.KSWebAPI;
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.ServiceModel;
+
+#nullable disable
+namespace AlriDor.AS.WCF;
+
+public class Security
+{
+  public static void Authenticate(string aUserName, string aPassword)
+  {
+    string str1 = "1";
+    string str2 = "2";
+    try
+    {
+      string aSql = "SELECT heslo, pws FROM webapi_users WHERE uzivatel = @userName";
+      ParametryPrikazu parametryPrikazu = new ParametryPrikazu();
+      ((ParamsCollection) parametryPrikazu).Add(new KSParameter("userName", (object) aUserName));
+      ParametryPrikazu aPar = parametryPrikazu;
+      DataTable data = SqlPrikaz.ExecuteCommand(aSql, true, ref aPar);
+      if (data.Rows.Count > 0)
+      {
+        str1 = GetNullOrData.GetString(data.Rows[0]["heslo"]);
+        string str3 = GetNullOrData.GetString(data.Rows[0]["pws"]);
+        str2 = HashAndCryptoClass.GenerateSaltedHashBase64(aPassword, str3);
+      }
+    }
+    catch (Exception ex)
+    {
+      KSWebAPIAudit.WriteAuthenticate(aUserName, "Vyskytla se chyba při ověřování uživatele! " + ex.Message, true);
+      new AsServerException(ex, EventLogEntryType.Error);
+      FaultException faultException = new FaultException("Vyskytla se chyba při ověřování uživatele!");
+      throw faultException;
+    }
+    if (!(str2 != str1))
+      return;
+    KSWebAPIAudit.WriteAuthenticate(aUserName, "Neznámé uživatelské jméno nebo chybné heslo!", true);
+    FaultException faultException1 = new FaultException("Neznámé uživatelské jméno nebo chybné heslo!");
+    throw faultException1;
+  }
+
+  public static string AuthenticateRestApi(string aUserName, string aPassword)
+  {
+    try
+    {
+      Security.Authenticate(aUserName, aPassword);
+    }
+    catch (FaultException ex)
+    {
+      return ex.Message;
+    }
+    return "Autentizován";
+  }
+}

@@ -1,0 +1,54 @@
+using AlriDor.AS.ASClasses;
+using AlriDor.KSDataAPI;
+using System;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Security.Principal;
+using System.ServiceModel;
+
+#nullable disable
+namespace AlriDor.AS.WCF;
+
+public class UpdateData
+{
+  public KSWebAPI_Response Update(KSWebAPI_Parameters aParam)
+  {
+    KSWebAPI_Response ksWebApiResponse = new KSWebAPI_Response();
+    IIdentity primaryIdentity = ServiceSecurityContext.Current.PrimaryIdentity;
+    string name1 = primaryIdentity.Name;
+    string itemGroup = aParam.ItemGroup;
+    string name2 = aParam.JsonChangeData;
+    string name3 = aParam.JsonSearchCriteria;
+    KSData ksData = new KSData(APIType.WebAPI, "");
+    try
+    {
+      ksData.WriteData(itemGroup, name2, name3, OperationType.Update, null);
+    }
+    catch (Exception ex1)
+    {
+      string str = "Chyba při načítání údajů z databáze. Více informací naleznete v EventLogu u správce webové služby.";
+      ksWebApiResponse.ErrorMessage = ex1.Message;
+      ksWebApiResponse.StatusCode = "500";
+      if (ex1 is SqlException)
+      {
+        AsServerException asServerException = new AsServerException("Uživatel '" + name1 + "'. " + str, ex1, ex1.StackTrace, EventLogEntryType.Error);
+      }
+      else
+      {
+        for (Exception innerException = ex1.InnerException; innerException != null; innerException = innerException.InnerException)
+        {
+          if (innerException is SqlException)
+          {
+            ksWebApiResponse.ErrorMessage = str;
+            AsServerException asServerException = new AsServerException("Uživatel '" + name1 + "'. " + str, ex1, ex1.StackTrace, EventLogEntryType.Error);
+            break;
+          }
+        }
+      }
+    }
+    ksWebApiResponse.IsError = !string.IsNullOrEmpty(ksWebApiResponse.ErrorMessage);
+    ksWebApiResponse.ResponseDatetime = DateTime.Now;
+    return ksWebApiResponse;
+  }
+}
