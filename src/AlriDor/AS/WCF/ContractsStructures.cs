@@ -1,5 +1,4 @@
 using AlriDor.AS.ASClasses;
-using AlriDor.AS.Metadata;
 using AlriDor.KSDataAPI;
 using Newtonsoft.Json;
 using System;

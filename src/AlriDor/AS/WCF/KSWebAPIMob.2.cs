@@ -8,13 +8,11 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Web;
 using AlriDor;
-using AlriDor.AS.Upozorneni;
 using AlriDor.Ciselniky;
 using AlriDor.Extensions;
 using AlriDor.KSDataAPI;
 using Newtonsoft.Json;
 using WCFLib.KSWebAPI;
-using Zdroje;
  
 
 namespace AlriDor.AS.WCF

@@ -13,8 +13,6 @@ using AlriDor.Extensions;
 using AlriDor.Funkce;
 using AlriDor.KSDataAPI;
 using AlriDor.Obecne;
-using AlriDor.Objekty.WebAPI;
-using AlriDor.WebAPI;
 using Newtonsoft.Json;
 using static AlriDor.KSDataAPI.KSData;
 

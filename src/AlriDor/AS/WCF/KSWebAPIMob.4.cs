@@ -15,7 +15,7 @@ namespace AlriDor.AS.WCF
     [ServiceBehavior(
      InstanceContextMode = InstanceContextMode.PerCall)]
 
-    public class KSWebAPIMob : KSWebAPI, IKSWebAPIMob
+    public partial class KSWebAPIMob : KSWebAPI, IKSWebAPIMob
     {
         #region Pracovní volna
 

@@ -1,4 +1,3 @@
-using AS.SYSTEM;
 using System;
 using System.Collections.Generic;
 using System.Data;

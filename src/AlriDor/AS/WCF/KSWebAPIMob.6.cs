@@ -1,10 +1,5 @@
-using CBOR;
-using AlriDor.CommonBase.BO.Service;
-using AlriDor.CommonBase.WebComLib;
 using AlriDor.Extensions;
 using AlriDor.KSDataAPI;
-using AlriDor.KSDataAPI.HR;
-using AlriDor.KSDataAPI.HR.HRPayroll;
 using AlriDor.Sluzebky;
 using Newtonsoft.Json;
 using System;
@@ -20,30 +15,10 @@ using System.Text;
 using System.Web;
 using System.Web.Script.Serialization;
 using WCFLib;
-using WCFLib.KSDataAPI.HR.AbsenceRequest;
-using WCFLib.KSDataAPI.HR.HRPayroll;
-using WCFLib.KSWebAPI.Activity;
-using WCFLib.KSWebAPI.Meal;
 using WCFLib.KSWebAPI.MobileApp;
-using WCFLib.KSWebAPI.MobileApp.Authentication;
-using WCFLib.KSWebAPI.MobileApp.DaysOff;
-using WCFLib.KSWebAPI.MobileApp.HRSalary;
 using WCFLib.KSWebAPI.MobileApp.models;
-using WCFLib.KSWebAPI.MobileApp.PayDeduction;
-using WCFLib.KSWebAPI.MobileApp.payroll;
-using WCFLib.KSWebAPI.MobileApp.ProfileSettings;
-using WCFLib.KSWebAPI.MobileApp.ProfileSettings.Period;
-using WCFLib.KSWebAPI.MobileApp.ProfileSettings.Period.models;
-using WCFLib.KSWebAPI.MobileApp.Summary;
-using WCFLib.KSWebAPI.Profile;
 using WCFLib.KSWebAPI.Token;
-using WCFLib.models;
-using WCFLib.Objednavky;
-using WCFLib.Security;
 using WCFLib.Sluzebky;
-using WCFLib.Vokovice.Summary;
-using Zdroje;
-using AlriDor.AS.WebAPI;
 
 namespace AlriDor.AS.WCF
 {

@@ -25,7 +25,6 @@ using System.Reflection.Emit;
 using System.IdentityModel.Tokens;
 using System.Security.Cryptography.X509Certificates;
 using System.Data.SqlClient;
-using Telerik.Web.UI.Editor.CommandList;
 using System.Web.Script.Serialization;
 
 namespace AlriDor.AS.WCF

@@ -1,9 +1,7 @@
-using AlriDor.Parametry;
 using AlriDor.Prava;
-using AlriDor.Uzivatele;
-using KSWebAPI;
-using KSWebAPI.MobileApp;
-using KSWebAPI.MobileApp.models;
+using WCFLib.KSWebAPI;
+using WCFLib.KSWebAPI.MobileApp;
+using WCFLib.KSWebAPI.MobileApp.models;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -39,7 +37,7 @@ namespace AlriDor.AS.WCF
             RequestData jsondataobj = new RequestData();
 
             OperationContractStart opstart = new OperationContractStart();
-            OnOperationContractStart(accessTokenP, out opstart);
+            OnOperationContractStart(accessTokenP, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -79,7 +77,7 @@ namespace AlriDor.AS.WCF
             string accessTokenP = this.GetTokenFromHeader();
 
             OperationContractStart opstart = new OperationContractStart();
-            OnOperationContractStart(accessTokenP, out opstart);
+            OnOperationContractStart(accessTokenP, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -126,7 +124,7 @@ namespace AlriDor.AS.WCF
 
             // validace platnosti tokenu
             KSWebAPIMob.OperationContractStart opstart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(mng.Token, out opstart);
+            OnOperationContractStart(mng.Token, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -134,7 +132,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User;
             decimal? os_cislo = opstart.Os_cislo;
 
-            if (ECO.Globals.Zastupovany != (decimal)0)
+            if (Globals.Zastupovany != (decimal)0)
             {
                 KSWebAPI_Response result3 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result3);
@@ -195,7 +193,7 @@ namespace AlriDor.AS.WCF
 
             // validace platnosti tokenu
             KSWebAPIMob.OperationContractStart opstart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(mng.Token, out opstart);
+            OnOperationContractStart(mng.Token, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -203,7 +201,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User;
             decimal? os_cislo = opstart.Os_cislo;
 
-            if (ECO.Globals.Zastupovany != (decimal)0)
+            if (Globals.Zastupovany != (decimal)0)
             {
                 KSWebAPI_Response result3 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result3);
@@ -257,7 +255,7 @@ namespace AlriDor.AS.WCF
             string accessTokenP = this.GetTokenFromHeader();
 
             OperationContractStart opstart = new OperationContractStart();
-            OnOperationContractStart(accessTokenP, out opstart);
+            OnOperationContractStart(accessTokenP, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -300,7 +298,7 @@ namespace AlriDor.AS.WCF
 
 
             OperationContractStart opstart = new OperationContractStart();
-            OnOperationContractStart(accessTokenP, out opstart);
+            OnOperationContractStart(accessTokenP, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -347,7 +345,7 @@ namespace AlriDor.AS.WCF
             string accessTokenP = this.GetTokenFromHeader();
 
             OperationContractStart opstart = new OperationContractStart();
-            OnOperationContractStart(accessTokenP, out opstart);
+            OnOperationContractStart(accessTokenP, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -392,7 +390,7 @@ namespace AlriDor.AS.WCF
 
             // validace platnosti tokenu
             KSWebAPIMob.OperationContractStart opstart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(mng.Token, out opstart);
+            OnOperationContractStart(mng.Token, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -400,7 +398,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen(366) || ECO.Globals.Zastupovany != (decimal)0)
+                || !PravaAkce.PristupPovolen(366) || Globals.Zastupovany != (decimal)0)
             {
                 KSWebAPI_Response result2 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result2);
@@ -429,7 +427,7 @@ namespace AlriDor.AS.WCF
             RequestData jsondataobj = new RequestData();
 
             OperationContractStart opstart = new OperationContractStart();
-            OnOperationContractStart(accessTokenP, out opstart);
+            OnOperationContractStart(accessTokenP, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -447,13 +445,13 @@ namespace AlriDor.AS.WCF
 
             try
             {
-                DataTable pomerydt = Misc.getAktPracovniPomery(os_cislo, user, DateTime.Now, GetDataRequest);
+                DataTable pomerydt = WCFLib.KSWebAPI.MobileApp.Misc.getAktPracovniPomery(os_cislo, user, DateTime.Now, GetDataRequest);
 
                 //Kontrola cisla pomeru
                 if (cisloPom < 0)
                 {
                     // value neni nastavena 
-                    Funkce.Prac_pom.Platny_Pomer_Den(ECO.Globals.OsCisloAktUser,DateTime.Now.Date , out cisloPom);
+                    Funkce.Prac_pom.Platny_Pomer_Den(Globals.OsCisloAktUser,DateTime.Now.Date , ref cisloPom);
                 }
                 else
                 {
@@ -466,7 +464,7 @@ namespace AlriDor.AS.WCF
                 }
 
                 
-                List<DochazkaTerminalButton> buttons = Dochazka.GetTerminalButtons(GetDataRequest, ECO.Globals.OsCisloAktUser, cisloPom);
+                List<DochazkaTerminalButton> buttons = WCFLib.KSWebAPI.MobileApp.Dochazka.GetTerminalButtons(GetDataRequest, Globals.OsCisloAktUser, cisloPom);
 
                 DochazkaTerminalData dd = new DochazkaTerminalData();
                 dd.Buttons  = buttons.ToArray();
@@ -506,7 +504,7 @@ namespace AlriDor.AS.WCF
             RequestData jsondataobj = new RequestData();
 
             OperationContractStart opstart = new OperationContractStart();
-            OnOperationContractStart(accessTokenP, out opstart);
+            OnOperationContractStart(accessTokenP, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -548,7 +546,7 @@ namespace AlriDor.AS.WCF
             string token = this.GetTokenFromHeader();
             // validace platnosti tokenu
             KSWebAPIMob.OperationContractStart opstart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(token, out opstart);
+            OnOperationContractStart(token, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -582,7 +580,7 @@ namespace AlriDor.AS.WCF
             DataTable pomerydt;
             try
             {
-                 pomerydt  = Misc.getAktPracovniPomery(os_cislo.Value, user, dtime, GetDataRequest, "VychoziPomer");
+                 pomerydt  = WCFLib.KSWebAPI.MobileApp.Misc.getAktPracovniPomery(os_cislo.Value, user, dtime, GetDataRequest, "VychoziPomer");
             }
             catch (Exception r)
             {
@@ -645,7 +643,7 @@ namespace AlriDor.AS.WCF
             RequestData jsondataobj = new RequestData();
 
             OperationContractStart opstart = new OperationContractStart();
-            OnOperationContractStart(accessTokenP, out opstart);
+            OnOperationContractStart(accessTokenP, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -665,7 +663,7 @@ namespace AlriDor.AS.WCF
             try
             {
 
-                DataTable pomerydt = Misc.getAktPracovniPomery(os_cislo, user, DateTime.Now, GetDataRequest);
+                DataTable pomerydt = WCFLib.KSWebAPI.MobileApp.Misc.getAktPracovniPomery(os_cislo, user, DateTime.Now, GetDataRequest);
 
                 //Kontrola cisla pomeru
                 if (cisloPom >= 0)
@@ -677,7 +675,7 @@ namespace AlriDor.AS.WCF
                     }
                 }
 
-                result.Data = Dochazka.denniData(user, GetDataRequest, asap, os_cislo, cisloPom);
+                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.denniData(user, GetDataRequest, asap, os_cislo, cisloPom);
             }
             catch (Exception ex)
             {
@@ -698,7 +696,7 @@ namespace AlriDor.AS.WCF
             RequestData jsondataobj = new RequestData();
 
             OperationContractStart opstart = new OperationContractStart();
-            OnOperationContractStart(accessTokenP, out opstart);
+            OnOperationContractStart(accessTokenP, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;
@@ -721,9 +719,9 @@ namespace AlriDor.AS.WCF
 
                 // cislo poemru nasjtavime na -1. tj metoda co chceme se postara o zjisteni cisla aktualniho poměru 
                 Int16 cisloPom = (-1);
-                AlriDor.Funkce.Prac_pom.Platny_Pomer_Den(os_cislo, today, out cisloPom);
+                AlriDor.Funkce.Prac_pom.Platny_Pomer_Den(os_cislo, today, ref cisloPom);
 
-                result.Data = Dochazka.mesicniData(user, GetDataRequest, asap, os_cislo, -1 );
+                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.mesicniData(user, GetDataRequest, asap, os_cislo, -1 );
             }
             catch (Exception ex)
             {
@@ -747,7 +745,7 @@ namespace AlriDor.AS.WCF
             string token = this.GetTokenFromHeader();
             // validace platnosti tokenu
             KSWebAPIMob.OperationContractStart opstart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(token, out opstart);
+            OnOperationContractStart(token, ref opstart);
             if (opstart.Error)
             {
                 return opstart.ErrorText;

@@ -7,7 +7,6 @@ using System.Net;
 using System.Web.Script.Serialization;
 using AlriDor.Data;
 using AlriDor.Funkce;
-using AlriDor.Funkce.Security;
 using AlriDor.KSDataAPI;
 using AlriDor.Extensions;
 using System.ServiceModel;
@@ -22,13 +21,11 @@ using System.Web;
 using System.Collections.Concurrent;
 using AlriDor.AS.ASClasses;
 using Newtonsoft.Json;
-using SQLBulkCopyEx;
 using System.ServiceModel.Channels;
 
 namespace AlriDor.AS.WCF
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    public class KSWebAPIMob : KSWebAPI, IKSWebAPIMob
+    public partial class KSWebAPIMob : KSWebAPI, IKSWebAPIMob
     {
         private const int CHLGEXPIRESDEFAULT = 10; // 10s
 

@@ -1,7 +1,6 @@
 using AlriDor.AS.ASClasses;
 using AlriDor.Data;
 using AlriDor.KSDataAPI;
-using AlriDor.KSDataAPI.WCFLib.KSWebAPI;
 using System;
 using System.Data;
 using System.Diagnostics;

@@ -9,33 +9,18 @@ using System.Text;
 using System.Web;
 using System.Web.Script.Serialization;
 using AlriDor;
-using AlriDor.AS.Responses;
 using AlriDor.KSDataAPI;
 using AlriDor.Ciselniky;
 using AlriDor.Extensions;
-using AlriDor.Misc;
-using AlriDor.Nemocnice;
 using AlriDor.Obecne;
-using AlriDor.PB.Mzdy;
-using AlriDor.PB.Personalistika;
-using AlriDor.PB.Platby;
 using AlriDor.Prava;
-using AlriDor.Report;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Bcpg.Sig;
-using BaaS = AlriDor.PB.Mzdy.BaaS;
-using Err = AlriDor.Error;
-using Gen = AlriDor.Obecne.Genform;
-using Lim = AlriDor.Limity;
 using Par = AlriDor.Parametry;
-using Res = AlriDor.Obecne.Restrikce;
-using SqlRetrieve = AlriDor.KSDataAPI.SqlRetrieve;
 using WCFLib.KSWebAPI.MobileApp;
-using WCFLib.Extensions;
 
 namespace AlriDor.AS.WCF {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    public class KSWebAPIMob:KSWebAPI, IKSWebAPIMob {
+    public partial class KSWebAPIMob :KSWebAPI, IKSWebAPIMob {
 
 		 #region "Pozadavky"
 
@@ -48,7 +33,7 @@ namespace AlriDor.AS.WCF {
             decimal osCislo;
             string user;
             string token = this.GetTokenFromHeader();
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
             if (opStart.Error) {
                 return opStart.ErrorText;
             }
@@ -96,7 +81,7 @@ namespace AlriDor.AS.WCF {
             // The type of the original request picks which item group and columns the nested
             // lookup uses; types other than "dovol" and "absence" leave PuvodniPoz empty and only
             // PuvodniPozTyp filled.
-            var typpozadavku = Pozadavky.GetTypPozadavku(osCislo, user, idpozkorig, this.GetDataRequest);
+            var typpozadavku = WCFLib.KSWebAPI.MobileApp.Pozadavky.GetTypPozadavku(osCislo, user, idpozkorig, this.GetDataRequest);
             dt.Rows[0]["PuvodniPozTyp"] = typpozadavku;
             if (typpozadavku == "dovol") {
                 searchParams.ItemGroup = "PozadavkyDovolena";
@@ -188,7 +173,7 @@ namespace AlriDor.AS.WCF {
 
             string user;
             string token = this.GetTokenFromHeader();
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
             if (opStart.Error) {
                 return opStart.ErrorText;
             }
@@ -289,7 +274,7 @@ namespace AlriDor.AS.WCF {
             string osCislo, user;
             string token = this.GetTokenFromHeader();
 
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
             if (opStart.Error)
             {
                 return opStart.ErrorText;
@@ -339,7 +324,7 @@ namespace AlriDor.AS.WCF {
             string osCislo, user;
             string token = this.GetTokenFromHeader();
 
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
             if (opStart.Error) {
                 return opStart.ErrorText;
             }
@@ -391,7 +376,7 @@ namespace AlriDor.AS.WCF {
             KSWebAPIMob.OperationContractStart opStart = new KSWebAPIMob.OperationContractStart();
             string token = this.GetTokenFromHeader();
 
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
 
             if (opStart.Error)
             {
@@ -430,7 +415,7 @@ namespace AlriDor.AS.WCF {
               KSWebAPIMob.OperationContractStart opStart = new KSWebAPIMob.OperationContractStart();
               string token = this.GetTokenFromHeader();
 
-              OnOperationContractStart(token, out opStart);
+              OnOperationContractStart(token, ref opStart);
 
               if (opStart.Error) {
                   return opStart.ErrorText;
@@ -544,7 +529,7 @@ namespace AlriDor.AS.WCF {
 
            string token = this.GetTokenFromHeader();
            KSWebAPIMob.OperationContractStart opStart = new KSWebAPIMob.OperationContractStart();
-           OnOperationContractStart(token, out opStart);
+           OnOperationContractStart(token, ref opStart);
 
            if (opStart.Error) {
                return opStart.ErrorText;
@@ -577,7 +562,7 @@ namespace AlriDor.AS.WCF {
             {
                 // Only one open account-change request may exist per employee, checked against the
                 // represented employee when there is one.
-                existujiciPoz = Pozadavky.AktivniPozadavekOfTypeExist(osCislo_pom.ToString(), "zmuctu", user, this.GetDataRequest);
+                existujiciPoz = WCFLib.KSWebAPI.MobileApp.Pozadavky.AktivniPozadavekOfTypeExist(osCislo_pom.ToString(), "zmuctu", user, this.GetDataRequest);
             }
             catch (Exception ex)
             {
@@ -636,7 +621,7 @@ namespace AlriDor.AS.WCF {
             RequestData resp = new RequestData();
 
             KSWebAPIMob.OperationContractStart opStart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
 
             if (opStart.Error) {
                 return opStart.ErrorText;
@@ -695,7 +680,7 @@ namespace AlriDor.AS.WCF {
             RequestData resp = new RequestData();
 
             KSWebAPIMob.OperationContractStart opStart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
 
             if (opStart.Error)
             {
@@ -752,7 +737,7 @@ namespace AlriDor.AS.WCF {
             string token = this.GetTokenFromHeader();
 
             KSWebAPIMob.OperationContractStart opStart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
 
             if (opStart.Error) {
                 return opStart.ErrorText;
@@ -797,7 +782,7 @@ namespace AlriDor.AS.WCF {
         {
             string token = this.GetTokenFromHeader();
             KSWebAPIMob.OperationContractStart opStart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
 
             if (opStart.Error) {
                 return opStart.ErrorText;
@@ -844,7 +829,7 @@ namespace AlriDor.AS.WCF {
         {
             string token = this.GetTokenFromHeader();
             KSWebAPIMob.OperationContractStart opStart = new KSWebAPIMob.OperationContractStart();
-            OnOperationContractStart(token, out opStart);
+            OnOperationContractStart(token, ref opStart);
 
             if (opStart.Error) {
                 return opStart.ErrorText;

@@ -1,7 +1,7 @@
 using AlriDor;
 using AlriDor.AS.WCF;
 using AlriDor.Extensions;
-using AlriDor.PriveNor;
+using AlriDor.KSDataAPI;
 using AlriDor.PB.DataStore;
 using Newtonsoft.Json;
 using System;
@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
-namespace WCFLib.CyviLor.MobileApp
+namespace WCFLib.KSWebAPI.MobileApp
 {
     class Ankety
     {
@@ -98,9 +98,9 @@ namespace WCFLib.CyviLor.MobileApp
         /// Returns the caller's rows with Vyplneno "n" (not yet filled in), or null rather than an
         /// empty table when there are none, so callers must check for null.
         /// </summary>
-        public static DataTable _getNevyplneneAnketyUzivatele(decimal adc_os_cislo, string verification, Func<CyviLor_Parameters, string, DataTable> func_dataRequest)
+        public static DataTable _getNevyplneneAnketyUzivatele(decimal adc_os_cislo, string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
-            CyviLor_Parameters webApiParams = new CyviLor_Parameters();
+            KSWebAPI_Parameters webApiParams = new KSWebAPI_Parameters();
             webApiParams.ItemGroup = "AnketyVyplneni";
             webApiParams.Items = "IdAnkety, OsCislo, Vyplneno";
             // The personal number goes into the criteria unquoted, as a JSON number.
@@ -114,9 +114,9 @@ namespace WCFLib.CyviLor.MobileApp
             return dt;
         }
 
-        public static string getAnkety(decimal adc_os_cislo, string verification, Func<CyviLor_Parameters, string, DataTable> func_dataRequest)
+        public static string getAnkety(decimal adc_os_cislo, string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
-            var belvaria = new BelvaRia(APIType.MOBILE);
+            var belvaria = new KSData(APIType.MOBILE);
 
             // While another person is being represented (Globals.Zastupovany set), no surveys are
             // offered.
@@ -142,7 +142,7 @@ namespace WCFLib.CyviLor.MobileApp
             }
             jsonSearchCriteria += "]";
 
-            CyviLor_Parameters webApiParams = new CyviLor_Parameters();
+            KSWebAPI_Parameters webApiParams = new KSWebAPI_Parameters();
             webApiParams.ItemGroup = "Ankety";
             webApiParams.Items = "Id, Nazev, Text, DatumOd, DatumDo, Anonymni";
             webApiParams.JsonSearchCriteria = jsonSearchCriteria;
@@ -177,7 +177,7 @@ namespace WCFLib.CyviLor.MobileApp
         /// Hands out the image only for a survey the user has not yet filled in and that is valid
         /// today; otherwise returns null.
         /// </summary>
-        public static DataTable getAnketaImage(decimal adc_os_cislo, string verification, string id_anketa, Func<CyviLor_Parameters, string, DataTable> func_dataRequest)
+        public static DataTable getAnketaImage(decimal adc_os_cislo, string verification, string id_anketa, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
             if (Globals.Zastupovany != 0)
                 return null;
@@ -187,9 +187,9 @@ namespace WCFLib.CyviLor.MobileApp
             if (dt == null || dt.AsEnumerable().FirstOrDefault(anketa => anketa.Field<int>("IdAnkety") == Convert.ToInt32(id_anketa)) == null)
                 return null;
 
-            CyviLor_Parameters webApiParams = new CyviLor_Parameters();
+            KSWebAPI_Parameters webApiParams = new KSWebAPI_Parameters();
 
-            webApiParams = new CyviLor_Parameters();
+            webApiParams = new KSWebAPI_Parameters();
             webApiParams.ItemGroup = "Ankety";
             webApiParams.Items = "ImgData, Id, ImgPripona, DatumOd, DatumDo";
             webApiParams.JsonSearchCriteria = "[{ \"Item\": \"Id\", \"Operator\": \"=\", \"Value\": " + Convert.ToInt32(id_anketa).ToString() + " }]";
@@ -217,13 +217,13 @@ namespace WCFLib.CyviLor.MobileApp
         /// Returns null for a non-numeric id or a survey not valid today. Whether the user already
         /// filled it in is not checked here.
         /// </summary>
-        private static AnketaItem _getParsedAnketaDetail(string id_anketa, string verification, Func<CyviLor_Parameters, string, DataTable> func_dataRequest)
+        private static AnketaItem _getParsedAnketaDetail(string id_anketa, string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
             int idAnketa;
             if (!int.TryParse(id_anketa, out idAnketa))
                 return null;
 
-            CyviLor_Parameters webApiParams = new CyviLor_Parameters();
+            KSWebAPI_Parameters webApiParams = new KSWebAPI_Parameters();
             webApiParams.ItemGroup = "Ankety";
             webApiParams.Items = "Id, Nazev, Text, DatumOd, DatumDo, Anonymni, ImgPripona";
             webApiParams.JsonSearchCriteria = "[{ \"Item\": \"Id\", \"Operator\": \"=\", \"Value\": " + idAnketa.ToString() + " }]";
@@ -292,9 +292,9 @@ namespace WCFLib.CyviLor.MobileApp
             return resItem;
         }
 
-        public static string getAnketaDetail(decimal adc_os_cislo, string verification, string id_anketa, Func<CyviLor_Parameters, string, DataTable> func_dataRequest)
+        public static string getAnketaDetail(decimal adc_os_cislo, string verification, string id_anketa, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
-            var belvaria = new BelvaRia(APIType.MOBILE);
+            var belvaria = new KSData(APIType.MOBILE);
 
             // While representing someone, an empty survey object is returned instead of real data.
             if (Globals.Zastupovany != 0)
@@ -310,7 +310,7 @@ namespace WCFLib.CyviLor.MobileApp
         /// insert. Returns 409 when the survey does not exist or is not valid today, 400 when a
         /// rule fails, and 400 with ErrorCode 422 when nothing would be stored.
         /// </summary>
-        public static CyviLor_Response insertAnketaOdpovedi(decimal adc_os_cislo, string verification, string requestBody, Func<CyviLor_Parameters, string, DataTable> func_dataRequest, Func<CyviLor_Parameters, AlriDor.PriveNor.OperationType, string, CyviLor_Response> func_process_req)
+        public static KSWebAPI_Response insertAnketaOdpovedi(decimal adc_os_cislo, string verification, string requestBody, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest, Func<KSWebAPI_Parameters, AlriDor.KSDataAPI.OperationType, string, KSWebAPI_Response> func_process_req)
         {
             var odpovedi = JsonConvert.DeserializeObject<AnketaOdpovedi>(requestBody);
             var anketa = _getParsedAnketaDetail(odpovedi.IdAnketa.ToString(), verification, func_dataRequest);
@@ -318,7 +318,7 @@ namespace WCFLib.CyviLor.MobileApp
             string jsondata = "[";
             bool first = true;
 
-            CyviLor_Response response = new CyviLor_Response();
+            KSWebAPI_Response response = new KSWebAPI_Response();
 
             if (anketa == null) 
             { 
@@ -415,14 +415,14 @@ namespace WCFLib.CyviLor.MobileApp
                 return response;
             }
 
-            CyviLor_Parameters webApiParams = new CyviLor_Parameters
+            KSWebAPI_Parameters webApiParams = new KSWebAPI_Parameters
             {
                 ItemGroup = "AnketyZamestnanci"
             };
 
             webApiParams.JsonChangeData = jsondata;
 
-            response = func_process_req(webApiParams, AlriDor.PriveNor.OperationType.Insert, verification);
+            response = func_process_req(webApiParams, AlriDor.KSDataAPI.OperationType.Insert, verification);
             return response;
         }
     }

@@ -2,7 +2,7 @@ using AlriDor;
 using System;
 using System.Collections.Generic;
 
-namespace WCFLib.CyviLor.MobileApp
+namespace WCFLib.KSWebAPI.MobileApp
 {
     public class Authentication        
     {        
@@ -47,9 +47,9 @@ namespace WCFLib.CyviLor.MobileApp
 
                 #region header WCF token ***************************************
                 Dictionary<string, string> dict = null;
-                AlriDor.AS.WCF.CyviLor_Parameters Param = new AlriDor.AS.WCF.CyviLor_Parameters();
-                WCFLib.CyviLor.Token.TokenManager XTM = new WCFLib.CyviLor.Token.TokenManager();
-                var XToken = new WCFLib.CyviLor.Token.TokenManager().Create(aUserName, aPassword, os_cislo?.ToString(), "test");
+                AlriDor.AS.WCF.KSWebAPI_Parameters Param = new AlriDor.AS.WCF.KSWebAPI_Parameters();
+                WCFLib.KSWebAPI.Token.TokenManager XTM = new WCFLib.KSWebAPI.Token.TokenManager();
+                var XToken = new WCFLib.KSWebAPI.Token.TokenManager().Create(aUserName, aPassword, os_cislo?.ToString(), "test");
                 string JSONString = XTM.Decode(XToken);
                 dict = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, string>>(JSONString);
                 XTM.CreateHeader(aUserName);
@@ -186,12 +186,14 @@ namespace WCFLib.CyviLor.MobileApp
             }
         }
 
+    }
+
         /// <summary>
         /// Vrací token, pokud je expirovaný, pak vrací text (string), že je expirovaný
         /// </summary>
         internal class TokenExpired
         {
-            AlriDor.AS.WCF.CyviLor_Response resp = new AlriDor.AS.WCF.CyviLor_Response();
+            AlriDor.AS.WCF.KSWebAPI_Response resp = new AlriDor.AS.WCF.KSWebAPI_Response();
             
             public TokenExpired()
             {
@@ -207,5 +209,4 @@ namespace WCFLib.CyviLor.MobileApp
             }            
         }
 
-    }
 }

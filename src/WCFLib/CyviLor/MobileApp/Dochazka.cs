@@ -1,6 +1,6 @@
 using AlriDor.Dochazka;
 using System.Web.Script.Serialization;
-using WCFLib.CyviLor.MobileApp.models;
+using WCFLib.KSWebAPI.MobileApp.models;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -8,15 +8,15 @@ using AlriDor.AS.WCF;
 using AlriDor;
 using AlriDor.Funkce;
 using AlriDor.PB.DataStore;
-using AlriDor.PriveNor;
+using AlriDor.KSDataAPI;
 using AlriDor.Extensions;
 using Newtonsoft.Json;
 
-namespace WCFLib.CyviLor.MobileApp
+namespace WCFLib.KSWebAPI.MobileApp
 {
     class Dochazka
     {
-        public static DataTable getDochKod(Func<CyviLor_Parameters, string, DataTable> func_dataRequest)
+        public static DataTable getDochKod(Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
             return new DataTable();
         }
@@ -25,7 +25,7 @@ namespace WCFLib.CyviLor.MobileApp
         /// When no employment number is given, the one valid on that day is looked up, and an
         /// exception is thrown if none is found.
         /// </summary>
-        public static string denniData(string verification, Func<CyviLor_Parameters, string, DataTable> func_dataRequest, DateTime datum, decimal os_cislo, short cislo_pom = -1)
+        public static string denniData(string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest, DateTime datum, decimal os_cislo, short cislo_pom = -1)
         {
             DateTime denniDatum = datum.Date;
 
@@ -53,7 +53,7 @@ namespace WCFLib.CyviLor.MobileApp
         /// of 15 still lets 16 named buttons through (i runs 0..15). Rows with a null name are
         /// skipped and do not count.
         /// </summary>
-        public static List<DochazkaTerminalButton> GetTerminalButtons(Func<CyviLor_Parameters, string, DataTable> func_dataRequest, decimal os_cislo, short cislo_pom, int omezeniPoctu = 15)
+        public static List<DochazkaTerminalButton> GetTerminalButtons(Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest, decimal os_cislo, short cislo_pom, int omezeniPoctu = 15)
         {
             var dt = AlriDor.Ciselniky.CisDchKody.KodyTerminal(os_cislo, cislo_pom);
 
@@ -92,7 +92,7 @@ namespace WCFLib.CyviLor.MobileApp
             return buttons;
         }
 
-        public static string mesicniData(string verification, Func<CyviLor_Parameters, string, DataTable> func_dataRequest, DateTime datum, decimal os_cislo, short cislo_pom = -1)
+        public static string mesicniData(string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest, DateTime datum, decimal os_cislo, short cislo_pom = -1)
         {
             DateTime mesicniDatum = datum.Date;
 
@@ -107,7 +107,7 @@ namespace WCFLib.CyviLor.MobileApp
 
             ResultD4 res = _getData(verification, func_dataRequest, os_cislo, cislo_pom, mesicniDatum);
 
-            var ksDatau = new BelvaRia(APIType.WEB);
+            var ksDatau = new KSData(APIType.WEB);
             var values = new Dictionary<string, object>
             {
                 {  "DochazkaData",  res },
@@ -117,12 +117,12 @@ namespace WCFLib.CyviLor.MobileApp
             return ksDatau.GetJson<Dictionary<string, object>>(values, DateFormatHandling.MicrosoftDateFormat);
         }
 
-        private static ResultD4 _getData(string verification, Func<CyviLor_Parameters, string, DataTable> func_dataRequest, decimal os_cislo, short cislo_pom, DateTime obdobi)
+        private static ResultD4 _getData(string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest, decimal os_cislo, short cislo_pom, DateTime obdobi)
         {
             DateTime obdobiPrvni = obdobi.PrvniDen();
-            CyviLor_Parameters webApiParams = new CyviLor_Parameters();
+            KSWebAPI_Parameters webApiParams = new KSWebAPI_Parameters();
 
-            webApiParams = new CyviLor_Parameters();
+            webApiParams = new KSWebAPI_Parameters();
             webApiParams.ItemGroup = "Dochazka2024";
             webApiParams.Items = "OsCislo, CisloPom, Obdobi, Data";
             webApiParams.JsonSearchCriteria = "";

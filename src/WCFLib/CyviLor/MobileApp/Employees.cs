@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace WCFLib.CyviLor.MobileApp
+namespace WCFLib.KSWebAPI.MobileApp
 {
     public class Employees
     {

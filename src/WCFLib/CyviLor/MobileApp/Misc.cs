@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
-namespace WCFLib.CyviLor.MobileApp
+namespace WCFLib.KSWebAPI.MobileApp
 {
     class Misc {
         /// <summary>
@@ -33,10 +33,10 @@ namespace WCFLib.CyviLor.MobileApp
         /// Returns employment contracts that are still open, or that end on or after datum, with
         /// two added text columns: the type description, and "number/ type - description".
         /// </summary>
-        public static DataTable getAktPracovniPomery(decimal os_cislo, string verification, DateTime datum, Func<CyviLor_Parameters, string, DataTable> func_dataRequest, string additionalItems = "")
+        public static DataTable getAktPracovniPomery(decimal os_cislo, string verification, DateTime datum, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest, string additionalItems = "")
         {
 
-            CyviLor_Parameters webApiParams = new CyviLor_Parameters();
+            KSWebAPI_Parameters webApiParams = new KSWebAPI_Parameters();
             webApiParams.ItemGroup = "PracovniPomery";
             webApiParams.Items = "CisloPom, DruhPomJ";
             webApiParams.JsonSearchCriteria = $"[{{ \"Item\": \"OsCislo\", \"Operator\": \"=\", \"Value\": {os_cislo.ToString()} }}, \"and\"," +
@@ -52,7 +52,7 @@ namespace WCFLib.CyviLor.MobileApp
 
             List<string> druhPom = dt.AsEnumerable().Select(aa => aa.Field<string>("DruhPomJ")).ToList();
 
-            webApiParams = new CyviLor_Parameters();
+            webApiParams = new KSWebAPI_Parameters();
             webApiParams.ItemGroup = "DruhyPracPom";
             webApiParams.Items = "UzivDruh,Vyznam";
             webApiParams.JsonSearchCriteria = JsonSearchCriteriaBuilder.Get(druhPom, "UzivDruh", "=", "or");

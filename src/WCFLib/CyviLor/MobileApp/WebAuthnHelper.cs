@@ -12,7 +12,7 @@ using System.Data;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace WCFLib.CyviLor.MobileApp
+namespace WCFLib.KSWebAPI.MobileApp
 {
     /// <summary>
     /// WebAuthn Helper pro generování a verifikaci biometrických přihlášek

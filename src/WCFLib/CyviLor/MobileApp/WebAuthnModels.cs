@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace WCFLib.CyviLor.MobileApp
+namespace WCFLib.KSWebAPI.MobileApp
 {
     #region WebAuthn Options Models
 

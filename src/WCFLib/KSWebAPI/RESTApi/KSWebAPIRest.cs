@@ -1,7 +1,6 @@
 using AlriDor.AS;
 using AlriDor.AS.WCF;
 using AlriDor.KSDataAPI;
-using AlriDor.StandardClasses;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -10,7 +9,7 @@ using System.Net;
 using System.Reflection;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
-using WCFLib.KSWebAPI.MobileApp.Authentication;
+using WCFLib.KSWebAPI.MobileApp;
 using WCFLib.KSWebAPI.Token;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
