@@ -1,0 +1,3 @@
+document.addEventListener("DOMContentLoaded", function () {
+    document.getElementById("served").textContent = "Adresa služby: " + window.location.href;
+});
