@@ -1,0 +1,108 @@
+// Stand-in for the HR system's access rights (AlriDor.Prava): roles, their actions and user profiles,
+// from the tables role, role_akce, uziv_role, profily, profily_role and uziv_profily.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using AlriDor.Data;
+
+namespace AlriDor.Prava
+{
+    public static class PravaAkce
+    {
+        /// <summary>
+        /// Smí aktuální uživatel provést akci? Akce jsou v session (GlobalsKeySessions.PravaAkce);
+        /// když tam nejsou, sestaví se z rolí uživatele Globals.User.
+        /// </summary>
+        public static bool PristupPovolen(int akce)
+        {
+            var akceUzivatele = SessionInfo.GetVariable(GlobalsKeySessions.PravaAkce.Key) as IEnumerable<int>
+                ?? AkceProRole(_roleUzivatele(Globals.User).ToArray());
+            return akceUzivatele.Contains(akce);
+        }
+
+        /// <summary>Výchozí role (role.vychozi = 'a').</summary>
+        public static List<string> VychoziRole(string login)
+        {
+            return DbPomocnik.Tabulka("SELECT nazev FROM role WHERE vychozi = 'a' ORDER BY id_role")
+                .AsEnumerable()
+                .Where(r => !(r[0] is DBNull))
+                .Select(r => Convert.ToString(r[0], CultureInfo.InvariantCulture))
+                .ToList();
+        }
+
+        /// <summary>Id role podle názvu; neznámá role 0.</summary>
+        public static int GetRoleId(string roleName)
+        {
+            object id = DbPomocnik.Hodnota("SELECT id_role FROM role WHERE nazev = @p0 LIMIT 1", roleName);
+            return id == null ? 0 : Convert.ToInt32(id, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Název role; neznámá role prázdný text.</summary>
+        public static string GetRoleName(int roleId)
+        {
+            object nazev = DbPomocnik.Hodnota("SELECT nazev FROM role WHERE id_role = @p0 LIMIT 1", roleId);
+            return nazev == null ? string.Empty : Convert.ToString(nazev, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Množina akcí povolených daným rolím.</summary>
+        public static HashSet<int> AkceProRole(int[] roleIds)
+        {
+            var akce = new HashSet<int>();
+            if (roleIds == null || roleIds.Length == 0)
+                return akce;
+
+            string seznam = string.Join(", ", roleIds.Select((_, i) => "@p" + i.ToString(CultureInfo.InvariantCulture)));
+            DataTable dt = DbPomocnik.Tabulka($"SELECT DISTINCT akce FROM role_akce WHERE id_role IN ({seznam})", roleIds.Cast<object>().ToArray());
+            foreach (DataRow row in dt.Rows)
+            {
+                if (!(row[0] is DBNull))
+                    akce.Add(Convert.ToInt32(row[0], CultureInfo.InvariantCulture));
+            }
+            return akce;
+        }
+
+        /// <summary>Role uživatele stejně jako při načtení práv do session: z profilů, nebo přidělené a výchozí.</summary>
+        private static IEnumerable<int> _roleUzivatele(string login)
+        {
+            if (Parametry.ParametrCti("PristupProfily") == "a")
+                return UzivProfily.UzivRole(login);
+
+            var role = (new KSRoleProvider().GetRolesForUser(login) ?? new string[0]).ToList();
+            if (role.Count == 0 || Funkce.AppConfiguration.GetAppSetting("VychoziRoleVzdy", "n") == "a")
+                role.AddRange(VychoziRole(login));
+            return role.Where(r => r.Length > 0).Select(GetRoleId);
+        }
+    }
+
+    public static class UzivProfily
+    {
+        /// <summary>Id rolí z profilů uživatele.</summary>
+        public static IEnumerable<int> UzivRole(string login)
+        {
+            return DbPomocnik.Tabulka(
+                    "SELECT DISTINCT pr.id_role FROM uziv_profily up JOIN profily_role pr ON pr.id_profil = up.id_profil WHERE up.login = @p0",
+                    login ?? string.Empty)
+                .AsEnumerable()
+                .Where(r => !(r[0] is DBNull))
+                .Select(r => Convert.ToInt32(r[0], CultureInfo.InvariantCulture))
+                .ToList();
+        }
+    }
+
+    public class KSRoleProvider
+    {
+        /// <summary>Názvy rolí přidělených uživateli (uziv_role).</summary>
+        public string[] GetRolesForUser(string username)
+        {
+            return DbPomocnik.Tabulka(
+                    "SELECT r.nazev FROM uziv_role ur JOIN role r ON r.id_role = ur.id_role WHERE ur.login = @p0 ORDER BY r.id_role",
+                    username ?? string.Empty)
+                .AsEnumerable()
+                .Where(r => !(r[0] is DBNull))
+                .Select(r => Convert.ToString(r[0], CultureInfo.InvariantCulture))
+                .ToArray();
+        }
+    }
+}
