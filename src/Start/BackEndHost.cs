@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Configuration;
+using System.Net;
+using System.Runtime.Serialization.Json;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
@@ -35,7 +37,7 @@ namespace WCFLib.Start
             WebServiceHost mobile = Add(typeof(KSWebAPIMob), typeof(IKSWebAPIMob), new Uri(baseAddress, MobilePath),
                 new CustomBinding(new RawJsonBodyEncodingBindingElement(), new HttpTransportBindingElement { ManualAddressing = true }));
             Add(typeof(KSWebAPIRest), typeof(IKSWebAPIRest), new Uri(baseAddress, RestPath), new WebHttpBinding());
-            WebServiceHost data = Add(typeof(AlriDor.AS.WCF.KSWebAPI), typeof(IKSWebAPI), new Uri(baseAddress, DataPath), new WebHttpBinding());
+            WebServiceHost data = Add(typeof(AlriDor.AS.WCF.KSWebAPI), typeof(IKSWebAPI), new Uri(baseAddress, DataPath), new WebHttpBinding(WebHttpSecurityMode.TransportCredentialOnly) { Security = { Transport = { ClientCredentialType = HttpClientCredentialType.Basic } } });
             data.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
             data.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new PasswordValidator();
         }
@@ -81,11 +83,33 @@ namespace WCFLib.Start
             public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
             {
                 endpointDispatcher.DispatchRuntime.MessageInspectors.Add(new CustomHeaderMessageInspector(headers));
+                endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new OperationErrorReply());
             }
 
             public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
             public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime) { }
             public void Validate(ServiceEndpoint endpoint) { }
+        }
+
+        /// <summary>
+        /// An exception that leaves an operation becomes a 500 reply with its message as JSON, as
+        /// IIS gave it; the reply carries the HTTP properties the header inspector needs.
+        /// </summary>
+        class OperationErrorReply : IErrorHandler
+        {
+            public bool HandleError(Exception error)
+            {
+                return true;
+            }
+
+            public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+            {
+                fault = Message.CreateMessage(version, null, error.Message, new DataContractJsonSerializer(typeof(string)));
+                fault.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
+                var http = new HttpResponseMessageProperty { StatusCode = HttpStatusCode.InternalServerError };
+                http.Headers[HttpResponseHeader.ContentType] = "application/json; charset=utf-8";
+                fault.Properties.Add(HttpResponseMessageProperty.Name, http);
+            }
         }
     }
 }
