@@ -2,10 +2,6 @@
 -- credentials and challenges. Columns as the code's SQL names them. Flags are 'a' (yes) / 'n' (no),
 -- osobni cisla (os_cislo) are NUMERIC, dates are TEXT.
 
--- Write-ahead log: the sign-in updates prtl_users while its reader over the same row is still
--- open on another connection, which SQLite's default rollback journal refuses ("database is locked").
-PRAGMA journal_mode = WAL;
-
 -- Authentication (mobile sign-in): portal accounts. heslo = HashAndCrypto.GetHash(password, Sha384, 44);
 -- typ 'e' = external user; heslo_od = date the password was set ('yyyy-MM-dd');
 -- spatne_heslo = wrong passwords in a row; zamek 'a' = locked; aktivovan 'n' = not activated (NULL = 'a').

@@ -59,11 +59,12 @@ namespace AlriDor.Data
             }
         }
 
-        /// <summary>Otevřený reader nad výsledkem; zavřením readeru se zavře i spojení.</summary>
+        /// <summary>Reader nad načteným výsledkem, takže spojení je zavřené dřív, než volající zapisuje.</summary>
         public static IDataReader ExecuteReader(string aSql)
         {
             Database db = DbPomocnik.Db;
-            return db.ExecuteReader(db.GetSqlStringCommand(aSql));
+            using (IDataReader dr = db.ExecuteReader(db.GetSqlStringCommand(aSql)))
+                return DbPomocnik.Nacti(dr).CreateDataReader();
         }
 
         public static int ExecuteNonQuery(string aSql)
