@@ -1,10 +1,12 @@
 #pragma warning disable CS0618 // Helper is marked Obsolete on purpose.
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using AlriDor.AS.ASClasses;
 using AlriDor.AS.Extensions;
 using AlriDor.AS.WCF;
+using AlriDor.KSDataAPI;
 using Xunit;
 
 namespace WCFLib.Tests
@@ -118,6 +120,66 @@ namespace WCFLib.Tests
             Assert.False(Helper.IsUserInRole("ADMIN", "Neznama"));
             Assert.Null(Helper.FindUsersInRole("Neznama", "ADMIN"));
             Assert.Empty(Helper.GetUsersInRole("Neznama"));
+        }
+    }
+
+    /// <summary>KSWebAPIAudit over Audit, with "AuditEnabled" true as in App.config.</summary>
+    public class AuditTests
+    {
+        static string AuditFolderText() =>
+            Directory.Exists("audit") ? string.Concat(Directory.GetFiles("audit").Select(File.ReadAllText)) : "";
+
+        [Fact]
+        public void KSWebAPIAudit_WritesRequestResponseAndAuthenticateLines()
+        {
+            string user = "audit-" + Guid.NewGuid().ToString("N");
+            KSWebAPIAudit.WriteRequest(user, "Zamestnanci", OperationType.Select, new KSWebAPI_Parameters { JsonSearchCriteria = "[1]" });
+            KSWebAPIAudit.WriteResponse(user, "Zamestnanci", OperationType.Select, new KSWebAPI_Response { StatusCode = "200", Message = "ok" }, "");
+            KSWebAPIAudit.WriteAuthenticate(user, "odmítnuto", true);
+
+            string file = Path.Combine(ConfigurationManager.AppSettings["AuditPath"], "KSAS__" + ASInfo.ServiceName + "_N73.log");
+            string[] lines = File.ReadAllLines(file).Where(l => l.Contains(user)).ToArray();
+            Assert.Equal(3, lines.Length);
+            Assert.EndsWith("INFO | Request | UserName: " + user + " | ItemGroup: Zamestnanci | OperationType: Select | SearchCriteriaLength: 3", lines[0]);
+            Assert.EndsWith("INFO | Response | UserName: " + user + " | ItemGroup: Zamestnanci | OperationType: Select | StatusCode: 200 | IsError: False | Message: ok", lines[1]);
+            Assert.EndsWith("ERROR | Authenticate | UserName: " + user + " | IsError: True | Message: odmítnuto", lines[2]);
+        }
+
+        /// <summary>
+        /// Mono's ConfigurationManager.RefreshSection does nothing and AppSettings is read-only, so
+        /// "off" runs in a second AppDomain whose configuration file says AuditEnabled=false.
+        /// </summary>
+        [Fact]
+        public void KSWebAPIAudit_WritesNothingWhenOff()
+        {
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)
+                .Replace("\"AuditEnabled\" value=\"true\"", "\"AuditEnabled\" value=\"false\""));
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
+            AppDomain domain = AppDomain.CreateDomain("audit-off", null, setup);
+            string user = "audit-" + Guid.NewGuid().ToString("N");
+            try
+            {
+                domain.SetData("user", user);
+                domain.DoCallBack(WriteAllKinds);
+                Assert.Equal("false", domain.GetData("enabled"));
+                Assert.DoesNotContain(user, AuditFolderText());
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(config);
+            }
+        }
+
+        static void WriteAllKinds()
+        {
+            string user = (string)AppDomain.CurrentDomain.GetData("user");
+            AppDomain.CurrentDomain.SetData("enabled", ConfigurationManager.AppSettings["AuditEnabled"]);
+            KSWebAPIAudit.WriteRequest(user, "Zamestnanci", OperationType.Select, new KSWebAPI_Parameters());
+            KSWebAPIAudit.WriteResponse(user, "Zamestnanci", OperationType.Select, new KSWebAPI_Response(), "");
+            KSWebAPIAudit.WriteAuthenticate(user, "x");
+            KSWebAPIAudit.Write(user, "x");
         }
     }
 }
