@@ -36,10 +36,19 @@ namespace WCFLib.Start
 
             WebServiceHost mobile = Add(typeof(KSWebAPIMob), typeof(IKSWebAPIMob), new Uri(baseAddress, MobilePath),
                 new CustomBinding(new RawJsonBodyEncodingBindingElement(), new HttpTransportBindingElement { ManualAddressing = true }));
-            Add(typeof(KSWebAPIRest), typeof(IKSWebAPIRest), new Uri(baseAddress, RestPath), new WebHttpBinding());
-            WebServiceHost data = Add(typeof(AlriDor.AS.WCF.KSWebAPI), typeof(IKSWebAPI), new Uri(baseAddress, DataPath), new WebHttpBinding(WebHttpSecurityMode.TransportCredentialOnly) { Security = { Transport = { ClientCredentialType = HttpClientCredentialType.Basic } } });
+            Add(typeof(KSWebAPIRest), typeof(IKSWebAPIRest), new Uri(baseAddress, RestPath), EmptyBodySafe(new WebHttpBinding()));
+            WebServiceHost data = Add(typeof(AlriDor.AS.WCF.KSWebAPI), typeof(IKSWebAPI), new Uri(baseAddress, DataPath), EmptyBodySafe(new WebHttpBinding(WebHttpSecurityMode.TransportCredentialOnly) { Security = { Transport = { ClientCredentialType = HttpClientCredentialType.Basic } } }));
             data.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
             data.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new PasswordValidator();
+        }
+
+        /// <summary>The binding with its web encoder wrapped, so that an empty JSON body reaches the operation as IIS passed it.</summary>
+        static Binding EmptyBodySafe(WebHttpBinding binding)
+        {
+            var custom = new CustomBinding(binding);
+            int encoder = custom.Elements.IndexOf(custom.Elements.Find<WebMessageEncodingBindingElement>());
+            custom.Elements[encoder] = new RawJsonBodyEncodingBindingElement(false);
+            return custom;
         }
 
         public IEnumerable<Uri> Addresses

@@ -8,10 +8,19 @@ namespace WCFLib.Start
     /// The mobile operations read their JSON body with RequestMessage.GetBody&lt;byte[]&gt;(), as
     /// they did under IIS. Mono's own web encoder keeps a JSON body as bare text, so this encoder
     /// hands a JSON body on as a raw byte[] message and everything else to the web encoder.
+    /// With raw false (the REST and data services) a JSON body goes to the web encoder too, except an empty
+    /// one: Mono's encoder throws on it and takes the process down, where IIS gave the operation
+    /// an empty message and so a null parameter.
     /// </summary>
     public class RawJsonBodyEncodingBindingElement : MessageEncodingBindingElement
     {
         readonly WebMessageEncodingBindingElement inner = new WebMessageEncodingBindingElement();
+        readonly bool raw;
+
+        public RawJsonBodyEncodingBindingElement(bool raw = true)
+        {
+            this.raw = raw;
+        }
 
         public override MessageVersion MessageVersion
         {
@@ -21,12 +30,12 @@ namespace WCFLib.Start
 
         public override MessageEncoderFactory CreateMessageEncoderFactory()
         {
-            return new Factory(inner.CreateMessageEncoderFactory());
+            return new Factory(inner.CreateMessageEncoderFactory(), raw);
         }
 
         public override BindingElement Clone()
         {
-            return new RawJsonBodyEncodingBindingElement();
+            return new RawJsonBodyEncodingBindingElement(raw);
         }
 
         public override IChannelListener<TChannel> BuildChannelListener<TChannel>(BindingContext context)
@@ -44,9 +53,9 @@ namespace WCFLib.Start
         {
             readonly MessageEncoder encoder;
 
-            public Factory(MessageEncoderFactory innerFactory)
+            public Factory(MessageEncoderFactory innerFactory, bool raw)
             {
-                encoder = new Encoder(innerFactory.Encoder);
+                encoder = new Encoder(innerFactory.Encoder, raw);
             }
 
             public override MessageEncoder Encoder { get { return encoder; } }
@@ -56,10 +65,12 @@ namespace WCFLib.Start
         class Encoder : MessageEncoder
         {
             readonly MessageEncoder inner;
+            readonly bool raw;
 
-            public Encoder(MessageEncoder inner)
+            public Encoder(MessageEncoder inner, bool raw)
             {
                 this.inner = inner;
+                this.raw = raw;
             }
 
             public override string ContentType { get { return inner.ContentType; } }
@@ -78,7 +89,7 @@ namespace WCFLib.Start
 
             public override Message ReadMessage(ArraySegment<byte> buffer, BufferManager bufferManager, string contentType)
             {
-                if (!IsJson(contentType))
+                if (!IsJson(contentType) || (!raw && buffer.Count > 0))
                     return inner.ReadMessage(buffer, bufferManager, contentType);
                 byte[] body = new byte[buffer.Count];
                 Array.Copy(buffer.Array, buffer.Offset, body, 0, buffer.Count);
@@ -90,15 +101,18 @@ namespace WCFLib.Start
             {
                 if (!IsJson(contentType))
                     return inner.ReadMessage(stream, maxSizeOfHeaders, contentType);
-                using (var copy = new MemoryStream())
-                {
-                    stream.CopyTo(copy);
-                    return RawMessage(copy.ToArray());
-                }
+                var copy = new MemoryStream();
+                stream.CopyTo(copy);
+                copy.Position = 0;
+                if (!raw && copy.Length > 0)
+                    return inner.ReadMessage(copy, maxSizeOfHeaders, contentType);
+                return RawMessage(copy.ToArray());
             }
 
-            static Message RawMessage(byte[] body)
+            Message RawMessage(byte[] body)
             {
+                if (!raw)
+                    return Message.CreateMessage(MessageVersion.None, null);
                 Message message = Message.CreateMessage(MessageVersion.None, null, body);
                 message.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Raw));
                 return message;
