@@ -34,7 +34,7 @@ namespace WCFLib.Tests
             {
                 var request = new HttpRequestMessage(method, new Uri(BaseAddress, path));
                 if (body != null)
-                    request.Content = new StringContent(body, Encoding.UTF8, contentType);
+                    request.Content = new StringContent(body, Encoding.UTF8);
                 if (body != null && contentType != null)
                     request.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
                 if (bearer != null)
@@ -47,6 +47,13 @@ namespace WCFLib.Tests
                 response.Content.LoadIntoBufferAsync().Wait();
                 return response;
             }
+        }
+
+        /// <summary>The reply's JSON; a mobile reply is a JSON string holding the JSON, read through.</summary>
+        public static Newtonsoft.Json.Linq.JObject Json(HttpResponseMessage response)
+        {
+            var token = Newtonsoft.Json.Linq.JToken.Parse(response.Content.ReadAsStringAsync().Result);
+            return (Newtonsoft.Json.Linq.JObject)(token.Type == Newtonsoft.Json.Linq.JTokenType.String ? Newtonsoft.Json.Linq.JToken.Parse((string)token) : token);
         }
 
         public void Dispose()
@@ -85,6 +92,15 @@ namespace WCFLib.Tests
             for (int i = 0; i < values.Length; i++)
                 db.AddInParameter(cmd, "@p" + i, System.Data.DbType.Object, values[i]);
             db.ExecuteNonQuery(cmd);
+        }
+
+        public static object Scalar(string sql, params object[] values)
+        {
+            var db = Database.FromConfiguration();
+            var cmd = db.GetSqlStringCommand(sql);
+            for (int i = 0; i < values.Length; i++)
+                db.AddInParameter(cmd, "@p" + i, System.Data.DbType.Object, values[i]);
+            return db.ExecuteScalar(cmd);
         }
     }
 }
