@@ -205,11 +205,11 @@ namespace WCFLib.Tests
             Assert.Equal("Nejsou předány autentizační údaje v request body.", (string)ServiceFixture.Json(empty)["ErrorText"]);
 
             var contentType = services.Send(HttpMethod.Post, "KSWebAPIRest.svc/Autentizace", "{\"Username\":\"si.api2\",\"Password\":\"Api-Heslo\"}", contentType: "application/json; charset=utf-8");
-            Assert.Equal(HttpStatusCode.InternalServerError, contentType.StatusCode);
+            Assert.Equal(HttpStatusCode.NotAcceptable, contentType.StatusCode);
             Assert.Equal("'Content-type' musí být application/json", (string)JToken.Parse(contentType.Content.ReadAsStringAsync().Result));
 
             var accept = services.Send(HttpMethod.Post, "KSWebAPIRest.svc/Autentizace", "{\"Username\":\"si.api2\",\"Password\":\"Api-Heslo\"}", accept: "text/html");
-            Assert.Equal(HttpStatusCode.InternalServerError, accept.StatusCode);
+            Assert.Equal(HttpStatusCode.NotAcceptable, accept.StatusCode);
             Assert.Equal("Header 'Accept' musí obsahovat hodnotu application/json", (string)JToken.Parse(accept.Content.ReadAsStringAsync().Result));
         }
 

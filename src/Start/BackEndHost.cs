@@ -101,8 +101,8 @@ namespace WCFLib.Start
         }
 
         /// <summary>
-        /// An exception that leaves an operation becomes a 500 reply with its message as JSON, as
-        /// IIS gave it; the reply carries the HTTP properties the header inspector needs.
+        /// An exception that leaves an operation becomes an error reply (500 unless the operation set
+        /// an error status) with its message as JSON; the reply carries the HTTP properties the header inspector needs.
         /// </summary>
         class OperationErrorReply : IErrorHandler
         {
@@ -115,7 +115,9 @@ namespace WCFLib.Start
             {
                 fault = Message.CreateMessage(version, null, error.Message, new DataContractJsonSerializer(typeof(string)));
                 fault.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
-                var http = new HttpResponseMessageProperty { StatusCode = HttpStatusCode.InternalServerError };
+                // An error status that the operation set before it threw (406 for a wrong header) stays.
+                HttpStatusCode status = WebOperationContext.Current?.OutgoingResponse.StatusCode ?? HttpStatusCode.OK;
+                var http = new HttpResponseMessageProperty { StatusCode = (int)status >= 400 ? status : HttpStatusCode.InternalServerError };
                 http.Headers[HttpResponseHeader.ContentType] = "application/json; charset=utf-8";
                 fault.Properties.Add(HttpResponseMessageProperty.Name, http);
             }
