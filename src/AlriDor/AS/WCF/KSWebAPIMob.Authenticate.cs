@@ -72,7 +72,7 @@ namespace AlriDor.AS.WCF
             catch (Exception e)
             {
                 bool refused = _isRefusedCredentials(e);
-                string text = (e.Message ?? String.Empty).Replace("[%", "").Replace("%]", "");
+                string text = e.Message ?? String.Empty;
 
                 response.StatusCode = refused ? "400" : "503";
                 response.ErrorCode = refused ? 400 : 503;
