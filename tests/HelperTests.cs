@@ -290,7 +290,7 @@ namespace WCFLib.Tests
             Assert.Equal(new[] { 681, 683 }, tlacitka.Select(t => (int)t["Kod"]));
             Assert.Equal("Služební\ncesta", (string)tlacitka[0]["Nazev"]);
             Assert.Equal("#ff0000", (string)tlacitka[0]["BackgroundColor"]);
-            Assert.Single(Dochazka.GetTerminalButtons(Read, 680, 2, 0));
+            Assert.Single(Dochazka.GetTerminalButtons(Read, 680, 2, 1));
 
             JArray pruchody = JArray.Parse(Dochazka.denniData(User, Read, new DateTime(2024, 3, 4, 12, 0, 0), 680));
             Assert.Equal(new[] { "Příchod", "Odchod" }, pruchody.Select(p => (string)p["KodNazev"]));

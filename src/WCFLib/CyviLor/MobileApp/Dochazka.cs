@@ -49,9 +49,8 @@ namespace WCFLib.KSWebAPI.MobileApp
         }
 
         /// <summary>
-        /// omezeniPoctu of -1 means no limit. Because of the order of check and increment, a limit
-        /// of 15 still lets 16 named buttons through (i runs 0..15). Rows with a null name are
-        /// skipped and do not count.
+        /// omezeniPoctu of -1 means no limit; otherwise at most omezeniPoctu named buttons come
+        /// back. Rows with a null name are skipped and do not count.
         /// </summary>
         public static List<DochazkaTerminalButton> GetTerminalButtons(Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest, decimal os_cislo, short cislo_pom, int omezeniPoctu = 15)
         {
@@ -65,7 +64,7 @@ namespace WCFLib.KSWebAPI.MobileApp
                 {
                     if (omezeniPoctu != -1)
                     {
-                        if (i > omezeniPoctu)
+                        if (i >= omezeniPoctu)
                             break;
                         i++;
                     }
