@@ -242,6 +242,7 @@ namespace WCFLib.KSWebAPI.RESTApi
                 {
                     WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                     Response.ErrorMessage = "Špatný formát dat v request body.";
+                    Response.IsError = true;
                     return FinalResponse(Response, OperationType);
                 }
 
@@ -280,6 +281,7 @@ namespace WCFLib.KSWebAPI.RESTApi
                 {
                     WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
                     Response.ErrorMessage = "Špatný formát dat v request body.";
+                    Response.IsError = true;
                     return FinalResponse(Response, OperationType);
                 }
 
@@ -460,26 +462,23 @@ namespace WCFLib.KSWebAPI.RESTApi
         // CO SE STALO PŘED DOKONČENÍM OPERACE (POST, DELETE atd. - FinalResponse)
         private void HandleErrorResponse(KSWebAPI_Response response)
         {
-            // Each check below may overwrite the status set by an earlier one, and the final
-            // if/else always runs, so only the "Žádná práva." branch (401) or the generic 400
-            // survives; a 405 or 409 set above is replaced by 400 unless the message also contains
-            // "Žádná práva.".
+            // The first matching check decides the status; any other error is 400.
             if (response.ErrorMessage.Contains("Není povoleno provádět operaci"))
             {
                 SetResponse(response, HttpStatusCode.MethodNotAllowed, "405", response.Message, response.ErrorMessage);
             }
 
-            if (response.ErrorMessage.Contains("již v databázi") && response.ErrorMessage.Contains("existuje"))
+            else if (response.ErrorMessage.Contains("již v databázi") && response.ErrorMessage.Contains("existuje"))
             {
                 SetResponse(response, HttpStatusCode.Conflict, "409", response.Message, response.ErrorMessage);
             }
 
-            if (response.ErrorMessage.Contains("Není vyplněn parametr"))
+            else if (response.ErrorMessage.Contains("Není vyplněn parametr"))
             {
                 SetResponse(response, HttpStatusCode.BadRequest, "400", response.Message, response.ErrorMessage);
             }
 
-            if (response.ErrorMessage.Contains("Žádná práva."))
+            else if (response.ErrorMessage.Contains("Žádná práva."))
             {
                 SetResponse(response, HttpStatusCode.Unauthorized, "401", response.Message, "Chyba! Pro uživatele není nastaveno právo čtení na žádnou položku.");
             }
