@@ -120,8 +120,8 @@ namespace AlriDor.AS.WCF
         var isAllDay = true;
         var start = datum;
         var end = datum;
-        var start_ = start.ToString("yyyy-MM-ddThh:mm:ss");
-        var end_ = end.ToString("yyyy-MM-ddThh:mm:ss");
+        var start_ = start.ToString("yyyy-MM-ddTHH:mm:ss");
+        var end_ = end.ToString("yyyy-MM-ddTHH:mm:ss");
         vlastnosti.Append("\"id\":\"" + id + "\"");
         vlastnosti.Append(",\"title\":\"" + title + "\""); ;
         vlastnosti.Append(",\"isAllDay\":\"" + isAllDay.ToString().ToLower() + "\"");

@@ -529,9 +529,7 @@ namespace AlriDor.AS.WCF
                     _radPravaSemaphore.Wait();
                     if (SessionInfo.GetVariable(GlobalsKeySessions.rad_prava.Key) == null)
                     {
-                        // This runs before Globals.OsCislo is set to the caller's number just
-                        // below. It uses whatever Globals.OsCislo held before this request.
-                        Globals.CreateRadPrava(Globals.OsCislo);
+                        Globals.CreateRadPrava(ocs.Os_cislo.Value);
                     }
 
                     // The release is not in a finally block. If CreateRadPrava throws, the
@@ -646,7 +644,7 @@ namespace AlriDor.AS.WCF
                     _radPravaSemaphore.Wait();
                     if (SessionInfo.GetVariable(GlobalsKeySessions.rad_prava.Key) == null)
                     {
-                        Globals.CreateRadPrava(Globals.OsCislo);
+                        Globals.CreateRadPrava(ocs.Os_cislo.Value);
                     }
 
                     _radPravaSemaphore.Release();

@@ -783,7 +783,7 @@ namespace AlriDor.AS.WCF
 
             TokenManager tm = new TokenManager();
             _loadExpirationToTokenManager(tm);
-            string accessToken = new TokenManager().Create(username, null, os_cislo.ToString(), verificationParam, roles);
+            string accessToken = tm.Create(username, null, os_cislo.ToString(), verificationParam, roles);
             tm.LoadToken(accessToken);
             string verification = tm.GetVerification();
 

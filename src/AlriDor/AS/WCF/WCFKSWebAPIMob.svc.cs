@@ -588,9 +588,7 @@ namespace AlriDor.AS.WCF {
                 
             parameterGroup.ItemGroup = "PozadavkyZmenaUctu";
             var changedProperties = new Dictionary<string, string>();
-            // The record is filed under the caller's own number, while the duplicate check above
-            // used the represented employee's number.
-            changedProperties.Add("OsCislo", osCislo.ToString());
+            changedProperties.Add("OsCislo", osCislo_pom.ToString());
             changedProperties.Add("CisloUctu", data["cisloUctu"]);
             changedProperties.Add("KodBanky", data["bankaKod"]);
             changedProperties.Add("Iban", data["iban"]);
