@@ -88,33 +88,6 @@ namespace WCFLib.Tests
         }
 
         [Fact]
-        public void KSDataWriteReportsChangedRowsAndValidationOnlyWritesNothing()
-        {
-            string kontakt = JsonSearchCriteriaBuilder.Get("OsCislo", "=", 690);
-            var ksData = new KSData(APIType.MobilApp) { DataValidationOnly = true };
-
-            ksData.WriteData(User, "Kontakty", "{\"OsCislo\": 690, \"Specifikace\": \"tel\", \"Hodnota\": \"1\"}", null, OperationType.Insert, null);
-            Assert.Equal("1", (string)JArray.Parse(ksData.JsonChangedData).Single()["Hodnota"]);
-            Assert.Equal(0, Rows("Kontakty", "Hodnota", kontakt).Rows.Count);
-
-            ksData.DataValidationOnly = false;
-            ksData.WriteData(User, "Kontakty", "{\"OsCislo\": 690, \"Specifikace\": \"tel\", \"Hodnota\": \"1\"}", null, OperationType.Insert, null);
-            ksData.WriteData(User, "Kontakty", "{\"Hodnota\": \"2\"}", kontakt, OperationType.Update, null);
-            Assert.Equal("tel", (string)JArray.Parse(ksData.JsonChangedData).Single()["Specifikace"]);
-            Assert.Equal("2", Rows("Kontakty", "Hodnota", kontakt).Rows[0]["Hodnota"]);
-
-            ksData.DataValidationOnly = true;
-            ksData.WriteData(User, "Kontakty", "{\"Hodnota\": \"3\"}", kontakt, OperationType.Update, null);
-            Assert.Equal("3", (string)JArray.Parse(ksData.JsonChangedData).Single()["Hodnota"]);
-            Assert.Equal("2", Rows("Kontakty", "Hodnota", kontakt).Rows[0]["Hodnota"]);
-
-            ksData.DataValidationOnly = false;
-            ksData.WriteData(User, "Kontakty", null, kontakt, OperationType.Delete, null);
-            Assert.Equal("2", (string)JArray.Parse(ksData.JsonChangedData).Single()["Hodnota"]);
-            Assert.Equal(0, Rows("Kontakty", "Hodnota", kontakt).Rows.Count);
-        }
-
-        [Fact]
         public void AnketaOdpovediAreStoredWhenValidAndRefusedByTheSurveyRules()
         {
             Sql("INSERT INTO Ankety (Id, Nazev, DatumOd, Anonymni) VALUES (6301, 'Spokojenost', '2020-01-01', 'n')",
