@@ -112,7 +112,7 @@ namespace WCFLib.Tests
         }
 
         [Fact]
-        public void RenewAccessTokenWithARefreshCookieReturnsANewAccessToken()
+        public void ARefreshCookieRenewsTheAccessTokenAndTakesRenewLoginToTheLicenceCheck()
         {
             string refresh = new TokenManager().CreateRefreshToken("si.renew", "4106", null, true);
 
@@ -122,6 +122,11 @@ namespace WCFLib.Tests
             var access = new TokenManager((string)JObject.Parse((string)reply["Data"])["access_token"]);
             Assert.Equal("si.renew", access.GetVerification());
             Assert.Equal("4106", access.GetOsCislo());
+
+            // RenewLogin takes the same cookie past its checks and then reads the master data, where the licence stops it.
+            var login = services.Send(HttpMethod.Get, "KSWebAPIMob.svc/RenewLogin", cookie: "refresh_token=" + refresh);
+            Assert.Equal(HttpStatusCode.InternalServerError, login.StatusCode);
+            Assert.StartsWith("Požadovaná metoda není k dispozici.", login.Content.ReadAsStringAsync().Result.Trim('"'));
         }
 
         [Fact]
