@@ -17,13 +17,16 @@ namespace AlriDor
             WindowsLogin
         }
 
-        /// <summary>Typ ověření z nastavení "TypOvereni": "ad" nebo "windows" je přihlášení Windows, jinak formulář.</summary>
+        /// <summary>
+        /// Typ ověření z nastavení "TypOvereni": "windows" je přihlášení účtem Windows, jinak formulář
+        /// (i pro "ad": uživatel zadá svůj login a heslo).
+        /// </summary>
         public static LoginTypes LoginType
         {
             get
             {
                 string typ = AppConfiguration.GetAppSetting<string>("TypOvereni", string.Empty).Trim().ToLowerInvariant();
-                return typ == "ad" || typ == "windows" ? LoginTypes.WindowsLogin : LoginTypes.FormsLogin;
+                return typ == "windows" ? LoginTypes.WindowsLogin : LoginTypes.FormsLogin;
             }
         }
 

@@ -11,15 +11,10 @@ namespace AlriDor.Prava
 {
     public static class PravaAkce
     {
-        /// <summary>
-        /// Smí aktuální uživatel provést akci? Akce jsou v session (GlobalsKeySessions.PravaAkce);
-        /// když tam nejsou, sestaví se z rolí uživatele Globals.User.
-        /// </summary>
+        /// <summary>Smí aktuální uživatel provést akci? Akce jsou v session (GlobalsKeySessions.PravaAkce); bez nich ne.</summary>
         public static bool PristupPovolen(int akce)
         {
-            var akceUzivatele = SessionInfo.GetVariable(GlobalsKeySessions.PravaAkce.Key) as IEnumerable<int>
-                ?? AkceProRole(_roleUzivatele(Globals.User).ToArray());
-            return akceUzivatele.Contains(akce);
+            return (SessionInfo.GetVariable(GlobalsKeySessions.PravaAkce.Key) as IEnumerable<int>)?.Contains(akce) == true;
         }
 
         /// <summary>Výchozí role (role.vychozi = 'a').</summary>
@@ -61,18 +56,6 @@ namespace AlriDor.Prava
                     akce.Add(Convert.ToInt32(row[0], CultureInfo.InvariantCulture));
             }
             return akce;
-        }
-
-        /// <summary>Role uživatele stejně jako při načtení práv do session: z profilů, nebo přidělené a výchozí.</summary>
-        private static IEnumerable<int> _roleUzivatele(string login)
-        {
-            if (Parametry.ParametrCti("PristupProfily") == "a")
-                return UzivProfily.UzivRole(login);
-
-            var role = (new KSRoleProvider().GetRolesForUser(login) ?? new string[0]).ToList();
-            if (role.Count == 0 || Funkce.AppConfiguration.GetAppSetting("VychoziRoleVzdy", "n") == "a")
-                role.AddRange(VychoziRole(login));
-            return role.Where(r => r.Length > 0).Select(GetRoleId);
         }
     }
 
