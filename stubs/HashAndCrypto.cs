@@ -16,24 +16,25 @@ namespace AlriDor
         /// <summary>Base64 hashe SHA-384 textu (UTF-8), zkrácený na len znaků (len &lt;= 0: celý).</summary>
         public static string GetHash(string s, HashType type, int len)
         {
-            byte[] hash;
-            using (HashAlgorithm algoritmus = SHA384.Create())
-                hash = algoritmus.ComputeHash(Encoding.UTF8.GetBytes(s ?? string.Empty));
-            return Zkrat(Convert.ToBase64String(hash), len);
+            return Zkrat(Base64Hash(SHA384.Create(), s), len);
         }
 
         /// <summary>Jednosměrný kód textu: Base64 hashe SHA-256 (UTF-8), zkrácený na len znaků.</summary>
         public static string CodePassword(string s, int len)
         {
-            byte[] hash;
-            using (HashAlgorithm algoritmus = SHA256.Create())
-                hash = algoritmus.ComputeHash(Encoding.UTF8.GetBytes(s ?? string.Empty));
-            return Zkrat(Convert.ToBase64String(hash), len);
+            return Zkrat(Base64Hash(SHA256.Create(), s), len);
         }
 
         internal static string Zkrat(string text, int len)
         {
             return len > 0 && text.Length > len ? text.Substring(0, len) : text;
+        }
+
+        /// <summary>Base64 hashe textu (UTF-8, null jako prázdný text); algoritmus se po použití uvolní.</summary>
+        internal static string Base64Hash(HashAlgorithm algoritmus, string s)
+        {
+            using (algoritmus)
+                return Convert.ToBase64String(algoritmus.ComputeHash(Encoding.UTF8.GetBytes(s ?? string.Empty)));
         }
     }
 
@@ -42,8 +43,7 @@ namespace AlriDor
         /// <summary>Base64(SHA-256(UTF-8(heslo + sůl))).</summary>
         public static string GenerateSaltedHashBase64(string password, string salt)
         {
-            using (HashAlgorithm algoritmus = SHA256.Create())
-                return Convert.ToBase64String(algoritmus.ComputeHash(Encoding.UTF8.GetBytes((password ?? string.Empty) + (salt ?? string.Empty))));
+            return HashAndCrypto.Base64Hash(SHA256.Create(), (password ?? string.Empty) + (salt ?? string.Empty));
         }
     }
 }
