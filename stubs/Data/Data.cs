@@ -62,16 +62,12 @@ namespace AlriDor.Data
         /// <summary>Reader nad načteným výsledkem, takže spojení je zavřené dřív, než volající zapisuje.</summary>
         public static IDataReader ExecuteReader(string aSql)
         {
-            Database db = DbPomocnik.Db;
-            using (IDataReader dr = db.ExecuteReader(db.GetSqlStringCommand(aSql)))
-                return DbPomocnik.Nacti(dr).CreateDataReader();
+            return DbPomocnik.Tabulka(aSql).CreateDataReader();
         }
 
         public static int ExecuteNonQuery(string aSql)
         {
-            Database db = DbPomocnik.Db;
-            using (DbCommand cmd = db.GetSqlStringCommand(aSql))
-                return db.ExecuteNonQuery(cmd);
+            return DbPomocnik.Proved(aSql);
         }
 
         /// <summary>
