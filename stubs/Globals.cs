@@ -8,6 +8,7 @@ using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using AlriDor.Data;
+using AlriDor.Extensions;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 
 namespace AlriDor
@@ -50,9 +51,7 @@ namespace AlriDor
         {
             get
             {
-                DateTime? obdobi = DbPomocnik.NaDatum(Parametry.ParametrCti("AktObdobi"));
-                DateTime d = obdobi ?? DateTime.Today;
-                return new DateTime(d.Year, d.Month, 1);
+                return (DbPomocnik.NaDatum(Parametry.ParametrCti("AktObdobi")) ?? DateTime.Today).PrvniDen();
             }
         }
 

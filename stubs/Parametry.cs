@@ -1,6 +1,5 @@
 // Stand-in for the HR system's parameter store (AlriDor.Parametry), read from the table parametry.
 using System;
-using System.Globalization;
 using AlriDor.Data;
 
 namespace AlriDor
@@ -13,11 +12,10 @@ namespace AlriDor
         /// </summary>
         public static string ParametrCti(string name)
         {
-            object hodnota = DbPomocnik.Hodnota(
+            return GetNullOrData.GetString(DbPomocnik.Hodnota(
                 "SELECT hodnota FROM parametry WHERE nazev = @p0 AND (id_podniku IS NULL OR id_podniku = 0) " +
                 "AND (platnost_od IS NULL OR platnost_od <= @p1) ORDER BY platnost_od DESC LIMIT 1",
-                name, DbPomocnik.Datum(DateTime.Today));
-            return hodnota == null ? string.Empty : Convert.ToString(hodnota, CultureInfo.InvariantCulture);
+                name, DbPomocnik.Datum(DateTime.Today)));
         }
     }
 }

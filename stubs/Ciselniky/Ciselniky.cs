@@ -12,11 +12,6 @@ namespace AlriDor.Ciselniky
 {
     internal static class CiselnikPomocnik
     {
-        internal static string Text(object hodnota)
-        {
-            return hodnota == null ? string.Empty : Convert.ToString(hodnota, CultureInfo.InvariantCulture);
-        }
-
         /// <summary>Přidá sloupec cely_nazev: ve formátu se {sloupec} nahradí oříznutou hodnotou řádku.</summary>
         internal static void PridejCelyNazev(DataTable dt, string formatNazvu)
         {
@@ -51,7 +46,7 @@ namespace AlriDor.Ciselniky
         /// <summary>Celý název rodinného stavu (bez celého názvu název); neznámý kód prázdný text.</summary>
         public static string CelyNazev(string kod)
         {
-            return CiselnikPomocnik.Text(DbPomocnik.Hodnota(
+            return GetNullOrData.GetString(DbPomocnik.Hodnota(
                 "SELECT COALESCE(cely_nazev, nazev) FROM cis_rodinny_stav WHERE trim(kod) = @p0 LIMIT 1", (kod ?? string.Empty).Trim()));
         }
     }
@@ -60,7 +55,7 @@ namespace AlriDor.Ciselniky
     {
         public static string Nazev(short kod)
         {
-            return CiselnikPomocnik.Text(DbPomocnik.Hodnota("SELECT nazev FROM cis_typ_kal WHERE kod = @p0 LIMIT 1", kod));
+            return GetNullOrData.GetString(DbPomocnik.Hodnota("SELECT nazev FROM cis_typ_kal WHERE kod = @p0 LIMIT 1", kod));
         }
     }
 
@@ -68,7 +63,7 @@ namespace AlriDor.Ciselniky
     {
         public static string Nazev(short kod)
         {
-            return CiselnikPomocnik.Text(DbPomocnik.Hodnota("SELECT nazev FROM cis_typ_mzdy WHERE kod = @p0 LIMIT 1", kod));
+            return GetNullOrData.GetString(DbPomocnik.Hodnota("SELECT nazev FROM cis_typ_mzdy WHERE kod = @p0 LIMIT 1", kod));
         }
     }
 

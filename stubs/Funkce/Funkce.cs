@@ -97,12 +97,11 @@ namespace AlriDor.Funkce
         /// </summary>
         public static string Get(string name, DateTime datum, int idPodniku)
         {
-            object hodnota = DbPomocnik.Hodnota(
+            return GetNullOrData.GetString(DbPomocnik.Hodnota(
                 "SELECT hodnota FROM parametry WHERE nazev = @p0 AND (platnost_od IS NULL OR platnost_od <= @p1) " +
                 "AND (id_podniku = @p2 OR id_podniku IS NULL OR id_podniku = 0) " +
                 "ORDER BY CASE WHEN id_podniku = @p2 THEN 0 ELSE 1 END, platnost_od DESC LIMIT 1",
-                name, DbPomocnik.Datum(datum), idPodniku);
-            return hodnota == null ? string.Empty : Convert.ToString(hodnota, CultureInfo.InvariantCulture);
+                name, DbPomocnik.Datum(datum), idPodniku));
         }
     }
 

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AlriDor.Data;
+using AlriDor.Extensions;
 using AlriDor.Funkce;
 
 namespace AlriDor.Obecne
@@ -103,7 +104,7 @@ namespace AlriDor.Obecne
             DateTime? obdobi = DbPomocnik.NaDatum(DbPomocnik.Hodnota("SELECT akt_obdobi FROM cis_podniky WHERE id_podniku = @p0 LIMIT 1", idPodniku));
             if (obdobi == null)
                 return Globals.AktObdobi;
-            return new DateTime(obdobi.Value.Year, obdobi.Value.Month, 1);
+            return obdobi.Value.PrvniDen();
         }
     }
 }

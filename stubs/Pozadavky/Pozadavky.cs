@@ -60,7 +60,7 @@ namespace AlriDor.Pozadavky
             if (expirace.PlatnostDoSpec == ExpiraceDatumSpec.OBDOBI && expirace.PlatnostDo.HasValue)
                 expirace.PlatnostDo = expirace.PlatnostDo.Value.PosledniDen();
 
-            string typ = row["typ"] is DBNull ? string.Empty : Convert.ToString(row["typ"], CultureInfo.InvariantCulture);
+            string typ = GetNullOrData.GetString(row["typ"]);
             return new PozadavekZpracovani(idPoz, typ, expirace);
         }
     }

@@ -37,8 +37,7 @@ namespace AlriDor.Prava
         /// <summary>Název role; neznámá role prázdný text.</summary>
         public static string GetRoleName(int roleId)
         {
-            object nazev = DbPomocnik.Hodnota("SELECT nazev FROM role WHERE id_role = @p0 LIMIT 1", roleId);
-            return nazev == null ? string.Empty : Convert.ToString(nazev, CultureInfo.InvariantCulture);
+            return GetNullOrData.GetString(DbPomocnik.Hodnota("SELECT nazev FROM role WHERE id_role = @p0 LIMIT 1", roleId));
         }
 
         /// <summary>Množina akcí povolených daným rolím.</summary>

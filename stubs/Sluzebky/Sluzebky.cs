@@ -25,12 +25,12 @@ namespace AlriDor.Sluzebky
                 return;
 
             evCislo = _cislo(v["ev_cislo"]);
-            typDopravy = _text(v["typ_dopravy"]);
-            nazev = _text(v["nazev"]);
+            typDopravy = GetNullOrData.GetString(v["typ_dopravy"]);
+            nazev = GetNullOrData.GetString(v["nazev"]);
             spotreba = _cislo(v["spotreba"]);
             zal = _cislo(v["zal"]);
             cisloFiremniKarty = _cislo(v["cislo_karty"]);
-            celyNazev = _text(v["cely_nazev"]);
+            celyNazev = GetNullOrData.GetString(v["cely_nazev"]);
             cislo1 = _cislo(v["cislo1"]);
             cislo2 = _cislo(v["cislo2"]);
             cislo3 = _cislo(v["cislo3"]);
@@ -48,11 +48,6 @@ namespace AlriDor.Sluzebky
         private static decimal _cislo(object hodnota)
         {
             return hodnota is DBNull ? 0 : Convert.ToDecimal(hodnota, CultureInfo.InvariantCulture);
-        }
-
-        private static string _text(object hodnota)
-        {
-            return hodnota is DBNull ? string.Empty : Convert.ToString(hodnota, CultureInfo.InvariantCulture);
         }
     }
 
