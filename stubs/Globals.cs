@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.IO;
@@ -76,12 +75,9 @@ namespace AlriDor
         public static void CreateRadPrava(decimal osCislo)
         {
             var povolene = new List<decimal> { osCislo };
-            DataTable dt = DbPomocnik.Tabulka("SELECT os_cislo_povolene FROM rad_prava WHERE os_cislo = @p0", osCislo);
-            foreach (DataRow row in dt.Rows)
+            foreach (object hodnota in DbPomocnik.PrvniSloupec("SELECT os_cislo_povolene FROM rad_prava WHERE os_cislo = @p0", osCislo))
             {
-                if (row[0] is DBNull)
-                    continue;
-                decimal cislo = Convert.ToDecimal(row[0], CultureInfo.InvariantCulture);
+                decimal cislo = Convert.ToDecimal(hodnota, CultureInfo.InvariantCulture);
                 if (!povolene.Contains(cislo))
                     povolene.Add(cislo);
             }

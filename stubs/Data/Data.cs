@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using System.Linq;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 
 namespace AlriDor.Data
@@ -196,6 +197,12 @@ namespace AlriDor.Data
             Database db = Db;
             using (DbCommand cmd = Prikaz(db, sql, hodnoty))
                 return db.ExecuteNonQuery(cmd);
+        }
+
+        /// <summary>Hodnoty prvního sloupce výsledku bez NULL, v pořadí řádků.</summary>
+        internal static IEnumerable<object> PrvniSloupec(string sql, params object[] hodnoty)
+        {
+            return Tabulka(sql, hodnoty).Rows.Cast<DataRow>().Select(r => r[0]).Where(v => !(v is DBNull));
         }
 
         internal static DataRow PrvniRadek(string sql, params object[] hodnoty)

@@ -2,7 +2,6 @@
 // from the tables role, role_akce, uziv_role, profily, profily_role and uziv_profily.
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.Linq;
 using AlriDor.Data;
@@ -20,10 +19,8 @@ namespace AlriDor.Prava
         /// <summary>Výchozí role (role.vychozi = 'a').</summary>
         public static List<string> VychoziRole(string login)
         {
-            return DbPomocnik.Tabulka("SELECT nazev FROM role WHERE vychozi = 'a' ORDER BY id_role")
-                .AsEnumerable()
-                .Where(r => !(r[0] is DBNull))
-                .Select(r => Convert.ToString(r[0], CultureInfo.InvariantCulture))
+            return DbPomocnik.PrvniSloupec("SELECT nazev FROM role WHERE vychozi = 'a' ORDER BY id_role")
+                .Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))
                 .ToList();
         }
 
@@ -43,18 +40,12 @@ namespace AlriDor.Prava
         /// <summary>Množina akcí povolených daným rolím.</summary>
         public static HashSet<int> AkceProRole(int[] roleIds)
         {
-            var akce = new HashSet<int>();
             if (roleIds == null || roleIds.Length == 0)
-                return akce;
+                return new HashSet<int>();
 
             string seznam = string.Join(", ", roleIds.Select((_, i) => "@p" + i.ToString(CultureInfo.InvariantCulture)));
-            DataTable dt = DbPomocnik.Tabulka($"SELECT DISTINCT akce FROM role_akce WHERE id_role IN ({seznam})", roleIds.Cast<object>().ToArray());
-            foreach (DataRow row in dt.Rows)
-            {
-                if (!(row[0] is DBNull))
-                    akce.Add(Convert.ToInt32(row[0], CultureInfo.InvariantCulture));
-            }
-            return akce;
+            return new HashSet<int>(DbPomocnik.PrvniSloupec($"SELECT DISTINCT akce FROM role_akce WHERE id_role IN ({seznam})", roleIds.Cast<object>().ToArray())
+                .Select(v => Convert.ToInt32(v, CultureInfo.InvariantCulture)));
         }
     }
 
@@ -63,12 +54,10 @@ namespace AlriDor.Prava
         /// <summary>Id rolí z profilů uživatele.</summary>
         public static IEnumerable<int> UzivRole(string login)
         {
-            return DbPomocnik.Tabulka(
+            return DbPomocnik.PrvniSloupec(
                     "SELECT DISTINCT pr.id_role FROM uziv_profily up JOIN profily_role pr ON pr.id_profil = up.id_profil WHERE up.login = @p0",
                     login ?? string.Empty)
-                .AsEnumerable()
-                .Where(r => !(r[0] is DBNull))
-                .Select(r => Convert.ToInt32(r[0], CultureInfo.InvariantCulture))
+                .Select(v => Convert.ToInt32(v, CultureInfo.InvariantCulture))
                 .ToList();
         }
     }
@@ -78,12 +67,10 @@ namespace AlriDor.Prava
         /// <summary>Názvy rolí přidělených uživateli (uziv_role).</summary>
         public string[] GetRolesForUser(string username)
         {
-            return DbPomocnik.Tabulka(
+            return DbPomocnik.PrvniSloupec(
                     "SELECT r.nazev FROM uziv_role ur JOIN role r ON r.id_role = ur.id_role WHERE ur.login = @p0 ORDER BY r.id_role",
                     username ?? string.Empty)
-                .AsEnumerable()
-                .Where(r => !(r[0] is DBNull))
-                .Select(r => Convert.ToString(r[0], CultureInfo.InvariantCulture))
+                .Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))
                 .ToArray();
         }
     }
