@@ -1,6 +1,5 @@
 // Stand-in for the HR system's parameter store (AlriDor.Parametry), read from the table parametry.
 using System;
-using AlriDor.Data;
 
 namespace AlriDor
 {
@@ -12,10 +11,7 @@ namespace AlriDor
         /// </summary>
         public static string ParametrCti(string name)
         {
-            return GetNullOrData.GetString(DbPomocnik.Hodnota(
-                "SELECT hodnota FROM parametry WHERE nazev = @p0 AND (id_podniku IS NULL OR id_podniku = 0) " +
-                "AND (platnost_od IS NULL OR platnost_od <= @p1) ORDER BY platnost_od DESC LIMIT 1",
-                name, DbPomocnik.Datum(DateTime.Today)));
+            return Funkce.Parametr_cti.Get(name, DateTime.Today, 0);
         }
     }
 }

@@ -93,14 +93,15 @@ namespace AlriDor.Funkce
     {
         /// <summary>
         /// Hodnota platná k datu; záznam podniku idPodniku má přednost před společným
-        /// (id_podniku prázdné nebo 0). Chybějící parametr dává prázdný text.
+        /// (id_podniku prázdné nebo 0, obojí stejně; idPodniku 0 je jen společný), mezi
+        /// stejně přednostními vyhrává nejnovější platnost_od. Chybějící parametr dává prázdný text.
         /// </summary>
         public static string Get(string name, DateTime datum, int idPodniku)
         {
             return GetNullOrData.GetString(DbPomocnik.Hodnota(
                 "SELECT hodnota FROM parametry WHERE nazev = @p0 AND (platnost_od IS NULL OR platnost_od <= @p1) " +
                 "AND (id_podniku = @p2 OR id_podniku IS NULL OR id_podniku = 0) " +
-                "ORDER BY CASE WHEN id_podniku = @p2 THEN 0 ELSE 1 END, platnost_od DESC LIMIT 1",
+                "ORDER BY CASE WHEN COALESCE(id_podniku, 0) = @p2 THEN 0 ELSE 1 END, platnost_od DESC LIMIT 1",
                 name, DbPomocnik.Datum(datum), idPodniku));
         }
     }
