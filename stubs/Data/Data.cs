@@ -169,7 +169,7 @@ namespace AlriDor.Data
         private static readonly string[] FormatyData =
         {
             "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss",
-            "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm", "yyyyMMddHHmmssfff", "yyyyMMdd"
+            "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm", "yyyy-MM-dd HHmmss", "yyyyMMddHHmmssfff", "yyyyMMdd"
         };
 
         internal static Database Db => Globals.Db ?? Database.FromConfiguration();
@@ -344,17 +344,20 @@ namespace AlriDor.Data
             return d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
-        /// <summary>Hodnota z databáze jako datum (DateTime, nebo text v jednom z obvyklých tvarů).</summary>
-        internal static DateTime? NaDatum(object value)
+        /// <summary>
+        /// Hodnota z databáze jako datum (DateTime, nebo text v jednom z obvyklých tvarů, pak invariantní
+        /// tvar). mistniNejdriv: před invariantním tvarem zkusí tvar aktuální kultury (text od uživatele).
+        /// </summary>
+        internal static DateTime? NaDatum(object value, bool mistniNejdriv = false)
         {
             if (value == null || value is DBNull)
                 return null;
             if (value is DateTime d)
                 return d;
             string text = Convert.ToString(value, CultureInfo.InvariantCulture).Trim();
-            if (DateTime.TryParseExact(text, FormatyData, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime vysledek))
-                return vysledek;
-            if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out vysledek))
+            if (DateTime.TryParseExact(text, FormatyData, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime vysledek)
+                || (mistniNejdriv && DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out vysledek))
+                || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out vysledek))
                 return vysledek;
             return null;
         }

@@ -10,6 +10,7 @@
 // else -> string). A column declared with a full .NET class name (e.g. "AlriDor.Dochazka.ResultD4")
 // holds that object as JSON text and is returned as the deserialised object.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -17,6 +18,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using AlriDor.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Mono.Data.Sqlite;
 using Newtonsoft.Json;
@@ -255,7 +257,7 @@ namespace AlriDor.KSDataAPI
                         return DBNull.Value;
                     if (column.Type != typeof(DateTime))
                         return text;
-                    if (TryParseDate(text, out DateTime date))
+                    if (DbPomocnik.NaDatum(text, true) is DateTime date)
                         return date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     throw new DataAPIException(DataAPIErrorCode.InvalidValue, "Hodnota '" + text + "' položky '" + column.Name + "' (skupina údajů '" + table.Name + "') není datum.");
                 default:
@@ -406,7 +408,7 @@ namespace AlriDor.KSDataAPI
                     return raw as byte[] ?? Encoding.UTF8.GetBytes(text);
                 if (type == typeof(DateTime))
                 {
-                    if (TryParseDate(text, out DateTime date))
+                    if (DbPomocnik.NaDatum(text, true) is DateTime date)
                         return date;
                 }
                 else if (type == typeof(bool))
@@ -430,21 +432,6 @@ namespace AlriDor.KSDataAPI
             {
             }
             throw new DataAPIException(DataAPIErrorCode.InvalidValue, "Uloženou hodnotu '" + text + "' položky '" + column.Name + "' (skupina údajů '" + table.Name + "') nelze číst jako " + type.Name + ".");
-        }
-
-        private static readonly string[] DateFormats =
-        {
-            "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss",
-            "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm", "yyyy-MM-dd HHmmss", "yyyy-MM-dd",
-        };
-
-        /// <summary>ISO forms and the code's "yyyy-MM-dd HHmmss" first, then the current culture's and the invariant form.</summary>
-        private static bool TryParseDate(string text, out DateTime date)
-        {
-            text = text.Trim();
-            return DateTime.TryParseExact(text, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
-                || DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out date)
-                || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
         }
 
         // ---- tables and columns
