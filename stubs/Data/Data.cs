@@ -214,9 +214,17 @@ namespace AlriDor.Data
         private static DbCommand Prikaz(Database db, string sql, object[] hodnoty)
         {
             DbCommand cmd = db.GetSqlStringCommand(sql);
-            for (int i = 0; i < hodnoty.Length; i++)
-                Pridej(db, cmd, "@p" + i.ToString(CultureInfo.InvariantCulture), hodnoty[i]);
+            foreach (object hodnota in hodnoty)
+                Pridej(db, cmd, hodnota);
             return cmd;
+        }
+
+        /// <summary>Přidá parametr @pN (N = dosavadní počet parametrů příkazu) a vrátí jeho jméno.</summary>
+        internal static string Pridej(Database db, DbCommand cmd, object value)
+        {
+            string name = "@p" + cmd.Parameters.Count.ToString(CultureInfo.InvariantCulture);
+            Pridej(db, cmd, name, value);
+            return name;
         }
 
         /// <summary>Přidá parametr; čísla jdou jako celé číslo nebo double, datum jako text yyyy-MM-dd.</summary>

@@ -451,7 +451,7 @@ namespace AlriDor.KSDataAPI
         }
 
         private DbConnection Open()
-            => (string.IsNullOrEmpty(_connectionString) ? Database.FromConfiguration() : new Database(_connectionString)).CreateConnection();
+            => (string.IsNullOrEmpty(_connectionString) ? DbPomocnik.Db : new Database(_connectionString)).CreateConnection();
 
         private static Table GetTable(DbConnection connection, string itemGroup)
         {
@@ -518,14 +518,7 @@ namespace AlriDor.KSDataAPI
 
         private static string And(string first, string second) => first == null ? second : second == null ? first : first + " AND " + second;
 
-        private static string AddParameter(DbCommand command, object value)
-        {
-            DbParameter parameter = command.CreateParameter();
-            parameter.ParameterName = "@p" + command.Parameters.Count;
-            parameter.Value = value ?? DBNull.Value;
-            command.Parameters.Add(parameter);
-            return parameter.ParameterName;
-        }
+        private static string AddParameter(DbCommand command, object value) => DbPomocnik.Pridej(DbPomocnik.Db, command, value);
 
         /// <summary>The columns as expressions ("+col"), so the driver hands over the stored values unconverted.</summary>
         private static string SelectList(List<Column> columns) => string.Join(", ", columns.Select(c => "+" + Quote(c.Name) + " AS " + Quote(c.Name)));
