@@ -461,10 +461,18 @@ namespace AlriDor.KSDataAPI
                 ?? throw new DataAPIException(DataAPIErrorCode.UnknownItemGroup, "Skupina údajů '" + itemGroup + "' neexistuje.");
         }
 
+        /// <summary>Found tables by database and item group as asked; groups not found are looked up again.</summary>
+        private static readonly ConcurrentDictionary<string, Table> Tables = new ConcurrentDictionary<string, Table>();
+
+        private static readonly ConcurrentDictionary<string, Type> ClrTypes = new ConcurrentDictionary<string, Type>();
+
         private static Table FindTable(DbConnection connection, string itemGroup)
         {
             if (string.IsNullOrWhiteSpace(itemGroup))
                 return null;
+            string key = connection.ConnectionString + "\n" + itemGroup.Trim();
+            if (Tables.TryGetValue(key, out Table cached))
+                return cached;
             using (DbCommand command = connection.CreateCommand())
             {
                 // Item groups are the tables named with a capital letter; the other stand-ins'
@@ -479,11 +487,13 @@ namespace AlriDor.KSDataAPI
                 using (DbDataReader reader = command.ExecuteReader())
                     while (reader.Read())
                         table.Columns.Add(new Column { Name = Convert.ToString(reader["name"]), Type = ClrType(Convert.ToString(reader["type"])) });
-                return table;
+                return Tables.GetOrAdd(key, table);
             }
         }
 
-        private static Type ClrType(string declaredType)
+        private static Type ClrType(string declaredType) => ClrTypes.GetOrAdd(declaredType, FindClrType);
+
+        private static Type FindClrType(string declaredType)
         {
             string type = declaredType.Split('(')[0].Trim();
             switch (type.ToUpperInvariant())
