@@ -10,13 +10,10 @@ namespace AlriDor.Exceptions
         {
         }
 
-        /// <summary>code: důvod odmítnutí (-2 = vypršelé heslo).</summary>
+        /// <summary>code: důvod odmítnutí (-2 = vypršelé heslo); nic ho nečte, proto se neukládá.</summary>
         public LoginException(string message, int code)
             : base(message)
         {
-            Code = code;
         }
-
-        public int Code { get; }
     }
 }

@@ -32,14 +32,12 @@ namespace AlriDor.KSDataAPI
 
         public KSData(APIType apiType) : this(apiType, "") { }
 
+        /// <param name="apiType">Who calls; the stand-in has no rights model, so it is not kept.</param>
         /// <param name="connectionString">SQLite connection string; empty for the configured database.</param>
         public KSData(APIType apiType, string connectionString)
         {
-            APIType = apiType;
             _connectionString = connectionString;
         }
-
-        public APIType APIType { get; }
 
         /// <summary>When set, WriteData checks and performs the change, reports it, and rolls it back.</summary>
         public bool DataValidationOnly { get; set; }
