@@ -1,6 +1,5 @@
 using AlriDor.AS.WCF;
 using AlriDor.KSDataAPI;
-using System;
 using System.Web.Script.Serialization;
 using WCFLib.KSWebAPI.Token;
 
@@ -13,10 +12,6 @@ namespace WCFLib.KSWebAPI.MobileApp
     /// </summary>
     public class RequestData
     {
-        public RequestData()
-        {
-        }
-
         public string Token { get; set; }
         public string ItemGroup { get; set; }
         public string Items { get; set; }
@@ -29,16 +24,7 @@ namespace WCFLib.KSWebAPI.MobileApp
         /// </summary>
         public string Process()
         {
-            string verification;
-            try
-            {
-                verification = new TokenManager(Token).GetVerification();
-            }
-            catch (ArgumentException)
-            {
-                verification = string.Empty;
-            }
-
+            string verification = new TokenManager(Token).GetVerification();
             if (string.IsNullOrEmpty(verification))
             {
                 return new TokenExpired().JSON();
