@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Reflection;
 using System.ServiceModel;
 
@@ -11,7 +10,7 @@ namespace AlriDor.AS.ASClasses
     /// </summary>
     public static class ASInfo
     {
-        public const string ServiceNameSettingKey = "ServiceName";
+        private const string ServiceNameSettingKey = "ServiceName";
 
         /// <summary>
         /// Inside a service call: the name of the service being called (its description's name,
@@ -41,7 +40,7 @@ namespace AlriDor.AS.ASClasses
 
                 if (String.IsNullOrEmpty(name))
                 {
-                    name = ConfigurationManager.AppSettings[ServiceNameSettingKey]?.Trim();
+                    name = Funkce.AppConfiguration.GetAppSetting<string>(ServiceNameSettingKey, null)?.Trim();
                 }
 
                 if (String.IsNullOrEmpty(name))

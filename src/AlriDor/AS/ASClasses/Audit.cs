@@ -13,8 +13,8 @@ namespace AlriDor.AS.ASClasses
     /// </summary>
     public class Audit
     {
-        public const string EnabledSettingKey = "AuditEnabled";
-        public const string PathSettingKey = "AuditPath";
+        private const string EnabledSettingKey = "AuditEnabled";
+        private const string PathSettingKey = "AuditPath";
 
         /// <summary>
         /// One lock for every Audit instance: requests run in parallel and all of them append to
@@ -32,8 +32,7 @@ namespace AlriDor.AS.ASClasses
 
             // A relative folder is taken from the working directory, like the database file of the
             // connection string.
-            string logPath = ConfigurationManager.AppSettings[PathSettingKey];
-            this.LogPath = String.IsNullOrWhiteSpace(logPath) ? null : logPath.Trim();
+            this.LogPath = Funkce.AppConfiguration.GetAppSetting<string>(PathSettingKey, null)?.Trim();
         }
 
         public bool IsEnabled { get; }

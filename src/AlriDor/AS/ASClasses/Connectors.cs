@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 
 namespace AlriDor.AS.ASClasses
 {
@@ -13,10 +12,10 @@ namespace AlriDor.AS.ASClasses
     /// </summary>
     public class Connectors
     {
-        public const string SettingKey = "Connectors";
+        private const string SettingKey = "Connectors";
 
         /// <summary>The licence extension of the connectors.</summary>
-        public const string Extension = "KONEKTOR";
+        private const string Extension = "KONEKTOR";
 
         /// <summary>The connector of users that have none assigned: key and name.</summary>
         public static KeyValuePair<string, string> DefautConnector { get; } = new KeyValuePair<string, string>("DEFAULT", "Výchozí konektor");
@@ -25,8 +24,8 @@ namespace AlriDor.AS.ASClasses
 
         public Connectors()
         {
-            string setting = ConfigurationManager.AppSettings[SettingKey];
-            if (String.IsNullOrWhiteSpace(setting))
+            string setting = Funkce.AppConfiguration.GetAppSetting<string>(SettingKey, null);
+            if (setting == null)
             {
                 return;
             }
