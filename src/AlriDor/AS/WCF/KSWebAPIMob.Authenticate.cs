@@ -71,7 +71,10 @@ namespace AlriDor.AS.WCF
             }
             catch (Exception e)
             {
-                bool refused = _isRefusedCredentials(e);
+                // Refused credentials: a LoginException or SecurityException, or the plain
+                // Exception that Authentication.Authenticate makes of a LoginException (the only
+                // plain Exception either sign-in path throws); anything else is a failing check.
+                bool refused = e is AlriDor.Exceptions.LoginException || e is System.Security.SecurityException || e.GetType() == typeof(Exception);
                 string text = e.Message ?? String.Empty;
 
                 response.StatusCode = refused ? "400" : "503";
@@ -92,22 +95,6 @@ namespace AlriDor.AS.WCF
             response.ResponseDatetime = DateTime.Now;
 
             return response;
-        }
-
-        /// <summary>
-        /// Whether the exception is a refusal of the credentials rather than a failure of the
-        /// check: a LoginException or SecurityException, or the plain Exception that
-        /// Authentication.Authenticate makes of a LoginException (thrown by that class itself).
-        /// </summary>
-        private static bool _isRefusedCredentials(Exception e)
-        {
-            if (e is AlriDor.Exceptions.LoginException || e is System.Security.SecurityException)
-            {
-                return true;
-            }
-
-            return e.GetType() == typeof(Exception)
-                && e.TargetSite?.DeclaringType == typeof(global::WCFLib.KSWebAPI.MobileApp.Authentication);
         }
     }
 }
