@@ -11,8 +11,9 @@ namespace WCFLib.KSWebAPI
     /// Builds the JsonSearchCriteria text that KSData reads: a JSON array of condition objects
     /// { "Item": ..., "Operator": ..., "Value": ... } with "and"/"or" strings between them, for
     /// example [{"Item":"OsCislo","Operator":"=","Value":5},"or",{"Item":"OsCislo","Operator":"=","Value":7}].
-    /// Numbers go in bare, strings quoted and escaped, null as JSON null (KSData reads it as
-    /// IS NULL), dates as "yyyy-MM-dd" (or "yyyy-MM-dd HH:mm:ss" when they carry a time).
+    /// Numbers (int, long, decimal) go in bare, null as JSON null (KSData reads it as IS NULL),
+    /// dates as "yyyy-MM-dd" (or "yyyy-MM-dd HH:mm:ss" when they carry a time), anything else
+    /// as its invariant text, quoted and escaped.
     /// </summary>
     public static class JsonSearchCriteriaBuilder
     {
@@ -39,7 +40,6 @@ namespace WCFLib.KSWebAPI
         /// </summary>
         public static string Get<T>(List<T> values, string item, string op, string join)
         {
-            if (string.IsNullOrEmpty(op)) op = "=";
             if (string.IsNullOrEmpty(join)) join = "or";
 
             return _writeArray(writer =>
@@ -139,47 +139,17 @@ namespace WCFLib.KSWebAPI
 
         private static void _writeValue(JsonTextWriter writer, object value)
         {
-            switch (value)
-            {
-                case null:
-                case DBNull _:
-                    writer.WriteNull();
-                    break;
-                case string s:
-                    writer.WriteValue(s);
-                    break;
-                case bool b:
-                    writer.WriteValue(b);
-                    break;
-                case DateTime d:
-                    writer.WriteValue(d.TimeOfDay == TimeSpan.Zero ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
-                    break;
-                case DateTimeOffset dto:
-                    _writeValue(writer, dto.DateTime);
-                    break;
-                case double dbl when double.IsNaN(dbl) || double.IsInfinity(dbl):
-                case float flt when float.IsNaN(flt) || float.IsInfinity(flt):
-                    writer.WriteNull();
-                    break;
-                case decimal _:
-                case double _:
-                case float _:
-                case int _:
-                case long _:
-                case short _:
-                case byte _:
-                case sbyte _:
-                case uint _:
-                case ulong _:
-                case ushort _:
-                    // Invariant text keeps the number as written: 5m stays 5, not 5.0, the
-                    // way the hand-written criteria put os_cislo.ToString() in.
-                    writer.WriteRawValue(((IFormattable)value).ToString(value is double || value is float ? "R" : null, CultureInfo.InvariantCulture));
-                    break;
-                default:
-                    writer.WriteValue(Convert.ToString(value, CultureInfo.InvariantCulture));
-                    break;
-            }
+            if (value is DateTime d)
+                value = d.ToString(d.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+
+            if (value == null)
+                writer.WriteNull();
+            else if (value is int || value is long || value is decimal)
+                // Invariant text keeps the number as written: 5m stays 5, not 5.0, the
+                // way the hand-written criteria put os_cislo.ToString() in.
+                writer.WriteRawValue(((IFormattable)value).ToString(null, CultureInfo.InvariantCulture));
+            else
+                writer.WriteValue(Convert.ToString(value, CultureInfo.InvariantCulture));
         }
     }
 }
