@@ -155,8 +155,8 @@ namespace WCFLib.KSWebAPI.MobileApp
         }
 
         /// <summary>
-        /// True when the employee has a request of this type (e.g. "zmosudaju", "zmuctu") that is
-        /// neither resolved nor cancelled.
+        /// True when the employee (osCislo: the personal number as text) has a request of this
+        /// type (e.g. "zmosudaju", "zmuctu") that is neither resolved nor cancelled.
         /// </summary>
         public static bool AktivniPozadavekOfTypeExist(string osCislo, string typ, string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
@@ -165,30 +165,22 @@ namespace WCFLib.KSWebAPI.MobileApp
             if (string.IsNullOrWhiteSpace(typ))
                 throw new ArgumentException("Není zadán typ požadavku.", nameof(typ));
 
-            decimal osCisloNum;
-            object osCisloValue = decimal.TryParse(osCislo.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out osCisloNum) ? (object)osCisloNum : osCislo.Trim();
+            decimal osCisloNum = decimal.Parse(osCislo, NumberStyles.Number, CultureInfo.InvariantCulture);
 
             KSWebAPI_Parameters parameters = new KSWebAPI_Parameters();
             parameters.ItemGroup = ItemGroupSeznam;
             parameters.Items = "IdPoz, OsCislo, Typ, SysStav, Storno";
             parameters.JsonSearchCriteria = JsonSearchCriteriaBuilder.Get(new List<string>
             {
-                JsonSearchCriteriaBuilder.Get("OsCislo", "=", osCisloValue),
+                JsonSearchCriteriaBuilder.Get("OsCislo", "=", osCisloNum),
                 JsonSearchCriteriaBuilder.Get("Typ", "=", typ),
                 JsonSearchCriteriaBuilder.Get(NevyrizeneStavy.ToList(), "SysStav", "=", "or")
             });
-            parameters.JsonOptions = JsonConvert.SerializeObject(new Dictionary<string, string>
-            {
-                { "PozadavkyOsCisloZpr", osCislo.Trim() },
-                { "PozadavkyStavy", "vse" },
-                { "PozadavkyZadatel", "mepozadavky" }
-            });
+            parameters.JsonOptions = _options(null, osCisloNum, true);
 
+            // The criteria keep to unresolved requests; cancelled ones are left out here.
             DataTable dt = func_dataRequest(parameters, verification);
-            if (dt == null)
-                return false;
-
-            return dt.AsEnumerable().Any(r => !_isStorno(r) && NevyrizeneStavy.Contains(_text(r, "SysStav")));
+            return dt != null && dt.AsEnumerable().Any(r => !_isStorno(r));
         }
 
         /// <summary>
@@ -263,12 +255,7 @@ namespace WCFLib.KSWebAPI.MobileApp
                 JsonSearchCriteriaBuilder.Get("OsCislo", "=", osCislo),
                 _obdobi(datumOd, datumDo)
             });
-            parameters.JsonOptions = JsonConvert.SerializeObject(new Dictionary<string, string>
-            {
-                { "PozadavkyOsCisloZpr", osCislo.ToString(CultureInfo.InvariantCulture) },
-                { "PozadavkyStavy", "vse" },
-                { "PozadavkyZadatel", "mepozadavky" }
-            });
+            parameters.JsonOptions = _options(null, osCislo, true);
 
             return _sorted(func_dataRequest(parameters, verification));
         }
@@ -330,13 +317,19 @@ namespace WCFLib.KSWebAPI.MobileApp
 
         /// <summary>
         /// The options the request item groups read: the request id and the employee looking at
-        /// it. Absent values are left out.
+        /// it (absent values are left out), and with mePozadavky the employee's own requests in
+        /// every state.
         /// </summary>
-        private static string _options(int? idPoz, decimal? osCislo)
+        private static string _options(int? idPoz, decimal? osCislo, bool mePozadavky = false)
         {
             var options = new Dictionary<string, string>();
             if (idPoz.HasValue) options.Add("IdPozadavku", idPoz.Value.ToString(CultureInfo.InvariantCulture));
             if (osCislo.HasValue) options.Add("PozadavkyOsCisloZpr", osCislo.Value.ToString(CultureInfo.InvariantCulture));
+            if (mePozadavky)
+            {
+                options.Add("PozadavkyStavy", "vse");
+                options.Add("PozadavkyZadatel", "mepozadavky");
+            }
             return JsonConvert.SerializeObject(options);
         }
 
