@@ -26,9 +26,9 @@ namespace WCFLib.KSWebAPI.MobileApp
     /// </summary>
     public static class Pozadavky
     {
-        public const string ItemGroupSeznam = "SeznamPozadavku";
-        public const string ItemGroupWorkflow = "WorkflowProcess";
-        public const string ItemGroupZmenaOsUdaju = "PozadavkyZmenaOsobnichUdaju";
+        private const string ItemGroupSeznam = "SeznamPozadavku";
+        private const string ItemGroupWorkflow = "WorkflowProcess";
+        private const string ItemGroupZmenaOsUdaju = "PozadavkyZmenaOsobnichUdaju";
 
         private const string SeznamItems = "IdPoz, IdVazba, OsCislo, Prijmeni, Jmeno, Typ, Stav, SysStav, Storno, FazeAkt, DatumPodani, DatumOd, DatumDo, Duvod, Schvalovatel, PlatnostDo";
 
@@ -37,7 +37,7 @@ namespace WCFLib.KSWebAPI.MobileApp
         /// <summary>
         /// SysStav values of a request that is not resolved yet.
         /// </summary>
-        public static readonly string[] NevyrizeneStavy = { "n", "s" };
+        private static readonly string[] NevyrizeneStavy = { "n", "s" };
 
         #region seznamy
 
