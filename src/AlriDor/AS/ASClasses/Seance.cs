@@ -8,10 +8,6 @@ namespace AlriDor.AS.ASClasses
     /// </summary>
     public class Seance
     {
-        public Seance()
-        {
-        }
-
         /// <summary>The process of the application server that registered the session.</summary>
         public int ProcessId { get; set; }
 

@@ -36,10 +36,6 @@ namespace WCFLib.KSWebAPI.MobileApp.models
     /// </summary>
     public class DochazkaServerTime
     {
-        public DochazkaServerTime()
-        {
-        }
-
         public DochazkaServerTime(int year, int month, int day, int hour, int minute, int second)
         {
             if (month < 0 || month > 11)
@@ -60,14 +56,6 @@ namespace WCFLib.KSWebAPI.MobileApp.models
         public int Hour { get; set; }
         public int Minute { get; set; }
         public int Second { get; set; }
-
-        /// <summary>
-        /// The same moment as a DateTime (Month converted back to 1-based).
-        /// </summary>
-        public DateTime ToDateTime()
-        {
-            return new DateTime(Year, Month + 1, Day, Hour, Minute, Second);
-        }
     }
 
     /// <summary>
@@ -75,10 +63,6 @@ namespace WCFLib.KSWebAPI.MobileApp.models
     /// </summary>
     public class DochazkaPruchod
     {
-        public DochazkaPruchod()
-        {
-        }
-
         public DochazkaPruchod(int kod, string kodNazev, DateTime cas)
         {
             Kod = kod;
