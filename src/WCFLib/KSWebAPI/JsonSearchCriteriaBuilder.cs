@@ -144,7 +144,7 @@ namespace WCFLib.KSWebAPI
 
             if (value == null)
                 writer.WriteNull();
-            else if (value is int || value is long || value is decimal)
+            else if (Type.GetTypeCode(value.GetType()) >= TypeCode.SByte && Type.GetTypeCode(value.GetType()) <= TypeCode.Decimal)
                 // Invariant text keeps the number as written: 5m stays 5, not 5.0, the
                 // way the hand-written criteria put os_cislo.ToString() in.
                 writer.WriteRawValue(((IFormattable)value).ToString(null, CultureInfo.InvariantCulture));
