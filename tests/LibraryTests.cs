@@ -145,41 +145,51 @@ namespace WCFLib.Tests
             Assert.EndsWith("ERROR | Authenticate | UserName: " + user + " | IsError: True | Message: odmítnuto", lines[2]);
         }
 
-        /// <summary>
-        /// Mono's ConfigurationManager.RefreshSection does nothing and AppSettings is read-only, so
-        /// "off" runs in a second AppDomain whose configuration file says AuditEnabled=false.
-        /// </summary>
         [Fact]
         public void KSWebAPIAudit_WritesNothingWhenOff()
         {
-            string config = Path.GetTempFileName();
-            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)
-                .Replace("\"AuditEnabled\" value=\"true\"", "\"AuditEnabled\" value=\"false\""));
-            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
-            AppDomain domain = AppDomain.CreateDomain("audit-off", null, setup);
             string user = "audit-" + Guid.NewGuid().ToString("N");
+            Assert.Equal("false", OtherConfig.Run("AuditEnabled", "false", user, WriteAllKinds));
+            Assert.DoesNotContain(user, AuditFolderText());
+        }
+
+        static void WriteAllKinds()
+        {
+            string user = (string)AppDomain.CurrentDomain.GetData("in");
+            AppDomain.CurrentDomain.SetData("out", ConfigurationManager.AppSettings["AuditEnabled"]);
+            KSWebAPIAudit.WriteRequest(user, "Zamestnanci", OperationType.Select, new KSWebAPI_Parameters());
+            KSWebAPIAudit.WriteResponse(user, "Zamestnanci", OperationType.Select, new KSWebAPI_Response(), "");
+            KSWebAPIAudit.WriteAuthenticate(user, "x");
+            KSWebAPIAudit.Write(user, "x");
+        }
+    }
+
+    /// <summary>
+    /// Mono's ConfigurationManager.RefreshSection does nothing and AppSettings is read-only, so code that
+    /// needs another app setting runs in a second AppDomain whose configuration file is this one's with
+    /// the setting changed.
+    /// </summary>
+    static class OtherConfig
+    {
+        /// <summary>Runs callback there with input under the domain data "in"; returns what it leaves under "out".</summary>
+        public static object Run(string key, string value, object input, CrossAppDomainDelegate callback)
+        {
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile),
+                "(\"" + key + "\" value=\")[^\"]*\"", "${1}" + value + "\""));
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
+            AppDomain domain = AppDomain.CreateDomain(key + "=" + value, null, setup);
             try
             {
-                domain.SetData("user", user);
-                domain.DoCallBack(WriteAllKinds);
-                Assert.Equal("false", domain.GetData("enabled"));
-                Assert.DoesNotContain(user, AuditFolderText());
+                domain.SetData("in", input);
+                domain.DoCallBack(callback);
+                return domain.GetData("out");
             }
             finally
             {
                 AppDomain.Unload(domain);
                 File.Delete(config);
             }
-        }
-
-        static void WriteAllKinds()
-        {
-            string user = (string)AppDomain.CurrentDomain.GetData("user");
-            AppDomain.CurrentDomain.SetData("enabled", ConfigurationManager.AppSettings["AuditEnabled"]);
-            KSWebAPIAudit.WriteRequest(user, "Zamestnanci", OperationType.Select, new KSWebAPI_Parameters());
-            KSWebAPIAudit.WriteResponse(user, "Zamestnanci", OperationType.Select, new KSWebAPI_Response(), "");
-            KSWebAPIAudit.WriteAuthenticate(user, "x");
-            KSWebAPIAudit.Write(user, "x");
         }
     }
 }

@@ -90,6 +90,28 @@ namespace WCFLib.Tests
             Assert.Equal("Účet je zablokován", (string)Login("si.wrong", "Heslo-5")["ErrorMessage"]);
         }
 
+        /// <summary>TypOvereni "ad": KSWebAPIMob.Authenticate signs in through SpravaUziv against uzivatele, in a second AppDomain.</summary>
+        [Fact]
+        public void WithTypOvereniAdTheUzivateleRowSignsInAndAWrongPasswordIsRefused()
+        {
+            TestData.Execute("INSERT INTO uzivatele (login, heslo, os_cislo, zamek) VALUES (@p0, @p1, @p2, 'n')", "si.ad", HashAndCrypto.GetHash("Ad-Heslo", HashAndCrypto.HashType.Sha384, 0), 4112);
+
+            object replies = OtherConfig.Run("TypOvereni", "ad", "si.ad", SignInRightAndWrong);
+
+            Assert.Equal(new[] { "200", "si.ad/4112", null, "4112", "400", null, "Neplatné přihlašovací údaje.", "" }, replies);
+        }
+
+        static void SignInRightAndWrong()
+        {
+            string login = (string)AppDomain.CurrentDomain.GetData("in");
+            AppDomain.CurrentDomain.SetData("out", new[] { "Ad-Heslo", "spatne" }.SelectMany(password =>
+            {
+                decimal? osCislo = null;
+                var reply = new AlriDor.AS.WCF.KSWebAPIMob().Authenticate(login, password, "", ref osCislo);
+                return new[] { reply.StatusCode, reply.Message, reply.ErrorMessage, osCislo + "" };
+            }).ToArray());
+        }
+
         [Fact]
         public void LogoutClearsTheRefreshCookie()
         {
