@@ -3,6 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.ServiceModel;
+using System.ServiceModel.Web;
+using AlriDor.AS.WCF;
+using AlriDor.KSDataAPI;
+using WCFLib.KSWebAPI.RESTApi;
 using Newtonsoft.Json.Linq;
 using WCFLib.KSWebAPI.Token;
 using Xunit;
@@ -43,6 +48,16 @@ namespace WCFLib.Tests
                 Assert.True((bool)body["IsError"]);
                 Assert.Equal(Refusal + extensions[Math.Min(i, 1)], (string)body["ErrorMessage"]);
                 Assert.Equal("nosniff", replies[i].Headers.GetValues("X-Content-Type-Options").Single());
+            }
+
+            // Behind the licence: a refused operation and a duplicate keep their own status.
+            var channel = (IContextChannel)new WebChannelFactory<IKSWebAPIRest>(new WebHttpBinding(), services.BaseAddress).CreateChannel();
+            using (new OperationContextScope(channel))
+            {
+                var rest = new KSWebAPIRest();
+                Assert.Equal("405", rest.FinalResponse(new KSWebAPI_Response { IsError = true, ErrorMessage = "Není povoleno provádět operaci Insert." }, OperationType.Insert).StatusCode);
+                Assert.Equal("409", rest.FinalResponse(new KSWebAPI_Response { IsError = true, ErrorMessage = "Záznam již v databázi existuje." }, OperationType.Insert).StatusCode);
+                Assert.Equal(HttpStatusCode.Conflict, WebOperationContext.Current.OutgoingResponse.StatusCode);
             }
         }
 

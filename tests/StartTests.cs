@@ -1,8 +1,11 @@
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.ServiceModel.Channels;
+using AlriDor.AS.WCF;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -50,6 +53,11 @@ namespace WCFLib.Tests
             foreach (var response in new[] { page, css, js, login, data })
                 foreach (string name in headers)
                     Assert.Equal(headers[name], response.Headers.GetValues(name).Single());
+
+            // A reply that has no HTTP property yet gets one with the headers.
+            Message bare = Message.CreateMessage(MessageVersion.None, "x");
+            new CustomHeaderMessageInspector(new Dictionary<string, string> { { "Referrer-Policy", "no-referrer" } }).BeforeSendReply(ref bare, null);
+            Assert.Equal("no-referrer", ((HttpResponseMessageProperty)bare.Properties[HttpResponseMessageProperty.Name]).Headers["Referrer-Policy"]);
         }
     }
 }

@@ -117,7 +117,8 @@ namespace AlriDor.AS.Extensions
 
             // Only the clock time comes from the input; the date is today's local date. "07:30:15"
             // gives today at 07:30:15 with Kind Unspecified.
-            return new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, hh, mm, ss);
+            DateTime today = DateTime.Today;
+            return new DateTime(today.Year, today.Month, today.Day, hh, mm, ss);
         }
 
         /// <summary>
@@ -308,7 +309,7 @@ namespace AlriDor.AS.Extensions
                 {
                     if (res.EndsWith("UvolneneFunkcionality.xml"))
                     {
-                        Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res);
+                        using (Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
                         if (resourceStream != null)
                         {
                             l_doc.Load(resourceStream);
@@ -377,7 +378,7 @@ namespace AlriDor.AS.Extensions
                 {
                     if (res.EndsWith("UvolneneFunkcionality.xml"))
                     {
-                        Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res);
+                        using (Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
                         if (resourceStream != null)
                             l_doc.Load(resourceStream);
                     }
@@ -426,7 +427,7 @@ namespace AlriDor.AS.Extensions
                 {
                     if (res.EndsWith("UvolneneFunkcionality.xml"))
                     {
-                        Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res);
+                        using (Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
                         if (resourceStream != null)
                             l_doc.Load(resourceStream);
                     }
@@ -472,7 +473,7 @@ namespace AlriDor.AS.Extensions
                 {
                     if (res.EndsWith("UvolneneFunkcionality.xml"))
                     {
-                        Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res);
+                        using (Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
                         if (resourceStream != null)
                             l_doc.Load(resourceStream);
                     }
@@ -506,7 +507,7 @@ namespace AlriDor.AS.Extensions
                 {
                     if (res.EndsWith("UvolneneFunkcionality.xml"))
                     {
-                        Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res);
+                        using (Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
                         if (resourceStream != null)
                             l_doc.Load(resourceStream);
                     }
@@ -553,7 +554,7 @@ namespace AlriDor.AS.Extensions
                 XmlDocument l_doc = new XmlDocument();
                 foreach (var res in Assembly.GetExecutingAssembly().GetManifestResourceNames().Where(resource => resource.EndsWith("UvolneneFunkcionality.xml")))
                 {
-                    Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res);
+                    using (Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
                     if (resourceStream != null)
                         l_doc.Load(resourceStream);
                 }

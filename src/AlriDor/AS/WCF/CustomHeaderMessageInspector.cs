@@ -21,9 +21,15 @@ namespace AlriDor.AS.WCF
 
         public void BeforeSendReply(ref System.ServiceModel.Channels.Message reply, object correlationState)
         {
-            // The reply must carry an "httpResponse" property. Every configured header is added to
+            // A reply without an "httpResponse" property gets one. Every configured header is added to
             // each outgoing reply.
-            HttpResponseMessageProperty httpHeader = reply.Properties["httpResponse"] as HttpResponseMessageProperty;
+            object property;
+            HttpResponseMessageProperty httpHeader = reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out property) ? property as HttpResponseMessageProperty : null;
+            if (httpHeader == null)
+            {
+                httpHeader = new HttpResponseMessageProperty();
+                reply.Properties[HttpResponseMessageProperty.Name] = httpHeader;
+            }
             foreach (var Item in requiredHeaders)
             {
                 httpHeader.Headers.Add(Item.Key, Item.Value);

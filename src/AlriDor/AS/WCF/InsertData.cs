@@ -33,17 +33,16 @@ namespace AlriDor.AS.WCF
             catch (Exception e)
             {
                 // This generic database message takes the place of the raw SQL text whenever a
-                // SqlException is found in the inner chain.
+                // SqlException is thrown directly or found in the inner chain.
                 string sqlServerStr = "Chyba při načítání údajů z databáze. Více informací naleznete v EventLogu u správce webové služby.";
-                // The raw exception message is the default. It stays in the reply for a direct
-                // SqlException and for any non-SQL fault.
+                // The raw exception message is the default. It stays in the reply for any non-SQL fault.
                 aResponse.ErrorMessage = e.Message;
                 aResponse.StatusCode = "500";
 
-                // A direct SqlException is written to the event log, but ErrorMessage keeps
-                // e.Message in this branch.
+                // A direct SqlException is written to the event log and masked like an inner one.
                 if (e is System.Data.SqlClient.SqlException)
                 {
+                    aResponse.ErrorMessage = sqlServerStr;
                     AsServerException asExc = new AsServerException("Uživatel '" + uzivatel + "'. " + sqlServerStr, e, e.StackTrace, System.Diagnostics.EventLogEntryType.Error);
                 }
                 else

@@ -32,6 +32,7 @@ public class UpdateData
       ksWebApiResponse.StatusCode = "500";
       if (ex1 is SqlException)
       {
+        ksWebApiResponse.ErrorMessage = str;
         AsServerException asServerException = new AsServerException("Uživatel '" + name1 + "'. " + str, ex1, ex1.StackTrace, EventLogEntryType.Error);
       }
       else
