@@ -71,9 +71,16 @@ namespace WCFLib.Tests
         public void ZastupSwitchesOnOnlyForItsDeputyAndOffAgain()
         {
             Sql("INSERT INTO ZastupPovoleni (Id, Zastupovany, Zastupce, Indik, CasOd) VALUES (6111, 612, 611, 1, '2020-01-01 080000')",
+                "INSERT INTO ZastupPovoleni (Id, Zastupovany, Zastupce, Indik, CasOd, CasDo) VALUES (6112, 614, 611, 1, '2020-01-01 080000', '2021-01-01 000000')",
+                "INSERT INTO ZastupPovoleni (Id, Zastupovany, Zastupce, Indik, CasOd, Uziti) VALUES (6113, 614, 611, 1, '2020-01-01 080000', 'a')",
+                "INSERT INTO ZastupPovoleni (Id, IdPmZastupovany, IdPmZastupce, Indik, CasOd) VALUES (6114, 62, 611, 3, '2020-01-01 080000')",
+                "INSERT INTO PracovniPomery (OsCislo, CisloPom, IdPracmist) VALUES (611, 1, 611)",
                 "INSERT INTO KmenoveUdaje (OsCislo, Jmeno, Prijmeni) VALUES (612, 'Jan', 'Novák')");
 
             Assert.Null(Zastupy.zapnoutZastup(613, User, "6111", Read, Write));
+            // An expired or used permission of his is not switched on.
+            Assert.Null(Zastupy.zapnoutZastup(611, User, "6112", Read, Write));
+            Assert.Null(Zastupy.zapnoutZastup(611, User, "6113", Read, Write));
             Assert.Equal("", Zastupy.zapnoutZastup(611, User, "6111", Read, Write).Data);
 
             JObject aktivni = (JObject)JArray.Parse(Zastupy.GetAktivniZastup(611, User, Read, () => "perm")).Single();
@@ -85,6 +92,11 @@ namespace WCFLib.Tests
             Assert.Equal(612m, (decimal)JArray.Parse(vypnuto.Data).Single()["Zastupovany"]);
             Assert.Null(Zastupy.GetAktivniZastup(611, User, Read, () => "perm"));
             Assert.Null(Zastupy.vypnoutZastup(611, User, Read, Write));
+
+            // A permission for his workplace switches on the represented workplace.
+            Assert.Equal("", Zastupy.zapnoutZastup(611, User, "6114", Read, Write).Data);
+            Assert.Equal(62, Convert.ToInt32(Zastupy.GetAktivniZastupDataTable(611, User, Read).Rows.Cast<DataRow>().Single()["IdPmZastupovany"]));
+            Assert.NotNull(Zastupy.vypnoutZastup(611, User, Read, Write));
         }
 
         [Fact]
@@ -93,16 +105,20 @@ namespace WCFLib.Tests
             Sql("INSERT INTO Ankety (Id, Nazev, DatumOd, Anonymni) VALUES (6301, 'Spokojenost', '2020-01-01', 'n')",
                 "INSERT INTO Ankety (Id, Nazev, DatumOd, DatumDo, Anonymni) VALUES (6302, 'Stará', '2020-01-01', '2020-12-31', 'n')",
                 "INSERT INTO AnketyOtazky (Id, IdAnkety, Nazev, Povinne) VALUES (6311, 6301, 'Hodnocení', 'a'), (6312, 6301, 'Poznámka', 'n')",
-                "INSERT INTO AnketyOdpovedi (Id, IdAnkety, IdOtazky, Nazev, Typ) VALUES (6321, 6301, 6311, 'Dobře', 'radio'), (6322, 6301, 6311, 'Špatně', 'radio'), (6323, 6301, 6312, 'Text', 'text')");
+                "INSERT INTO AnketyOdpovedi (Id, IdAnkety, IdOtazky, Nazev, Typ) VALUES (6321, 6301, 6311, 'Dobře', 'radio'), (6322, 6301, 6311, 'Špatně', 'radio'), (6323, 6301, 6312, 'Text', 'text')",
+                "INSERT INTO AnketyVyplneni (IdAnkety, OsCislo, Vyplneno) VALUES (6301, 630, 'n'), (6302, 630, 'n')");
             Func<string, KSWebAPI_Response> odeslat = body => Ankety.insertAnketaOdpovedi(630, User, body, Read, Write);
             const string text = "{\"IdOtazka\": 6312, \"IdOdpoved\": 6323, \"OdpovedHodnota\": \" Výborně \\\"ok\\\" \"}";
+            string vyplnena = "{\"IdAnketa\": 6301, \"Odpovedi\": [{\"IdOtazka\": 6311, \"IdOdpoved\": 6321, \"OdpovedHodnota\": true}, {\"IdOtazka\": 6311, \"IdOdpoved\": 6322, \"OdpovedHodnota\": false}, " + text + "]}";
 
             Assert.Equal("400", odeslat("{\"IdAnketa\": 6301, \"Odpovedi\": [" + text + "]}").StatusCode);
             Assert.Equal("400", odeslat("{\"IdAnketa\": 6301, \"Odpovedi\": [{\"IdOtazka\": 6311, \"IdOdpoved\": 6321, \"OdpovedHodnota\": true}, {\"IdOtazka\": 6311, \"IdOdpoved\": 6322, \"OdpovedHodnota\": true}]}").StatusCode);
             Assert.Equal("409", odeslat("{\"IdAnketa\": 6302, \"Odpovedi\": []}").StatusCode);
+            // A survey not assigned to the caller takes no answers.
+            Assert.Equal("409", Ankety.insertAnketaOdpovedi(631, User, vyplnena, Read, Write).StatusCode);
             Assert.Equal(0, Rows("AnketyZamestnanci", "IdOdpovedi", JsonSearchCriteriaBuilder.Get("OsCislo", "=", 630)).Rows.Count);
 
-            KSWebAPI_Response ulozeno = odeslat("{\"IdAnketa\": 6301, \"Odpovedi\": [{\"IdOtazka\": 6311, \"IdOdpoved\": 6321, \"OdpovedHodnota\": true}, {\"IdOtazka\": 6311, \"IdOdpoved\": 6322, \"OdpovedHodnota\": false}, " + text + "]}");
+            KSWebAPI_Response ulozeno = odeslat(vyplnena);
             Assert.Equal("200", ulozeno.StatusCode);
             DataTable odpovedi = Rows("AnketyZamestnanci", "IdOdpovedi, Odpoved", JsonSearchCriteriaBuilder.Get("OsCislo", "=", 630));
             Assert.Equal(new[] { "6321:", "6323:Výborně \"ok\"" }, odpovedi.AsEnumerable().Select(r => r["IdOdpovedi"] + ":" + r["Odpoved"]));

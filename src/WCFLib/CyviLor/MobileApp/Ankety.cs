@@ -307,13 +307,17 @@ namespace WCFLib.KSWebAPI.MobileApp
 
         /// <summary>
         /// Checks the submitted answers against the survey definition and stores them in one
-        /// insert. Returns 409 when the survey does not exist or is not valid today, 400 when a
-        /// rule fails, and 400 with ErrorCode 422 when nothing would be stored.
+        /// insert. Returns 409 when the survey does not exist, is not valid today or is not one the
+        /// caller has still to fill in, 400 when a rule fails, and 400 with ErrorCode 422 when
+        /// nothing would be stored.
         /// </summary>
         public static KSWebAPI_Response insertAnketaOdpovedi(decimal adc_os_cislo, string verification, string requestBody, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest, Func<KSWebAPI_Parameters, AlriDor.KSDataAPI.OperationType, string, KSWebAPI_Response> func_process_req)
         {
             var odpovedi = JsonConvert.DeserializeObject<AnketaOdpovedi>(requestBody);
             var anketa = _getParsedAnketaDetail(odpovedi.IdAnketa.ToString(), verification, func_dataRequest);
+            DataTable nevyplnene = _getNevyplneneAnketyUzivatele(adc_os_cislo, verification, func_dataRequest);
+            if (nevyplnene == null || !nevyplnene.AsEnumerable().Any(r => r.Field<int>("IdAnkety") == odpovedi.IdAnketa))
+                anketa = null;
 
             string jsondata = "[";
             bool first = true;
@@ -339,8 +343,8 @@ namespace WCFLib.KSWebAPI.MobileApp
                     bool isFilled = false;
                     foreach (var odpoved in odpovediList)
                     {
-                        var c = odpoved.OdpovedHodnota.GetType();
-                        if (odpoved.OdpovedHodnota.GetType() == typeof(Boolean) && ((bool)odpoved.OdpovedHodnota) == true)
+                        var c = odpoved.OdpovedHodnota?.GetType();
+                        if (odpoved.OdpovedHodnota?.GetType() == typeof(Boolean) && ((bool)odpoved.OdpovedHodnota) == true)
                         {
                             isFilled = true;
                             break;
@@ -362,8 +366,14 @@ namespace WCFLib.KSWebAPI.MobileApp
 
                 foreach (AnketaOdpoved odpoved in odpovediList)
                 {
-                    // Find returns null when the option id does not belong to this question.
+                    // Find returns null when the option id does not belong to this question; such an
+                    // answer, or one without a value, rejects the whole submission.
                     var odpovedItem = otazka.Odpovedi.Find(o => o.Id == odpoved.IdOdpoved);
+                    if (odpovedItem == null || odpoved.OdpovedHodnota == null)
+                    {
+                        response.StatusCode = "400";
+                        return response;
+                    }
 
                     // Only one radio option per question may be true; a second one rejects the
                     // whole submission.

@@ -238,8 +238,10 @@ namespace WCFLib.KSWebAPI.MobileApp
                 byte[] signedData = CombineArrays(authDataBytes, clientDataHash);
 
                 // storedPublicKey is the COSE key bytes that VerifyRegistration returned as
-                // PublicKey.
-                if (!VerifySignatureES256(storedPublicKey, signedData, signatureBytes))
+                // PublicKey; its alg (label 3) tells an RS256 key from an ES256 one.
+                var coseKey = PeterO.Cbor.CBORObject.DecodeFromBytes(storedPublicKey);
+                bool rs256 = coseKey.ContainsKey((object)3) && coseKey[3].AsNumber().ToInt32Checked() == -257;
+                if (!(rs256 ? VerifySignatureRS256_BouncyCastle(coseKey, signedData, signatureBytes) : VerifySignatureES256(storedPublicKey, signedData, signatureBytes)))
                     return WebAuthnVerificationResult.Fail("Signature verification failed");
 
                 return new WebAuthnVerificationResult { Success = true };
@@ -516,6 +518,23 @@ namespace WCFLib.KSWebAPI.MobileApp
                 // that into false.
                 bool result = signer.VerifySignature(signature);
                 return result;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>RS256: a COSE RSA key (-1 modulus, -2 exponent) and a PKCS#1 v1.5 signature over SHA-256.</summary>
+        private bool VerifySignatureRS256_BouncyCastle(PeterO.Cbor.CBORObject coseKey, byte[] data, byte[] signature)
+        {
+            try
+            {
+                var pubKey = new RsaKeyParameters(false, new BigInteger(1, coseKey[-1].GetByteString()), new BigInteger(1, coseKey[-2].GetByteString()));
+                ISigner signer = SignerUtilities.GetSigner("SHA256withRSA");
+                signer.Init(false, pubKey);
+                signer.BlockUpdate(data, 0, data.Length);
+                return signer.VerifySignature(signature);
             }
             catch (Exception)
             {

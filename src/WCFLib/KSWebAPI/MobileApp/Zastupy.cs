@@ -144,9 +144,10 @@ namespace WCFLib.KSWebAPI.MobileApp
                 JsonSearchCriteria = "[{ \"Item\": \"OsCislo\", \"Operator\": \"=\", \"Value\": " + adc_os_cislo.ToString() + " }]"
             };
 
-            // Uses the workplace from the employment valid today. Rows[0] below throws if the
-            // employee has no such employment.
+            // Uses the workplace from the employment valid today. Without such an employment or
+            // workplace only the deputy's own permissions are selected.
             System.Data.DataTable dt_pPomer = func_dataRequest.Invoke(kSWebAPI_Parameters, verification);
+            string idPracmist = DataStore.RowCount(dt_pPomer) != 0 && !Convert.IsDBNull(dt_pPomer.Rows[0]["IdPracmist"]) ? Convert.ToString(dt_pPomer.Rows[0]["IdPracmist"]) : null;
 
             kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.ItemGroup = "ZastupPovoleni";
@@ -161,13 +162,14 @@ namespace WCFLib.KSWebAPI.MobileApp
             "                       {\"Item\": \"Indik\", \"Operator\": \"=\", \"Value\": 1 }," +
             "                        \"or\", {\"Item\": \"Indik\", \"Operator\": \"=\", \"Value\": 3 }" +
             "                    ]" +
-            "       ]," +
+            "       ]" +
+            (idPracmist == null ? "" : "," +
             "\"or\"," +
             "        [" +
-            "          { \"Item\": \"IdPmZastupce\", \"Operator\": \"=\", \"Value\": " + Convert.ToString(dt_pPomer.Rows[0]["IdPracmist"]) + " }," +
+            "          { \"Item\": \"IdPmZastupce\", \"Operator\": \"=\", \"Value\": " + idPracmist + " }," +
             "           \"and\"," +
             "  {\"Item\": \"Indik\", \"Operator\": \"=\", \"Value\": 3 }" +
-            "       ]" +
+            "       ]") +
             "   ], \"and\"," +
             "    {\"Item\": \"Uziti\", \"Operator\": \"=\", \"Value\": null }" +
             "]";
@@ -286,17 +288,20 @@ namespace WCFLib.KSWebAPI.MobileApp
             return new KSData(APIType.ADC_WCF_API).GetJson(dt_povoleneZastupy, DateFormatHandling.MicrosoftDateFormat);
         }
         /// <summary>
-        /// Switches on a permitted substitution. It first checks that the Id belongs to this
-        /// deputy, and returns null if not. It then inserts the represented and deputy numbers into
-        /// ZastupZapnuti.
+        /// Switches on a permitted substitution. It first checks that the Id is one that
+        /// getPovoleneZastupy offers this deputy (valid now, unused, his own or his workplace's),
+        /// and returns null if not. It then inserts the represented and deputy numbers into
+        /// ZastupZapnuti, and the represented workplace for a workplace permission.
         /// </summary>
         public static KSWebAPI_Response zapnoutZastup(decimal adc_os_cislo, string verification, string zastup_id, Func<KSWebAPI_Parameters, string, System.Data.DataTable> func_dataRequest, Func<KSWebAPI_Parameters, OperationType, string, KSWebAPI_Response> func_dataInsert)
         {
+            if (!Newtonsoft.Json.Linq.JArray.Parse(getPovoleneZastupy(adc_os_cislo, verification, func_dataRequest)).Any(zastup => Convert.ToString((long)zastup["Id"]) == _toJsonNumber(zastup_id)))
+                return null;
             KSWebAPI_Parameters kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.ItemGroup = "ZastupPovoleni";
             kSWebAPI_Parameters.Items = "Indik, Id, IdPmZastupovany, IdPmZastupce, Zastupovany, Zastupce, CasOd, CasDo, RoleId, Uziti, Oznameni";
-            kSWebAPI_Parameters.JsonSearchCriteria = "[{ \"Item\": \"Zastupce\", \"Operator\": \"=\", \"Value\": " + adc_os_cislo.ToString() + " }, \"and\", { \"Item\": \"Id\", \"Operator\": \"=\", \"Value\": " + _toJsonNumber(zastup_id) + " }]";
+            kSWebAPI_Parameters.JsonSearchCriteria = "[{ \"Item\": \"Id\", \"Operator\": \"=\", \"Value\": " + _toJsonNumber(zastup_id) + " }]";
             var dt_povoleny_zastup = func_dataRequest(kSWebAPI_Parameters, verification);
             if (DataStore.RowCount(dt_povoleny_zastup) != 0)
             {
@@ -308,9 +313,12 @@ namespace WCFLib.KSWebAPI.MobileApp
 
                 System.Collections.Generic.Dictionary<string, decimal> dict = new System.Collections.Generic.Dictionary<string, decimal>
                 {
-                    { "Zastupovany", Convert.ToInt32(dr_row["Zastupovany"]) },
-                    { "Zastupce", Convert.ToInt32(dr_row["Zastupce"]) }
+                    { "Zastupce", adc_os_cislo }
                 };
+                // A workplace permission names the represented workplace instead of a person.
+                foreach (string zastupovany in new[] { "Zastupovany", "IdPmZastupovany" })
+                    if (!Convert.IsDBNull(dr_row[zastupovany]))
+                        dict.Add(zastupovany, Convert.ToInt32(dr_row[zastupovany]));
                 string json = ser.Serialize(dict);
                 kSWebAPI_Parameters.JsonChangeData = json;
                 var resp = func_dataInsert(kSWebAPI_Parameters, OperationType.Insert, verification);
