@@ -430,11 +430,10 @@ namespace AlriDor.AS.WCF
             var dictionary = dt_personal.Rows[0].Table.Columns.Cast<DataColumn>()
             .ToDictionary(col => col.ColumnName, col => dt_personal.Rows[0][col.ColumnName]);
             string json_osobni = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(dictionary);
-            // Serializing the master-data row gives one JSON object; stripping its outer braces
-            // lets its fields be spliced into the combined object built next. This also removes
-            // any brace inside a field value, so a name or address containing "{" or "}" loses
-            // those characters.
-            json_osobni = json_osobni.Replace("{", "").Replace("}", "");
+            // Serializing the master-data row gives one JSON object; stripping only its outer
+            // braces lets its fields be spliced into the combined object built next, while braces
+            // inside field values are kept.
+            json_osobni = json_osobni.Substring(1, json_osobni.Length - 2);
 
             // The response object is assembled by hand: the master-data fields first, then the
             // four nested arrays. Each piece must already be valid JSON, because nothing here

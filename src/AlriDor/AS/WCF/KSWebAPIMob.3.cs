@@ -248,8 +248,9 @@ namespace AlriDor.AS.WCF
                     var ldt_konec_roku = new DateTime(yr, 12, 31);
                     // For each year the record in force at year end is used, meaning the one with
                     // the latest PlatnostOd on or before 31 December. This means a change made
-                    // mid-year is shown for that year.
-                    var tarifRow = dt_data.AsEnumerable().Where(aa => aa.Field<short>("CisloPom") == cislo_pom && aa.Field<DateTime>("PlatnostOd") <= ldt_konec_roku).OrderByDescending(aa => aa.Field<DateTime>("PlatnostOd")).FirstOrDefault();
+                    // mid-year is shown for that year. An open (null) PlatnostOd counts as in force
+                    // from the start, below any dated record.
+                    var tarifRow = dt_data.AsEnumerable().Where(aa => aa.Field<short>("CisloPom") == cislo_pom && (aa.Field<DateTime?>("PlatnostOd") ?? DateTime.MinValue) <= ldt_konec_roku).OrderByDescending(aa => aa.Field<DateTime?>("PlatnostOd")).FirstOrDefault();
                     // Years with no record in force yet, and null amounts, are reported as 0. This
                     // keeps all lists the same length as list_rok.
                     decimal tarif = 0;
@@ -317,8 +318,9 @@ namespace AlriDor.AS.WCF
 
 
             response.Data = ks_data.GetJson(aktObdobi, DateFormatHandling.MicrosoftDateFormat);
+            response.StatusCode = "200";
 
-
+            OnOperationContractEnd();
             return new JavaScriptSerializer().Serialize(response);
         }
 
@@ -394,9 +396,12 @@ namespace AlriDor.AS.WCF
                 if (!string.IsNullOrEmpty(rc))
                 {
                     DateTime date_rc = F_RodneCislo.DatumNarozeni(rc);
-                    // The birth date is moved into the current year. For 29 February this lands on
-                    // 28 February in a non-leap year.
+                    // The birth date is moved into the current year, or into the next one when it
+                    // has already passed, so a January birthday is found in late December. For 29
+                    // February this lands on 28 February in a non-leap year.
                     var today_rc = date_rc.AddYears(today.Year - date_rc.Year); //posuzování podle data narození v již stávajícím roce
+                    if (today_rc < today)
+                        today_rc = date_rc.AddYears(today.Year + 1 - date_rc.Year);
                     if (today_rc >= today && today_rc <= limit_date)
                     {
                         // The age is computed at the end of the window, so it is the age being
@@ -422,6 +427,9 @@ namespace AlriDor.AS.WCF
                     today_nast = Convert.ToDateTime(row["Datum1Nast"]);
                 today = DateTime.Now.Date;
                 var today_jubileum = today_nast.AddYears(today.Year - today_nast.Year);
+                // As with birthdays, an anniversary already past this year is taken in the next.
+                if (today_jubileum < today)
+                    today_jubileum = today_nast.AddYears(today.Year + 1 - today_nast.Year);
                 if (today_jubileum >= today && today_jubileum <= limit_date)
                 {
                     // The years of service are likewise counted at the window end. Example: a

@@ -108,7 +108,7 @@ namespace AlriDor.AS.WCF
             if (dt.Rows.Count > 0)
                 CisloPom = Convert.ToInt16(dt.Rows[0]["CisloPom"]);
             else
-                throw new Exception("Zaměstnanec nemá platný poměr");
+                return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(_ProcessException(new Exception("Zaměstnanec nemá platný poměr"), user));
 
             #endregion
 

@@ -312,7 +312,7 @@ namespace AlriDor.AS.WCF
 						temp.DatumNastupu = zam.DatumNastupu;
 						// Gives one PracPom for each employment row of this person, matched on
 						// OsCislo against the same dt2 that was fetched with the subordinate
-						// filter.
+						// filter. A row without a workplace gives IdPracmist 0.
 						var pomeryLinq = dt2.AsEnumerable().Where(aa => aa.Field<decimal>("OsCislo") == temp.OsCislo)
 							.Select(aa => new PracPom { CisloPom = aa.Field<short>("CisloPom"),
 								DruhPom_text = aa.Field<String>("DruhPom_text"),
@@ -323,7 +323,7 @@ namespace AlriDor.AS.WCF
 								DatumNastupu = aa.Field<DateTime>("DatumNastupu"),
 								ZkDoba = aa.Field<Nullable<DateTime>>("ZkDoba"),
 								DobaUvazku_text = aa.Field<String>("DobaUvazku_text"),
-								IdPracmist = aa.Field<Int32>("IdPracmist"),
+								IdPracmist = aa.Field<Nullable<int>>("IdPracmist") ?? 0,
 							});
 						temp.Pomery = new List<PracPom>();
 						if (pomeryLinq != null)

@@ -419,10 +419,12 @@ namespace AlriDor.AS.WCF
       // seznam druhu dopravy
       var takeTravelVehicle = false;
 
+      // A code not in the list, or an empty field, has no row and counts like a row whose
+      // VyberVozu is not "n".
       foreach (var kod in druhpop)
       {
         var row = ddp.AsEnumerable().SingleOrDefault(r => r.Field<string>("Kod") == kod);
-        var takeVehicleTxt = row.Field<string>("VyberVozu");
+        var takeVehicleTxt = row?.Field<string>("VyberVozu");
 
         if (takeVehicleTxt != "n")
         {

@@ -57,9 +57,9 @@ namespace AlriDor.AS.WCF
 
             // zpracování druhů doprav
             string[] druhy_arr = new string[0];
-            // The codes come as a comma-separated list, for example "AUS,AUV". An empty string
-            // leaves the array empty, so no code-based rule below applies.
-            if (druhy != "")
+            // The codes come as a comma-separated list, for example "AUS,AUV". Null and an empty
+            // string leave the array empty, so no code-based rule below applies.
+            if (druhy != "" && druhy != null)
             {
                 druhy_arr = druhy.Split(',');
             }

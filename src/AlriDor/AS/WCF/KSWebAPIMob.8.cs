@@ -570,62 +570,64 @@ namespace AlriDor.AS.WCF
 
             var datalock = _dochazkaUserLock.GetOrAdd(os_cislo.Value, _ => new SemaphoreSlim(1, 1));
             datalock.Wait();
-
-            // ziskání cisla platného poměru která jsou dány jako dotaz
-            short viscpo = 0;
-            int kod = Convert.ToInt32(jsondata["Kod"]);
-
-            DateTime dtime = DateTime.Now;
-
-            DataTable pomerydt;
             try
             {
-                 pomerydt  = WCFLib.KSWebAPI.MobileApp.Misc.getAktPracovniPomery(os_cislo.Value, user, dtime, GetDataRequest, "VychoziPomer");
-            }
-            catch (Exception r)
-            {
-                datalock.Release();
-              KSWebAPI_Response result__ = this._ProcessException(r, user);
-                return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result__);
-            }
 
-            if (Parametry.ParametrCti("PoPoměrech") == "a")
-            {
-                if (pomerydt.AsEnumerable().FirstOrDefault(r => r.Field<short>("CisloPom") == Convert.ToInt16(jsondata["CisloPom"])) != null)
-                    viscpo = Convert.ToInt16(jsondata["CisloPom"]);
-            }
-            else
-            {
-                string Omez_Ruzne_Prac2, Omez_Ruzne_Proj2;
-                Funkce.Prac_pom.Platny_Pomer(os_cislo.Value, dtime, out viscpo, out Omez_Ruzne_Prac2, out Omez_Ruzne_Proj2);
-            }
+                // ziskání cisla platného poměru která jsou dány jako dotaz
+                short viscpo = 0;
+                int kod = Convert.ToInt32(jsondata["Kod"]);
+
+                DateTime dtime = DateTime.Now;
+
+                DataTable pomerydt;
+                try
+                {
+                     pomerydt  = WCFLib.KSWebAPI.MobileApp.Misc.getAktPracovniPomery(os_cislo.Value, user, dtime, GetDataRequest, "VychoziPomer");
+                }
+                catch (Exception r)
+                {
+                  KSWebAPI_Response result__ = this._ProcessException(r, user);
+                    return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result__);
+                }
+
+                if (Parametry.ParametrCti("PoPoměrech") == "a")
+                {
+                    if (pomerydt.AsEnumerable().FirstOrDefault(r => r.Field<short>("CisloPom") == Convert.ToInt16(jsondata["CisloPom"])) != null)
+                        viscpo = Convert.ToInt16(jsondata["CisloPom"]);
+                }
+                else
+                {
+                    string Omez_Ruzne_Prac2, Omez_Ruzne_Proj2;
+                    Funkce.Prac_pom.Platny_Pomer(os_cislo.Value, dtime, out viscpo, out Omez_Ruzne_Prac2, out Omez_Ruzne_Proj2);
+                }
             
-            KSWebAPI_Parameters par = new KSWebAPI_Parameters();
-            par = new KSWebAPI_Parameters();
-            par.ItemGroup = "ImportPruchodu";
+                KSWebAPI_Parameters par = new KSWebAPI_Parameters();
+                par = new KSWebAPI_Parameters();
+                par.ItemGroup = "ImportPruchodu";
 
-            var data = new Dictionary<string, string>();
-            data.Add("OsCislo", os_cislo.ToString());
-            data.Add("CisloPom", viscpo.ToString());
-            data.Add("Kod", jsondata["Kod"]);
-            DateTime tt = dtime;
+                var data = new Dictionary<string, string>();
+                data.Add("OsCislo", os_cislo.ToString());
+                data.Add("CisloPom", viscpo.ToString());
+                data.Add("Kod", jsondata["Kod"]);
+                DateTime tt = dtime;
 
-            data.Add("Cas", tt.ToString("yyyy-MM-dd HHmmss"));
-            data.Add("NazevZarizeni", "MobiApp");
-                var jsonString = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(data);
+                data.Add("Cas", tt.ToString("yyyy-MM-dd HHmmss"));
+                data.Add("NazevZarizeni", "MobiApp");
+                    var jsonString = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(data);
 
-            par.JsonChangeData = jsonString;
+                par.JsonChangeData = jsonString;
 
-            try
-            {
-                result = _ProcessRequest(par, AlriDor.KSDataAPI.OperationType.NEW, user);
-            }
-            catch (Exception r)
-            {
+                try
+                {
+                    result = _ProcessRequest(par, AlriDor.KSDataAPI.OperationType.NEW, user);
+                }
+                catch (Exception r)
+                {
                
-                KSWebAPI_Response result_ = this._ProcessException(r, user);
+                    KSWebAPI_Response result_ = this._ProcessException(r, user);
 
-                return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
+                    return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
+                }
             }
             finally
             {

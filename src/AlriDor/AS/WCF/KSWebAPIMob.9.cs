@@ -527,15 +527,19 @@ namespace AlriDor.AS.WCF
                 if (SessionInfo.GetVariable(GlobalsKeySessions.rad_prava.Key) == null)
                 {
                     _radPravaSemaphore.Wait();
-                    if (SessionInfo.GetVariable(GlobalsKeySessions.rad_prava.Key) == null)
+                    try
                     {
-                        Globals.CreateRadPrava(ocs.Os_cislo.Value);
+                        if (SessionInfo.GetVariable(GlobalsKeySessions.rad_prava.Key) == null)
+                        {
+                            Globals.CreateRadPrava(ocs.Os_cislo.Value);
+                        }
                     }
-
-                    // The release is not in a finally block. If CreateRadPrava throws, the
-                    // semaphore stays taken, and every later request that needs rad_prava blocks
-                    // on Wait.
-                    _radPravaSemaphore.Release();
+                    finally
+                    {
+                        // Released even when CreateRadPrava throws, so later requests do not block
+                        // on Wait.
+                        _radPravaSemaphore.Release();
+                    }
                 }
 
                 // These globals are set before the role and deputy lookups below, because
@@ -642,12 +646,17 @@ namespace AlriDor.AS.WCF
                 if (SessionInfo.GetVariable(GlobalsKeySessions.rad_prava.Key) == null)
                 {
                     _radPravaSemaphore.Wait();
-                    if (SessionInfo.GetVariable(GlobalsKeySessions.rad_prava.Key) == null)
+                    try
                     {
-                        Globals.CreateRadPrava(ocs.Os_cislo.Value);
+                        if (SessionInfo.GetVariable(GlobalsKeySessions.rad_prava.Key) == null)
+                        {
+                            Globals.CreateRadPrava(ocs.Os_cislo.Value);
+                        }
                     }
-
-                    _radPravaSemaphore.Release();
+                    finally
+                    {
+                        _radPravaSemaphore.Release();
+                    }
                 }
 
                 Globals.OsCislo = ocs.Os_cislo.Value;

@@ -73,10 +73,16 @@ namespace AlriDor.AS.WCF {
             dt.Columns.Add("PuvodniPoz", typeof(object));
             dt.Columns.Add("PuvodniPozTyp", typeof(string));
 
-            // Only the first row is read, so the lookup assumes the filter on IdPoz returned a
-            // row; with no match the indexer throws outside any try block and the call fails
-            // without a serialized error response. The id of the cancelled request is parsed from
-            // its text form.
+            // An unknown or inaccessible request gives status 204 with empty data, as in the other
+            // detail operations. Otherwise only the first row is read; the id of the cancelled
+            // request is parsed from its text form.
+            if (dt.Rows.Count == 0)
+            {
+                response.Data = "";
+                response.StatusCode = "204";
+                OnOperationContractEnd();
+                return new JavaScriptSerializer().Serialize(response);
+            }
             var idpozkorig = int.Parse(dt.Rows[0]["IdPozStorno"].ToString());
             // The type of the original request picks which item group and columns the nested
             // lookup uses; types other than "dovol" and "absence" leave PuvodniPoz empty and only
