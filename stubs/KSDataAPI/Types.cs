@@ -1,6 +1,5 @@
 // Stand-in for the HR system's data API (AlriDor.KSDataAPI): the enums and the exception that the
-// service layer uses with KSData. The code spells one meaning several ways; those spellings share
-// one value.
+// service layer uses with KSData.
 using System;
 
 namespace AlriDor.KSDataAPI
@@ -9,40 +8,18 @@ namespace AlriDor.KSDataAPI
     public enum APIType
     {
         Internal = 0,
-
         WebAPI = 1,
-        KSWebAPI = WebAPI,
-        WEB = WebAPI,
-        API_KSYNet = WebAPI,
-        ADC_WCF_API = WebAPI,
-
         MobilApp = 2,
-        MobileApp = MobilApp,
-        Mobile = MobilApp,
-        MOBILE = MobilApp,
-        mobi = MobilApp,
-
         Tablet = 3,
-
         Json = 4,
-        JSON = Json,
     }
 
     /// <summary>What a request does with an item group.</summary>
     public enum OperationType
     {
         Select = 0,
-
         Insert = 1,
-        INSERT = Insert,
-        NEW = Insert,
-        AddRecord = Insert,
-        SetData = Insert,
-
         Update = 2,
-        UPDATE = Update,
-        EDIT = Update,
-
         Delete = 3,
     }
 

@@ -255,7 +255,7 @@ namespace AlriDor.AS.WCF
             decimal os_cislo = start.Os_cislo.Value;
 
             KSWebAPI_Parameters parameters;
-            var ksdata = new KSData(APIType.KSWebAPI, "");
+            var ksdata = new KSData(APIType.WebAPI, "");
 
             DataTable dt_personal = null;
             try
@@ -460,7 +460,7 @@ namespace AlriDor.AS.WCF
             string verification = start.User;
             decimal os_cislo = start.Os_cislo.Value;
 
-            var ksdata = new KSData(APIType.KSWebAPI, "");
+            var ksdata = new KSData(APIType.WebAPI, "");
 
             DataTable dt_promery=null;
             try

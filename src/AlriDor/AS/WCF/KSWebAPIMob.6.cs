@@ -173,7 +173,7 @@ namespace AlriDor.AS.WCF
         return new JavaScriptSerializer().Serialize(_exerp_bo);
       } // try
 
-      var o = new KSData(APIType.API_KSYNet, "");
+      var o = new KSData(APIType.WebAPI, "");
       var oJS = new KSWebAPI_Response();
       oJS.Data = o.GetJson(output_kody_abs_c_druhy, Newtonsoft.Json.DateFormatHandling.MicrosoftDateFormat);
       oJS.StatusCode = "200";
@@ -190,7 +190,7 @@ namespace AlriDor.AS.WCF
         return startStr.ErrorText;
       var User = startStr.User;
       var os_cislo = startStr.Os_cislo.Value;
-      var o = new KSData(APIType.API_KSYNet, "");
+      var o = new KSData(APIType.WebAPI, "");
       var o_obdobi = new DateTime(Convert.ToInt32(obdobi.Split('-')[1]), Convert.ToInt32(obdobi.Split('-')[0]), 1);
       var osItem = new KSWebAPI_Parameters();
       osItem = new KSWebAPI_Parameters();
@@ -245,7 +245,7 @@ namespace AlriDor.AS.WCF
       dtData.Columns.Add(new DataColumn("CeleJmeno", typeof(string), "Prijmeni + ' ' + Jmeno"));
       osItem.JsonSearchCriteria = "";
 
-      var oRaw = new KSData(APIType.API_KSYNet, "");
+      var oRaw = new KSData(APIType.WebAPI, "");
       var oJS = new KSWebAPI_Response();
       oJS.Data = oRaw.GetJson(dtData, Newtonsoft.Json.DateFormatHandling.MicrosoftDateFormat);
       oJS.StatusCode = "200";
@@ -279,7 +279,7 @@ namespace AlriDor.AS.WCF
       } // try
 
       var oJS = new KSWebAPI_Response();
-      var o = new KSData(APIType.API_KSYNet, "");
+      var o = new KSData(APIType.WebAPI, "");
       oJS.Data = o.GetJson(output_vyplatnilistky_vyp_list, Newtonsoft.Json.DateFormatHandling.MicrosoftDateFormat);
       oJS.StatusCode = "200";
 
@@ -481,7 +481,7 @@ namespace AlriDor.AS.WCF
       KSWebAPI_Response responeData = null;
       try
       {
-        responeData = _ProcessRequest(parameters, KSDataAPI.OperationType.SetData, User);
+        responeData = _ProcessRequest(parameters, KSDataAPI.OperationType.Insert, User);
       }
       catch (Exception ex)
       {

@@ -849,7 +849,7 @@ namespace AlriDor.AS.WCF
 
             // The insert runs through _ProcessRequest, which builds the response itself, including
             // any error.
-            dataResponse = _ProcessRequest(kswebapi, AlriDor.KSDataAPI.OperationType.INSERT, user);
+            dataResponse = _ProcessRequest(kswebapi, AlriDor.KSDataAPI.OperationType.Insert, user);
 
             OnOperationContractEnd();
 

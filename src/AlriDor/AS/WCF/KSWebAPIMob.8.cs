@@ -62,7 +62,7 @@ namespace AlriDor.AS.WCF
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result__);
             }
 
-            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.mobi);
+            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
             var result = new KSWebAPI_Response();
             result.Data = data.GetJson(dt, Newtonsoft.Json.DateFormatHandling.IsoDateFormat);
             result.StatusCode = "200";
@@ -170,7 +170,7 @@ namespace AlriDor.AS.WCF
 
             try
             {
-                result = this._ProcessRequest(parameters, AlriDor.KSDataAPI.OperationType.EDIT, user);
+                result = this._ProcessRequest(parameters, AlriDor.KSDataAPI.OperationType.Update, user);
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ namespace AlriDor.AS.WCF
 
             try
             {
-                result = this._ProcessRequest(parameters, AlriDor.KSDataAPI.OperationType.EDIT, user);
+                result = this._ProcessRequest(parameters, AlriDor.KSDataAPI.OperationType.Update, user);
             }
             catch (Exception ex)
             {
@@ -323,7 +323,7 @@ namespace AlriDor.AS.WCF
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
             }
 
-            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.mobi);
+            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
             var result = new KSWebAPI_Response();
             if (dt == null)
             {
@@ -434,7 +434,7 @@ namespace AlriDor.AS.WCF
             }
             string user = opstart.User;
             decimal os_cislo = opstart.Os_cislo.Value;
-            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.mobi);
+            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
             if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(14) )
             {
@@ -511,7 +511,7 @@ namespace AlriDor.AS.WCF
             }
             string user = opstart.User;
             decimal os_cislo = opstart.Os_cislo.Value;
-            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.mobi);
+            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
             if (!_isExtensionActive("DOCHAZKA_D4"))
             {
@@ -619,7 +619,7 @@ namespace AlriDor.AS.WCF
 
                 try
                 {
-                    result = _ProcessRequest(par, AlriDor.KSDataAPI.OperationType.NEW, user);
+                    result = _ProcessRequest(par, AlriDor.KSDataAPI.OperationType.Insert, user);
                 }
                 catch (Exception r)
                 {
@@ -652,7 +652,7 @@ namespace AlriDor.AS.WCF
             }
             string user = opstart.User;
             decimal os_cislo = opstart.Os_cislo.Value;
-            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.mobi);
+            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
 
             if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(14))
@@ -705,7 +705,7 @@ namespace AlriDor.AS.WCF
             }
             string user = opstart.User;
             decimal os_cislo = opstart.Os_cislo.Value;
-            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.mobi);
+            AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
 
             if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(16))
@@ -773,7 +773,7 @@ namespace AlriDor.AS.WCF
             var jsonString = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(data);
             par.JsonChangeData = jsonString;
 
-            KSWebAPI_Response result = _ProcessRequest(par, AlriDor.KSDataAPI.OperationType.NEW, user);
+            KSWebAPI_Response result = _ProcessRequest(par, AlriDor.KSDataAPI.OperationType.Insert, user);
             this.OnOperationContractEnd();
             return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result);
         }

@@ -101,8 +101,8 @@ namespace AlriDor.AS.WCF
                 workflow.Stavy.Add( item );
             }
 
-            // Create an instance of the KSData class using APIType.JSON
-            KSData ks = new KSData(APIType.JSON);
+            // Create an instance of the KSData class using APIType.Json
+            KSData ks = new KSData(APIType.Json);
 
             // Set the status code of the response
             response.StatusCode = "200";
@@ -166,7 +166,7 @@ namespace AlriDor.AS.WCF
                 response.StatusCode = "400";
                 response.ErrorCode = 422;
                 response.ErrorText = "Požadavek expiroval, nelze s ním dále pracovat.";
-                KSData ks = new KSData(APIType.JSON);
+                KSData ks = new KSData(APIType.Json);
                 // obdobiPopisek tells the client whether PlatnostDo is an exact date ("datum") or
                 // the end of a period ("obdobi").
                 response.Data = ks.GetJson(new ExpiraceError { referencniDatum = expiraceIdPoz.ReferencniDatum.Value, platnostDo = expiraceIdPoz.PlatnostDo.Value, obdobiPopisek = expiraceIdPoz.PlatnostDoSpec == ExpiraceDatumSpec.KONECNE_DATUM ? "datum" : "obdobi" }, DateFormatHandling.MicrosoftDateFormat);
@@ -196,7 +196,7 @@ namespace AlriDor.AS.WCF
 
                 pars.JsonChangeData = jsonString;
 
-                response2 = this._ProcessRequest(pars, OperationType.UPDATE, user);
+                response2 = this._ProcessRequest(pars, OperationType.Update, user);
                 // The response echoes back the submitted change data, not the stored result.
                 response2.Data = pars.JsonChangeData;
             }

@@ -54,7 +54,7 @@ namespace AlriDor.AS.WCF {
             // so none of the interpolated values may contain a quote of its own.
             searchParams.JsonOptions = ("{ 'IdPozadavku':'" + id_poz.ToString() + "','PozadavkyOsCisloZpr':'" + osCislo.ToString() + "'}").Replace("'", "\"");
 
-            KSData kdata = new KSData(KSDataAPI.APIType.Mobile, "");
+            KSData kdata = new KSData(KSDataAPI.APIType.MobilApp, "");
             response = new KSWebAPI_Response();
 
             System.Data.DataTable dt = null;
@@ -198,7 +198,7 @@ namespace AlriDor.AS.WCF {
             // the given employee.
             searchParams.JsonOptions = ("{'PozadavkyOsCisloZpr':'" + osCislo.ToString() + "', 'PozadavkyStavy':'vse', 'PozadavkyZadatel':'mepozadavky'}").Replace("'", "\"");
 
-            KSData kdata = new KSData(KSDataAPI.APIType.Mobile, "");
+            KSData kdata = new KSData(KSDataAPI.APIType.MobilApp, "");
             response = new KSWebAPI_Response();
 
             System.Data.DataTable dt = null;
@@ -309,7 +309,7 @@ namespace AlriDor.AS.WCF {
             ret.Columns["cely_nazev"].ColumnName = "CelyNazev";
            
 
-            KSData kdata = new KSData(KSDataAPI.APIType.Mobile);
+            KSData kdata = new KSData(KSDataAPI.APIType.MobilApp);
             response = new KSWebAPI_Response();
             
             response.Data = kdata.GetJson(ret);
@@ -361,7 +361,7 @@ namespace AlriDor.AS.WCF {
             ret.Columns["cely_nazev"].ColumnName = "CelyNazev";
 
 
-            KSData kdata = new KSData(KSDataAPI.APIType.Mobile);
+            KSData kdata = new KSData(KSDataAPI.APIType.MobilApp);
             response = new KSWebAPI_Response();
 
             response.Data = kdata.GetJson(ret);
@@ -393,7 +393,7 @@ namespace AlriDor.AS.WCF {
             string osCislo = opStart.Os_cislo.Value.ToString();
 
             KSWebAPI_Response response = new KSWebAPI_Response();
-            KSData kdata = new KSData(KSDataAPI.APIType.Mobile, "");
+            KSData kdata = new KSData(KSDataAPI.APIType.MobilApp, "");
 
             string leg;
 
@@ -435,7 +435,7 @@ namespace AlriDor.AS.WCF {
              KSWebAPI_Parameters searchParams = new KSWebAPI_Parameters();
 
               KSWebAPI_Response response = new KSWebAPI_Response();
-              KSData kdata = new KSData(KSDataAPI.APIType.Mobile);
+              KSData kdata = new KSData(KSDataAPI.APIType.MobilApp);
 
               //zdy se volá akutální pracovní pomě, ktrý je platný k dnešnímu dni.
               searchParams.ItemGroup = "PracovniPomery";
@@ -610,7 +610,7 @@ namespace AlriDor.AS.WCF {
 
             // Success or failure of the insert is carried in the response produced by
             // _ProcessRequest.
-            response = this._ProcessRequest(parameterGroup, KSDataAPI.OperationType.AddRecord, user);
+            response = this._ProcessRequest(parameterGroup, KSDataAPI.OperationType.Insert, user);
 
             
             OnOperationContractEnd();
@@ -655,7 +655,7 @@ namespace AlriDor.AS.WCF {
             // The employee filter in the options limits the detail to requests visible for that
             // employee, so another employee's request id yields no rows.
             searchParams.JsonOptions = ("{ 'IdPozadavku':'" + id_poz.ToString() + "','PozadavkyOsCisloZpr':'" + osCislo.ToString() + "'}").Replace("'", "\"");
-            KSData KData = new KSData(KSDataAPI.APIType.Mobile);
+            KSData KData = new KSData(KSDataAPI.APIType.MobilApp);
             response = new KSWebAPI_Response();
 
             System.Data.DataTable dt = null;
@@ -713,7 +713,7 @@ namespace AlriDor.AS.WCF {
             // Only the account flagged as the default ("a") is returned.
             searchParams.JsonSearchCriteria = "[{ \"Item\": \"OsCislo\", \"Operator\": \"=\", \"Value\": "+osCislo.ToString() +" }, \"and\", { \"Item\": \"VychoziUcet\", \"Operator\": \"=\", \"Value\": \"a\" }]";
             
-            KSData KData = new KSData(KSDataAPI.APIType.Mobile);
+            KSData KData = new KSData(KSDataAPI.APIType.MobilApp);
             response = new KSWebAPI_Response();
 
             System.Data.DataTable dt = null;
@@ -775,7 +775,7 @@ namespace AlriDor.AS.WCF {
             dt.Columns["cely_nazev"].ColumnName = "CelyNazev";
             dt.Columns["nazev"].ColumnName = "Nazev";
             dt.Columns["c_pole1"].ColumnName = "Kod";
-            KSData KData = new KSData(KSDataAPI.APIType.Mobile);
+            KSData KData = new KSData(KSDataAPI.APIType.MobilApp);
             KSWebAPI_Response response = new KSWebAPI_Response();
             response.Data = KData.GetJson(dt);
 
@@ -818,7 +818,7 @@ namespace AlriDor.AS.WCF {
             dt.Columns["cely_nazev"].ColumnName = "CelyNazev";
             dt.Columns["nazev"].ColumnName = "Nazev";
             dt.Columns["c_pole2"].ColumnName = "Swift";
-            KSData KData = new KSData(KSDataAPI.APIType.Mobile);
+            KSData KData = new KSData(KSDataAPI.APIType.MobilApp);
             KSWebAPI_Response response = new KSWebAPI_Response();
             response.Data = KData.GetJson(dt);
 

@@ -116,7 +116,7 @@ namespace WCFLib.KSWebAPI.MobileApp
 
         public static string getAnkety(decimal adc_os_cislo, string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
-            var belvaria = new KSData(APIType.MOBILE);
+            var belvaria = new KSData(APIType.MobilApp);
 
             // While another person is being represented (Globals.Zastupovany set), no surveys are
             // offered.
@@ -294,7 +294,7 @@ namespace WCFLib.KSWebAPI.MobileApp
 
         public static string getAnketaDetail(decimal adc_os_cislo, string verification, string id_anketa, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
-            var belvaria = new KSData(APIType.MOBILE);
+            var belvaria = new KSData(APIType.MobilApp);
 
             // While representing someone, an empty survey object is returned instead of real data.
             if (Globals.Zastupovany != 0)

@@ -106,7 +106,7 @@ namespace WCFLib.KSWebAPI.MobileApp
 
             ResultD4 res = _getData(verification, func_dataRequest, os_cislo, cislo_pom, mesicniDatum);
 
-            var ksDatau = new KSData(APIType.WEB);
+            var ksDatau = new KSData(APIType.WebAPI);
             var values = new Dictionary<string, object>
             {
                 {  "DochazkaData",  res },

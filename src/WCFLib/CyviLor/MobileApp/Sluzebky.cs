@@ -19,7 +19,7 @@ namespace WCFLib.KSWebAPI.MobileApp
         {
             DataTable dt = _getDruhyDopravy(adc_os_cislo, verification, func_dataRequest);
 
-            KSData oKS = new KSData(APIType.MobileApp, "");
+            KSData oKS = new KSData(APIType.MobilApp, "");
             // Dates are written in Microsoft JSON form, "\/Date(ms)\/", not ISO 8601.
             return oKS.GetJson(dt, DateFormatHandling.MicrosoftDateFormat);
         }

@@ -123,7 +123,7 @@ namespace WCFLib.KSWebAPI.MobileApp
                 dt = new System.Data.DataTable();
             }
 
-            return new KSData(APIType.ADC_WCF_API).GetJson(dt, DateFormatHandling.MicrosoftDateFormat);
+            return new KSData(APIType.WebAPI).GetJson(dt, DateFormatHandling.MicrosoftDateFormat);
         }
         /// <summary>
         /// Returns one published notice only if the employee is assigned to it. When there is no
@@ -170,7 +170,7 @@ namespace WCFLib.KSWebAPI.MobileApp
 
             }
 
-            return new KSData(APIType.ADC_WCF_API).GetJson(dt, DateFormatHandling.MicrosoftDateFormat);
+            return new KSData(APIType.WebAPI).GetJson(dt, DateFormatHandling.MicrosoftDateFormat);
 
         }
         /// <summary>

@@ -127,7 +127,7 @@ namespace WCFLib.KSWebAPI.MobileApp
 
 
 
-            return new KSData(APIType.ADC_WCF_API).GetJson(dt_zastup, DateFormatHandling.MicrosoftDateFormat);
+            return new KSData(APIType.WebAPI).GetJson(dt_zastup, DateFormatHandling.MicrosoftDateFormat);
         }
         /// <summary>
         /// Lists the substitutions this deputy may switch on, with names, workplace names, role
@@ -285,7 +285,7 @@ namespace WCFLib.KSWebAPI.MobileApp
             }
             dt_povoleneZastupy.ChangeColumnDataType("CasDo", typeof(DateTime));
             dt_povoleneZastupy.ChangeColumnDataType("CasOd", typeof(DateTime));
-            return new KSData(APIType.ADC_WCF_API).GetJson(dt_povoleneZastupy, DateFormatHandling.MicrosoftDateFormat);
+            return new KSData(APIType.WebAPI).GetJson(dt_povoleneZastupy, DateFormatHandling.MicrosoftDateFormat);
         }
         /// <summary>
         /// Switches on a permitted substitution. It first checks that the Id is one that
