@@ -116,7 +116,7 @@ namespace WCFLib.KSWebAPI.MobileApp
 
         public static string getAnkety(decimal adc_os_cislo, string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
-            var belvaria = new KSData(APIType.MobilApp);
+            var ksData = new KSData(APIType.MobilApp);
 
             // While another person is being represented (Globals.Zastupovany set), no surveys are
             // offered.
@@ -170,7 +170,7 @@ namespace WCFLib.KSWebAPI.MobileApp
                 };
                 items.Add(itm);
             }
-            return belvaria.GetJson<List<AnketaListItem>>(items, DateFormatHandling.MicrosoftDateFormat);
+            return ksData.GetJson<List<AnketaListItem>>(items, DateFormatHandling.MicrosoftDateFormat);
         }
 
         /// <summary>
@@ -294,15 +294,15 @@ namespace WCFLib.KSWebAPI.MobileApp
 
         public static string getAnketaDetail(decimal adc_os_cislo, string verification, string id_anketa, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest)
         {
-            var belvaria = new KSData(APIType.MobilApp);
+            var ksData = new KSData(APIType.MobilApp);
 
             // While representing someone, an empty survey object is returned instead of real data.
             if (Globals.Zastupovany != 0)
-                return belvaria.GetJson<AnketaItem>(new AnketaItem(), DateFormatHandling.MicrosoftDateFormat);
+                return ksData.GetJson<AnketaItem>(new AnketaItem(), DateFormatHandling.MicrosoftDateFormat);
 
             AnketaItem resItem = _getParsedAnketaDetail(id_anketa, verification, func_dataRequest);
 
-            return belvaria.GetJson<AnketaItem>(resItem, DateFormatHandling.MicrosoftDateFormat);
+            return ksData.GetJson<AnketaItem>(resItem, DateFormatHandling.MicrosoftDateFormat);
         }
 
         /// <summary>

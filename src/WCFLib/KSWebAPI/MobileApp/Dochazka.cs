@@ -106,14 +106,14 @@ namespace WCFLib.KSWebAPI.MobileApp
 
             ResultD4 res = _getData(verification, func_dataRequest, os_cislo, cislo_pom, mesicniDatum);
 
-            var ksDatau = new KSData(APIType.WebAPI);
+            var ksData = new KSData(APIType.WebAPI);
             var values = new Dictionary<string, object>
             {
                 {  "DochazkaData",  res },
                 {  "TerminalKody",  GetTerminalButtons(func_dataRequest, os_cislo, cislo_pom, -1) }
             };
 
-            return ksDatau.GetJson<Dictionary<string, object>>(values, DateFormatHandling.MicrosoftDateFormat);
+            return ksData.GetJson<Dictionary<string, object>>(values, DateFormatHandling.MicrosoftDateFormat);
         }
 
         private static ResultD4 _getData(string verification, Func<KSWebAPI_Parameters, string, DataTable> func_dataRequest, decimal os_cislo, short cislo_pom, DateTime obdobi)
