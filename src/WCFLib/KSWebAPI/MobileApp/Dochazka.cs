@@ -129,9 +129,7 @@ namespace WCFLib.KSWebAPI.MobileApp
             // is sent as yyyy-MM-dd.
             webApiParams.JsonOptions = ("{ 'CisloPom': " + cislo_pom.ToString() + ", 'OsCislo': " + os_cislo.ToString() + ", 'Obdobi': '" + obdobiPrvni.ToString("yyyy-MM-dd") + "'}").ReplaceAll("'","\"");
             // Expects at least one row; Rows[0] throws on an empty result.
-            var dochData = func_dataRequest(webApiParams, verification).Rows[0].Field<ResultD4>("Data");
-
-            return dochData;
+            return func_dataRequest(webApiParams, verification).Rows[0].Field<ResultD4>("Data");
         }
     }
 }

@@ -516,8 +516,7 @@ namespace WCFLib.KSWebAPI.MobileApp
 
                 // A mismatch returns false. Malformed signature bytes throw, and the catch turns
                 // that into false.
-                bool result = signer.VerifySignature(signature);
-                return result;
+                return signer.VerifySignature(signature);
             }
             catch (Exception)
             {

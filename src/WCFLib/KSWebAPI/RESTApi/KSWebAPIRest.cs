@@ -548,8 +548,7 @@ namespace WCFLib.KSWebAPI.RESTApi
                 }
                 // Trim removes any extra spaces after the prefix, e.g. "Bearer  abc " yields
                 // "abc".
-                var token = Authorization.Substring("Bearer ".Length).Trim();
-                return token;
+                return Authorization.Substring("Bearer ".Length).Trim();
             }
             else
             {
