@@ -343,7 +343,6 @@ namespace WCFLib.KSWebAPI.MobileApp
                     bool isFilled = false;
                     foreach (var odpoved in odpovediList)
                     {
-                        var c = odpoved.OdpovedHodnota?.GetType();
                         if (odpoved.OdpovedHodnota?.GetType() == typeof(Boolean) && ((bool)odpoved.OdpovedHodnota) == true)
                         {
                             isFilled = true;
