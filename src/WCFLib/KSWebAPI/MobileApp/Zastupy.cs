@@ -63,7 +63,6 @@ namespace WCFLib.KSWebAPI.MobileApp
         /// </summary>
         public static System.Data.DataTable GetAktivniZastupDataTable(decimal adc_os_cislo, string verification, Func<KSWebAPI_Parameters, string, System.Data.DataTable> func_dataRequest)
         {
-            var currentTime = System.DateTime.Now.ToString("yyyy-MM-dd HHmmss");
             KSWebAPI_Parameters kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.ItemGroup = "ZastupZapnuti";
@@ -81,7 +80,6 @@ namespace WCFLib.KSWebAPI.MobileApp
         /// </summary>
         public static string GetAktivniZastup(decimal adc_os_cislo, string verification, Func<KSWebAPI_Parameters, string, System.Data.DataTable> func_dataRequest, Func<string>getPermisions)
         {
-            var currentTime = System.DateTime.Now.ToString("yyyy-MM-dd HHmmss");
             KSWebAPI_Parameters kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.ItemGroup = "ZastupZapnuti";
