@@ -254,7 +254,7 @@ namespace WCFLib.KSWebAPI.MobileApp
             System.Data.DataTable dt_result = null;
            
             dt_result = func_dataRequest.Invoke(kSWebAPI_Parameters, verification);
-            var dt_row = dt_result.AsEnumerable().Where(aa => aa.Field<int>("Id").ToString() == id_vyveska.ToString());
+            var dt_row = dt_result.AsEnumerable().Where(aa => aa.Field<int>("Id").ToString() == id_vyveska);
             if (dt_row.Count() > 0)
             {
                 if (!dt_row.Select(aa => aa.Field<string>("DataImg")).Single().IsNullOrEmpty())
