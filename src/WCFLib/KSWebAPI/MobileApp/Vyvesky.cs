@@ -136,7 +136,6 @@ namespace WCFLib.KSWebAPI.MobileApp
                 adc_os_cislo = Globals.Zastupovany;
             }
             KSWebAPI_Parameters kSWebAPI_Parameters = new KSWebAPI_Parameters();
-            kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.JsonSearchCriteria = "[{ \"Item\": \"Id\", \"Operator\": \"=\", \"Value\": " + _toJsonNumber(id_vyveska) + " }, \"AND\", { \"Item\": \"Publikovat\", \"Operator\": \"=\", \"Value\": 1 }]";
             kSWebAPI_Parameters.ItemGroup = "Vyveska";
             kSWebAPI_Parameters.Items = "Id, Nadpis, Tlacitko, Text";
@@ -196,7 +195,6 @@ namespace WCFLib.KSWebAPI.MobileApp
             if (DataStore.RowCount(dt) == 0) { return null; }
 
             kSWebAPI_Parameters = new KSWebAPI_Parameters();
-            kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.ItemGroup = "Vyveska";
             kSWebAPI_Parameters.Items = "DataDok, PriponaDok, Id";
             kSWebAPI_Parameters.JsonOptions = "[{\"Doc2Pdf\": \"true\" }]";
@@ -245,7 +243,6 @@ namespace WCFLib.KSWebAPI.MobileApp
             
             if (DataStore.RowCount(dt) == 0) { return null; }
 
-            kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.ItemGroup = "Vyveska";
             kSWebAPI_Parameters.Items = "DataImg, Id, PriponaImg";

@@ -64,7 +64,6 @@ namespace WCFLib.KSWebAPI.MobileApp
         public static System.Data.DataTable GetAktivniZastupDataTable(decimal adc_os_cislo, string verification, Func<KSWebAPI_Parameters, string, System.Data.DataTable> func_dataRequest)
         {
             KSWebAPI_Parameters kSWebAPI_Parameters = new KSWebAPI_Parameters();
-            kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.ItemGroup = "ZastupZapnuti";
             kSWebAPI_Parameters.Items = "Indik, Id, IdPmZastupovany, IdPmZastupce, Zastupovany, Zastupce, CasOd, CasDo, RoleId, Uziti, Oznameni";
             kSWebAPI_Parameters.JsonSearchCriteria = "[{ \"Item\": \"Zastupce\", \"Operator\": \"=\", \"Value\": " + adc_os_cislo.ToString() + " }, \"and\", {\"Item\": \"Indik\", \"Operator\": \"=\", \"Value\": 2 }]";
@@ -81,7 +80,6 @@ namespace WCFLib.KSWebAPI.MobileApp
         public static string GetAktivniZastup(decimal adc_os_cislo, string verification, Func<KSWebAPI_Parameters, string, System.Data.DataTable> func_dataRequest, Func<string>getPermisions)
         {
             KSWebAPI_Parameters kSWebAPI_Parameters = new KSWebAPI_Parameters();
-            kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.ItemGroup = "ZastupZapnuti";
             kSWebAPI_Parameters.Items = "Indik, Id, IdPmZastupovany, IdPmZastupce, Zastupovany, Zastupce, CasOd, CasDo, RoleId, Uziti, Oznameni";
             kSWebAPI_Parameters.JsonSearchCriteria = "[{ \"Item\": \"Zastupce\", \"Operator\": \"=\", \"Value\": " + adc_os_cislo.ToString() 
@@ -296,7 +294,6 @@ namespace WCFLib.KSWebAPI.MobileApp
             if (!Newtonsoft.Json.Linq.JArray.Parse(getPovoleneZastupy(adc_os_cislo, verification, func_dataRequest)).Any(zastup => Convert.ToString((long)zastup["Id"]) == _toJsonNumber(zastup_id)))
                 return null;
             KSWebAPI_Parameters kSWebAPI_Parameters = new KSWebAPI_Parameters();
-            kSWebAPI_Parameters = new KSWebAPI_Parameters();
             kSWebAPI_Parameters.ItemGroup = "ZastupPovoleni";
             kSWebAPI_Parameters.Items = "Indik, Id, IdPmZastupovany, IdPmZastupce, Zastupovany, Zastupce, CasOd, CasDo, RoleId, Uziti, Oznameni";
             kSWebAPI_Parameters.JsonSearchCriteria = "[{ \"Item\": \"Id\", \"Operator\": \"=\", \"Value\": " + _toJsonNumber(zastup_id) + " }]";
@@ -338,7 +335,6 @@ namespace WCFLib.KSWebAPI.MobileApp
             {
                 DataRow drRow = dt_aktZastup.Rows[0];
                 KSWebAPI_Parameters kSWebAPI_Parameters = new KSWebAPI_Parameters();
-                kSWebAPI_Parameters = new KSWebAPI_Parameters();
                 kSWebAPI_Parameters.ItemGroup = "ZastupZapnuti";
                 kSWebAPI_Parameters.JsonSearchCriteria = "[{ \"Item\": \"Id\", \"Operator\": \"=\", \"Value\": " + drRow["Id"].ToString() + " }]";
                 return func_dataInsert(kSWebAPI_Parameters, OperationType.Delete, verification);
