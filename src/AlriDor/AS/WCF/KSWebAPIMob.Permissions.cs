@@ -5,7 +5,7 @@ namespace AlriDor.AS.WCF
 
     public partial class KSWebAPIMob : KSWebAPI, IKSWebAPIMob
     {
-        private enum Permissons
+        private enum Permissions
         {
             Anketa = 366,
             Vyveska = 364,
