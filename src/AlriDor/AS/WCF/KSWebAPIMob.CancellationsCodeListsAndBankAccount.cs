@@ -549,7 +549,7 @@ namespace AlriDor.AS.WCF {
             #region "Pristupova prava"
 
             // Action right 303 guards every bank-account operation in this file.
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
            {
                KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                return new JavaScriptSerializer().Serialize(respNoPrav);
@@ -636,7 +636,7 @@ namespace AlriDor.AS.WCF {
 
             #region "Pristupova prava"
 
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
             {
                 KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                 return new JavaScriptSerializer().Serialize(respNoPrav);
@@ -696,7 +696,7 @@ namespace AlriDor.AS.WCF {
 
             #region "Pristupova prava"
 
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
             {
                 KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                 return new JavaScriptSerializer().Serialize(respNoPrav);
@@ -752,7 +752,7 @@ namespace AlriDor.AS.WCF {
 
             #region "Pristupova prava"
 
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
             {
                 KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                 return new JavaScriptSerializer().Serialize(respNoPrav);
@@ -797,7 +797,7 @@ namespace AlriDor.AS.WCF {
 
             #region "Pristupova prava"
 
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
             {
                 KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                 return new JavaScriptSerializer().Serialize(respNoPrav);

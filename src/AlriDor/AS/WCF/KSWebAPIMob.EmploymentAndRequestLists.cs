@@ -340,7 +340,7 @@ namespace AlriDor.AS.WCF
 
             
             // Without this permission, a permission error response is returned instead of data.
-            if (!AlriDor.Prava.PravaAkce.PristupPovolen(515))
+            if (!AlriDor.Prava.PravaAkce.PristupPovolen((int)Permissions.Jubilea))
             {
                 return new JavaScriptSerializer().Serialize(_getMissingPermissionResponse());
             }

@@ -45,7 +45,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("VYVESKA")
-                || !PravaAkce.PristupPovolen(364))
+                || !PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -87,7 +87,7 @@ namespace AlriDor.AS.WCF
 
 
             if (!_isExtensionActive("VYVESKA")
-                || !PravaAkce.PristupPovolen(364))
+                || !PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -139,7 +139,7 @@ namespace AlriDor.AS.WCF
             }
 
             if (!_isExtensionActive("VYVESKA")
-                || !PravaAkce.PristupPovolen(364))
+                || !PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response result2 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result2);
@@ -208,7 +208,7 @@ namespace AlriDor.AS.WCF
             }
 
             if (!_isExtensionActive("VYVESKA")
-                || !PravaAkce.PristupPovolen(364))
+                || !PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response result2 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result2);
@@ -265,7 +265,7 @@ namespace AlriDor.AS.WCF
 
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen(366))
+                || !PravaAkce.PristupPovolen((int)Permissions.Anketa))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -306,7 +306,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen(366))
+                || !PravaAkce.PristupPovolen((int)Permissions.Anketa))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -353,7 +353,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen(366))
+                || !PravaAkce.PristupPovolen((int)Permissions.Anketa))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -398,7 +398,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen(366) || Globals.Zastupovany != (decimal)0)
+                || !PravaAkce.PristupPovolen((int)Permissions.Anketa) || Globals.Zastupovany != (decimal)0)
             {
                 KSWebAPI_Response result2 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result2);
@@ -436,7 +436,7 @@ namespace AlriDor.AS.WCF
             decimal os_cislo = opstart.Os_cislo.Value;
             AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
-            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(14) )
+            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen((int)Permissions.DochTerminal) )
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -556,7 +556,7 @@ namespace AlriDor.AS.WCF
 
 
             KSWebAPI_Response result = new KSWebAPI_Response();
-            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(14))
+            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen((int)Permissions.DochTerminal))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -655,7 +655,7 @@ namespace AlriDor.AS.WCF
             AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
 
-            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(14))
+            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen((int)Permissions.DochTerminal))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -708,7 +708,7 @@ namespace AlriDor.AS.WCF
             AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
 
-            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(16))
+            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen((int)Permissions.DochSumace))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);

@@ -621,7 +621,7 @@ namespace AlriDor.AS.WCF
             string user = os.User;
             decimal id_uzivatel = os.Os_cislo.Value;
 
-            if (!AlriDor.Prava.PravaAkce.PristupPovolen(215))
+            if (!AlriDor.Prava.PravaAkce.PristupPovolen((int)Permissions.ZmenaOsUdajuWF))
             {
                 KSWebAPI_Response permResponse = _getMissingPermissionResponse();
 
@@ -683,7 +683,7 @@ namespace AlriDor.AS.WCF
             string user = os.User;
             decimal id_uzivatel = (decimal)os.Os_cislo;
 
-            if (!AlriDor.Prava.PravaAkce.PristupPovolen(215))
+            if (!AlriDor.Prava.PravaAkce.PristupPovolen((int)Permissions.ZmenaOsUdajuWF))
             {
                 KSWebAPI_Response permResponse = _getMissingPermissionResponse();
 
@@ -757,7 +757,7 @@ namespace AlriDor.AS.WCF
             decimal? id_uzivatel = os.Os_cislo;
             decimal? os_cislo = id_uzivatel;
 
-            if (!AlriDor.Prava.PravaAkce.PristupPovolen(215))
+            if (!AlriDor.Prava.PravaAkce.PristupPovolen((int)Permissions.ZmenaOsUdajuWF))
             {
                 KSWebAPI_Response permResponse = _getMissingPermissionResponse();
 
@@ -880,7 +880,7 @@ namespace AlriDor.AS.WCF
             string user = os.User;
             decimal id_uzivatel = os.Os_cislo.Value;
 
-            if (!_isExtensionActive("VYVESKA") || !AlriDor.Prava.PravaAkce.PristupPovolen(364))
+            if (!_isExtensionActive("VYVESKA") || !AlriDor.Prava.PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response permResponse = _getMissingPermissionResponse();
 
@@ -926,7 +926,7 @@ namespace AlriDor.AS.WCF
             string user = os.User;
             decimal id_uzivatel = os.Os_cislo.Value;
 
-            if (!_isExtensionActive("VYVESKA") || !AlriDor.Prava.PravaAkce.PristupPovolen(364))
+            if (!_isExtensionActive("VYVESKA") || !AlriDor.Prava.PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response permResponse = _getMissingPermissionResponse();
 

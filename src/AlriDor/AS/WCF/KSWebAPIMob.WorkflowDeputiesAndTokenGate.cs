@@ -237,7 +237,7 @@ namespace AlriDor.AS.WCF
 
             string cas = DateTime.Now.ToString("yyyy-MM-dd HHmmss");
 
-            if (!PravaAkce.PristupPovolen(112)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
                 // A missing permission is answered with StatusCode "204" and a message, not an
                 // error. The HTTP status is not changed.
@@ -291,7 +291,7 @@ namespace AlriDor.AS.WCF
 
             string cas = DateTime.Now.ToString("yyyy-MM-dd HHmmss");
 
-            if (!PravaAkce.PristupPovolen(112)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
                 var respoonse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
@@ -349,7 +349,7 @@ namespace AlriDor.AS.WCF
             decimal osCislo = opconStart.Os_cislo.Value;
 
 
-            if (!PravaAkce.PristupPovolen(112)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
                 var respoonse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
@@ -408,7 +408,7 @@ namespace AlriDor.AS.WCF
             decimal osCislo = opconStart.Os_cislo.Value;
 
 
-            if (!PravaAkce.PristupPovolen(112)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
                 var respoonse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
@@ -815,27 +815,27 @@ namespace AlriDor.AS.WCF
         {
 
             List<String> permitions = new List<string>();
-            if (PravaAkce.PristupPovolen(364)  && this._isExtensionActive("VYVESKA"))
+            if (PravaAkce.PristupPovolen((int)Permissions.Vyveska)  && this._isExtensionActive("VYVESKA"))
                 permitions.Add("vyveska");
-            if (PravaAkce.PristupPovolen(366)  && this._isExtensionActive("ANKETY_VYVESKA"))
+            if (PravaAkce.PristupPovolen((int)Permissions.Anketa)  && this._isExtensionActive("ANKETY_VYVESKA"))
                 permitions.Add("ankety");
-            if (PravaAkce.PristupPovolen(112))
+            if (PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu))
                 permitions.Add("zastupy");
-            if (PravaAkce.PristupPovolen(182))
+            if (PravaAkce.PristupPovolen((int)Permissions.SluzebniCestyVytvoritWF))
                 permitions.Add("sluzebni_cesta_vytvorit_wf");
-            if (PravaAkce.PristupPovolen(361))
+            if (PravaAkce.PristupPovolen((int)Permissions.DovolenaWF))
                 permitions.Add("dovolena_wf");
-            if (PravaAkce.PristupPovolen(180))
+            if (PravaAkce.PristupPovolen((int)Permissions.NepritomnostWF))
                 permitions.Add("nepritomnost_wf");
-            if (PravaAkce.PristupPovolen(303))
+            if (PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
                 permitions.Add("zmena_uctu_wf");
-            if (PravaAkce.PristupPovolen(215))
+            if (PravaAkce.PristupPovolen((int)Permissions.ZmenaOsUdajuWF))
                 permitions.Add("osobni_udaje_wf");
-            if (PravaAkce.PristupPovolen(515))
+            if (PravaAkce.PristupPovolen((int)Permissions.Jubilea))
                 permitions.Add("jubilea");
-            if (PravaAkce.PristupPovolen(14) && this._isExtensionActive("DOCHAZKA_D4"))
+            if (PravaAkce.PristupPovolen((int)Permissions.DochTerminal) && this._isExtensionActive("DOCHAZKA_D4"))
                 permitions.Add("dochazka_terminal");
-            if (PravaAkce.PristupPovolen(16) && this._isExtensionActive("DOCHAZKA_D4"))
+            if (PravaAkce.PristupPovolen((int)Permissions.DochSumace) && this._isExtensionActive("DOCHAZKA_D4"))
                 permitions.Add("dochazka_sumace");
             
             if (permitions.Count == 0)
