@@ -77,12 +77,12 @@ namespace AlriDor.AS.WCF
 			json.Append("[");
 
 			// Field<decimal> throws if any row has a null OsCislo.
-			List<decimal> OsCistlaList = dt.AsEnumerable().Select(row => row.Field<decimal>("OsCislo")).ToList();
+			List<decimal> OsCislaList = dt.AsEnumerable().Select(row => row.Field<decimal>("OsCislo")).ToList();
 
-			if (OsCistlaList.Count > 0)
+			if (OsCislaList.Count > 0)
 			{
 				//kontakty
-				string filterOsCisla = WCFLib.KSWebAPI.JsonSearchCriteriaBuilder.Get(OsCistlaList, "OsCislo");
+				string filterOsCisla = WCFLib.KSWebAPI.JsonSearchCriteriaBuilder.Get(OsCislaList, "OsCislo");
 				// These Specifikace texts must match the literals used when the contacts are
 				// picked per employee. A value missing from either place means that contact is
 				// always empty.
@@ -286,16 +286,16 @@ namespace AlriDor.AS.WCF
 											   ZP_text = p.Field<String>("ZP_text")
 										   };
 				//send this clean data
-				 var grouppedUsersByLetter = usersByFirstLetter.OrderBy(x => x.Prijmeni.Substring(0, 1).ToUpper())
+				 var groupedUsersByLetter = usersByFirstLetter.OrderBy(x => x.Prijmeni.Substring(0, 1).ToUpper())
 									.GroupBy(x => x.Prijmeni.Substring(0, 1).ToUpper(), (letter, data) => new { letter, zamci = data.OrderBy(x => x.Prijmeni).ToList() }).ToList()
 									.OrderBy(x => x.letter);
 
 
-				List<Employees> employeelistContainter = new List<Employees>();
+				List<Employees> employeelistContainer = new List<Employees>();
 				// Groups use the upper-cased first character of Prijmeni. For example, "novak" and
 				// "Nemec" both go under "N" and are then sorted by full surname within the group.
 				// A null or empty surname throws here.
-				foreach (var usersInLetter in grouppedUsersByLetter)
+				foreach (var usersInLetter in groupedUsersByLetter)
 				{
 					Employees zamOfLetter = new Employees();
 					zamOfLetter.letter = usersInLetter.letter;
@@ -381,12 +381,12 @@ namespace AlriDor.AS.WCF
 
 						zamOfLetter.zamci.Add(temp);
 					}
-					employeelistContainter.Add(zamOfLetter);
+					employeelistContainer.Add(zamOfLetter);
 				}
 
 				// Data holds an already serialized JSON string. The whole response is serialized
 				// again, so the client gets the list as an escaped string inside the outer object.
-				api_Response.Data = new JavaScriptSerializer().Serialize(employeelistContainter);
+				api_Response.Data = new JavaScriptSerializer().Serialize(employeelistContainer);
 
 				api_Response.StatusCode = "200";
 			}

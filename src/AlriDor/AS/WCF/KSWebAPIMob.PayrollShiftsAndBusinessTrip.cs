@@ -478,10 +478,10 @@ namespace AlriDor.AS.WCF
       var vstup = new JavaScriptSerializer().Serialize(odata);
       parameters.JsonChangeData = vstup;
 
-      KSWebAPI_Response responeData = null;
+      KSWebAPI_Response responseData = null;
       try
       {
-        responeData = _ProcessRequest(parameters, KSDataAPI.OperationType.Insert, User);
+        responseData = _ProcessRequest(parameters, KSDataAPI.OperationType.Insert, User);
       }
       catch (Exception ex)
       {
@@ -490,7 +490,7 @@ namespace AlriDor.AS.WCF
       } // try
 
       OnOperationContractEnd();
-      return new JavaScriptSerializer().Serialize(responeData);
+      return new JavaScriptSerializer().Serialize(responseData);
     }
 
     public string GetPozadavekSluzcDruhyDopravyRequests()

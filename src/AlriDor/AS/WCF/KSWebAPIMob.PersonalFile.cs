@@ -462,10 +462,10 @@ namespace AlriDor.AS.WCF
 
             var ksdata = new KSData(APIType.WebAPI, "");
 
-            DataTable dt_promery=null;
+            DataTable dt_pomery=null;
             try
             {
-                dt_promery = GetPomery(verification, os_cislo, string.Empty);
+                dt_pomery = GetPomery(verification, os_cislo, string.Empty);
             }
             catch (Exception ex)
             {
@@ -475,10 +475,10 @@ namespace AlriDor.AS.WCF
 
             // Relations use the Microsoft date format, while the personal file uses ISO dates, so
             // clients must parse the two endpoints differently.
-            string json_promery = ksdata.GetJson(dt_promery, DateFormatHandling.MicrosoftDateFormat);
+            string json_pomery = ksdata.GetJson(dt_pomery, DateFormatHandling.MicrosoftDateFormat);
 
             var response = new KSWebAPI_Response();
-            response.Data = json_promery;
+            response.Data = json_pomery;
             response.StatusCode = "200";
             OnOperationContractEnd();
             return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(response);

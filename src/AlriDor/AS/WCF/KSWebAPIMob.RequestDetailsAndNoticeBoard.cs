@@ -160,7 +160,7 @@ namespace AlriDor.AS.WCF
 
             decimal zal = 0;
             decimal spotreba = 0;
-            decimal cislo_faremni_karty = 0;
+            decimal cislo_firemni_karty = 0;
             decimal out_ev_cislo = 0;
             decimal out_cislo1 = 0;
             decimal out_cislo2 = 0;
@@ -172,7 +172,7 @@ namespace AlriDor.AS.WCF
 
             try
             {
-                AlriDor.Sluzebky.SlcVozidla.NactiInfoOvozidle(spz, ref out_ev_cislo, ref out_typ_dopravy, ref out_nazev, ref spotreba, ref zal, ref cislo_faremni_karty, ref out_cely_nazev, ref out_cislo1, ref out_cislo2, ref out_cislo3, ref out_os_cislo, null);
+                AlriDor.Sluzebky.SlcVozidla.NactiInfoOvozidle(spz, ref out_ev_cislo, ref out_typ_dopravy, ref out_nazev, ref spotreba, ref zal, ref cislo_firemni_karty, ref out_cely_nazev, ref out_cislo1, ref out_cislo2, ref out_cislo3, ref out_os_cislo, null);
             }
             catch (Exception e)
             {
@@ -199,7 +199,7 @@ namespace AlriDor.AS.WCF
                 NazevSpz = out_nazev,
                 SpotrebaSpz = spotreba,
                 ZalBenzin = zal,
-                StavKartyPhm = cislo_faremni_karty,
+                StavKartyPhm = cislo_firemni_karty,
                 OsCislo = out_os_cislo,
                 MozneCerpatPhmZSoukVuz = sou_vuz
             };

@@ -241,9 +241,9 @@ namespace AlriDor.AS.WCF
             {
                 // A missing permission is answered with StatusCode "204" and a message, not an
                 // error. The HTTP status is not changed.
-                var respoonse = this._getMissingPermissionResponse();
+                var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(respoonse);
+                string responseStringFinal = serializerFinal.Serialize(permResponse);
 
                 return responseStringFinal;
             }
@@ -276,7 +276,7 @@ namespace AlriDor.AS.WCF
 
         /// <summary>
         /// Returns the caller's currently active deputy entry, together with the UI permission list
-        /// built by _getUIPermisions.
+        /// built by _getUIPermissions.
         /// </summary>
         public string GetAktivniZastupRequests()
         {
@@ -293,9 +293,9 @@ namespace AlriDor.AS.WCF
 
             if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
-                var respoonse = this._getMissingPermissionResponse();
+                var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(respoonse);
+                string responseStringFinal = serializerFinal.Serialize(permResponse);
 
                 return responseStringFinal;
             }
@@ -305,7 +305,7 @@ namespace AlriDor.AS.WCF
             try
             {
 
-                response.Data = Zastupy.GetAktivniZastup(osCislo, user, this.GetDataRequest, _getUIPermisions);
+                response.Data = Zastupy.GetAktivniZastup(osCislo, user, this.GetDataRequest, _getUIPermissions);
             }
             catch (Exception ex)
             {
@@ -351,9 +351,9 @@ namespace AlriDor.AS.WCF
 
             if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
-                var respoonse = this._getMissingPermissionResponse();
+                var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(respoonse);
+                string responseStringFinal = serializerFinal.Serialize(permResponse);
 
                 return responseStringFinal;
             }
@@ -410,9 +410,9 @@ namespace AlriDor.AS.WCF
 
             if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
-                var respoonse = this._getMissingPermissionResponse();
+                var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(respoonse);
+                string responseStringFinal = serializerFinal.Serialize(permResponse);
 
                 return responseStringFinal;
             }
@@ -577,7 +577,7 @@ namespace AlriDor.AS.WCF
                     }
                     else
                     {
-                        // A value of 0 means no one is being represented. _aktivniZastupOsCischlo
+                        // A value of 0 means no one is being represented. _aktivniZastupOsCislo
                         // uses the same convention.
                         Globals.Zastupovany = 0;
                         _nactiRole(Globals.User);
@@ -811,34 +811,34 @@ namespace AlriDor.AS.WCF
         /// Builds the JSON array of feature flags for the mobile UI, for example
         /// ["zastupy","dovolena_wf"]. Some flags also need the extension to be active.
         /// </summary>
-        private string _getUIPermisions()
+        private string _getUIPermissions()
         {
 
-            List<String> permitions = new List<string>();
+            List<String> permissions = new List<string>();
             if (PravaAkce.PristupPovolen((int)Permissions.Vyveska)  && this._isExtensionActive("VYVESKA"))
-                permitions.Add("vyveska");
+                permissions.Add("vyveska");
             if (PravaAkce.PristupPovolen((int)Permissions.Anketa)  && this._isExtensionActive("ANKETY_VYVESKA"))
-                permitions.Add("ankety");
+                permissions.Add("ankety");
             if (PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu))
-                permitions.Add("zastupy");
+                permissions.Add("zastupy");
             if (PravaAkce.PristupPovolen((int)Permissions.SluzebniCestyVytvoritWF))
-                permitions.Add("sluzebni_cesta_vytvorit_wf");
+                permissions.Add("sluzebni_cesta_vytvorit_wf");
             if (PravaAkce.PristupPovolen((int)Permissions.DovolenaWF))
-                permitions.Add("dovolena_wf");
+                permissions.Add("dovolena_wf");
             if (PravaAkce.PristupPovolen((int)Permissions.NepritomnostWF))
-                permitions.Add("nepritomnost_wf");
+                permissions.Add("nepritomnost_wf");
             if (PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
-                permitions.Add("zmena_uctu_wf");
+                permissions.Add("zmena_uctu_wf");
             if (PravaAkce.PristupPovolen((int)Permissions.ZmenaOsUdajuWF))
-                permitions.Add("osobni_udaje_wf");
+                permissions.Add("osobni_udaje_wf");
             if (PravaAkce.PristupPovolen((int)Permissions.Jubilea))
-                permitions.Add("jubilea");
+                permissions.Add("jubilea");
             if (PravaAkce.PristupPovolen((int)Permissions.DochTerminal) && this._isExtensionActive("DOCHAZKA_D4"))
-                permitions.Add("dochazka_terminal");
+                permissions.Add("dochazka_terminal");
             if (PravaAkce.PristupPovolen((int)Permissions.DochSumace) && this._isExtensionActive("DOCHAZKA_D4"))
-                permitions.Add("dochazka_sumace");
+                permissions.Add("dochazka_sumace");
             
-            if (permitions.Count == 0)
+            if (permissions.Count == 0)
             {
                 // An empty list still serializes as the JSON array "[]", never as null or an empty
                 // string.
@@ -846,7 +846,7 @@ namespace AlriDor.AS.WCF
             }
             else
             {
-                string json = Newtonsoft.Json.JsonConvert.SerializeObject(permitions);
+                string json = Newtonsoft.Json.JsonConvert.SerializeObject(permissions);
                 
                 return json ;
             }

@@ -644,7 +644,7 @@ namespace AlriDor.AS.WCF
 
             try
             {
-                string roles = _getUIPermisions();
+                string roles = _getUIPermissions();
                 string accessToken = tokenManager.RefreshAccessToken(refreshToken, user, roles);
 
                 msgJson.Add("access_token", accessToken);
@@ -779,7 +779,7 @@ namespace AlriDor.AS.WCF
                 return loginResponse;
             }
 
-            string roles = this._getUIPermisions();
+            string roles = this._getUIPermissions();
 
             TokenManager tm = new TokenManager();
             _loadExpirationToTokenManager(tm);
