@@ -35,7 +35,7 @@ namespace AlriDor.AS.WCF
 				// KSWebAPI_Response.
 				return ocs.ErrorText;
 			}
-			string nutu = ocs.User;
+			string user = ocs.User;
 
 			decimal reqos_cislo;
 			KSWebAPI_Parameters requestParams;
@@ -58,12 +58,12 @@ namespace AlriDor.AS.WCF
 			try {
 				// Every row of dt is one subordinate. The OsCislo values read from it drive all
 				// the filtered requests below.
-				dt = GetKmenoveUdaje(nutu, null, @"{ 'PodrizZam': 1, 'OsCislo': " + reqos_cislo.ToString() + "}".Replace("'", "\""));
+				dt = GetKmenoveUdaje(user, null, @"{ 'PodrizZam': 1, 'OsCislo': " + reqos_cislo.ToString() + "}".Replace("'", "\""));
 			} catch (Exception E) {
 				// The exception is turned into a response object and serialized.
 				// OnOperationContractEnd is not reached on this path, or on any other early
 				// return.
-				_rsp = _ProcessException(E, nutu);
+				_rsp = _ProcessException(E, user);
 				return new JavaScriptSerializer().Serialize(_rsp);
 			}
 
@@ -96,18 +96,18 @@ namespace AlriDor.AS.WCF
 				requestParams.JsonSearchCriteria = WCFLib.KSWebAPI.JsonSearchCriteriaBuilder.Get(new List<string> { filterOsCisla, filterSpecifikace });
 				DataTable dt1 = null;
 				try {
-					dt1 = GetDataRequest(requestParams, nutu);
+					dt1 = GetDataRequest(requestParams, user);
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 
 				//PracovniPomery
 				DataTable dt2 = null;
 				try {
-					dt2 = GetPomery(nutu, null, @"{ 'PodrizZam': 1, 'OsCislo': " + reqos_cislo.ToString() + "}".Replace("'", "\""));
+					dt2 = GetPomery(user, null, @"{ 'PodrizZam': 1, 'OsCislo': " + reqos_cislo.ToString() + "}".Replace("'", "\""));
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 				
@@ -121,9 +121,9 @@ namespace AlriDor.AS.WCF
 				requestParams.Items = "IdPracmist,NazPracmist";
 				requestParams.JsonSearchCriteria = WCFLib.KSWebAPI.JsonSearchCriteriaBuilder.Get(listPracMistCislo, "IdPracmist");
 				try {
-					GetDataRequest(requestParams, nutu);
+					GetDataRequest(requestParams, user);
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 
@@ -135,9 +135,9 @@ namespace AlriDor.AS.WCF
 				requestParams.JsonSearchCriteria = filterOsCisla;
 				DataTable jaz = null;
 				try {
-					jaz = GetDataRequest(requestParams, nutu);
+					jaz = GetDataRequest(requestParams, user);
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 
@@ -147,9 +147,9 @@ namespace AlriDor.AS.WCF
 				requestParams.Items = "Cislo,Vyznam";
 				DataTable stupnejaz = null;
 				try {
-					stupnejaz = GetDataRequest(requestParams, nutu);
+					stupnejaz = GetDataRequest(requestParams, user);
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 				// These columns are added after the fetch so the loop below can store the resolved
@@ -162,9 +162,9 @@ namespace AlriDor.AS.WCF
 				requestParams.Items = "Jazyk,Nazev";
 				DataTable jazyk = null;
 				try {
-					jazyk = GetDataRequest(requestParams, nutu);
+					jazyk = GetDataRequest(requestParams, user);
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 
@@ -197,9 +197,9 @@ namespace AlriDor.AS.WCF
 				requestParams.JsonSearchCriteria = filterOsCisla;
 				DataTable vzdelaniDT = null;
 				try {
-					vzdelaniDT = GetDataRequest(requestParams, nutu);
+					vzdelaniDT = GetDataRequest(requestParams, user);
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 				vzdelaniDT.Columns.Add("OborNazev", typeof(String));
@@ -219,9 +219,9 @@ namespace AlriDor.AS.WCF
 
 				DataTable oborDT = null;
 				try {
-					oborDT = GetDataRequest(requestParams, nutu);
+					oborDT = GetDataRequest(requestParams, user);
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 
@@ -232,9 +232,9 @@ namespace AlriDor.AS.WCF
 				requestParams.JsonSearchCriteria = WCFLib.KSWebAPI.JsonSearchCriteriaBuilder.Get(stupenlist, "Stupen");
 				DataTable stupenDT = null;
 				try {
-					stupenDT = GetDataRequest(requestParams, nutu);
+					stupenDT = GetDataRequest(requestParams, user);
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 
@@ -265,9 +265,9 @@ namespace AlriDor.AS.WCF
 				requestParams.JsonSearchCriteria = filterOsCisla;
 				DataTable poznamky = null;
 				try {
-					poznamky = GetDataRequest(requestParams, nutu);
+					poznamky = GetDataRequest(requestParams, user);
 				} catch (Exception E) {
-					_rsp = _ProcessException(E, nutu);
+					_rsp = _ProcessException(E, user);
 					return new JavaScriptSerializer().Serialize(_rsp);
 				}
 

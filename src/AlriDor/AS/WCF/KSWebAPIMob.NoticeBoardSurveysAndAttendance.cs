@@ -574,7 +574,7 @@ namespace AlriDor.AS.WCF
             {
 
                 // ziskání cisla platného poměru která jsou dány jako dotaz
-                short viscpo = 0;
+                short cisloPom = 0;
                 int kod = Convert.ToInt32(jsondata["Kod"]);
 
                 DateTime dtime = DateTime.Now;
@@ -593,12 +593,12 @@ namespace AlriDor.AS.WCF
                 if (Parametry.ParametrCti("PoPoměrech") == "a")
                 {
                     if (pomerydt.AsEnumerable().FirstOrDefault(r => r.Field<short>("CisloPom") == Convert.ToInt16(jsondata["CisloPom"])) != null)
-                        viscpo = Convert.ToInt16(jsondata["CisloPom"]);
+                        cisloPom = Convert.ToInt16(jsondata["CisloPom"]);
                 }
                 else
                 {
                     string Omez_Ruzne_Prac2, Omez_Ruzne_Proj2;
-                    Funkce.Prac_pom.Platny_Pomer(os_cislo.Value, dtime, out viscpo, out Omez_Ruzne_Prac2, out Omez_Ruzne_Proj2);
+                    Funkce.Prac_pom.Platny_Pomer(os_cislo.Value, dtime, out cisloPom, out Omez_Ruzne_Prac2, out Omez_Ruzne_Proj2);
                 }
             
                 KSWebAPI_Parameters par = new KSWebAPI_Parameters();
@@ -607,7 +607,7 @@ namespace AlriDor.AS.WCF
 
                 var data = new Dictionary<string, string>();
                 data.Add("OsCislo", os_cislo.ToString());
-                data.Add("CisloPom", viscpo.ToString());
+                data.Add("CisloPom", cisloPom.ToString());
                 data.Add("Kod", jsondata["Kod"]);
                 DateTime tt = dtime;
 
@@ -660,7 +660,7 @@ namespace AlriDor.AS.WCF
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
             }
-            DateTime asap = DateTime.Today;
+            DateTime datum = DateTime.Today;
             var result = new KSWebAPI_Response();
             try
             {
@@ -677,7 +677,7 @@ namespace AlriDor.AS.WCF
                     }
                 }
 
-                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.denniData(user, GetDataRequest, asap, os_cislo, cisloPom);
+                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.denniData(user, GetDataRequest, datum, os_cislo, cisloPom);
             }
             catch (Exception ex)
             {
@@ -714,7 +714,7 @@ namespace AlriDor.AS.WCF
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
             }
             DateTime today = DateTime.Today;
-            DateTime asap = WCFLib.KSWebAPI.MobileApp.Misc.parseObdobiString(obdobi);
+            DateTime datum = WCFLib.KSWebAPI.MobileApp.Misc.parseObdobiString(obdobi);
             var result = new KSWebAPI_Response();
             try
             {
@@ -723,7 +723,7 @@ namespace AlriDor.AS.WCF
                 Int16 cisloPom = (-1);
                 AlriDor.Funkce.Prac_pom.Platny_Pomer_Den(os_cislo, today, ref cisloPom);
 
-                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.mesicniData(user, GetDataRequest, asap, os_cislo, -1 );
+                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.mesicniData(user, GetDataRequest, datum, os_cislo, -1 );
             }
             catch (Exception ex)
             {

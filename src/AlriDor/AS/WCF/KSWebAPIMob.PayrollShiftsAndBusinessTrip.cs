@@ -32,17 +32,17 @@ namespace AlriDor.AS.WCF
       if (startStr.Error)
         return startStr.ErrorText;
       var User = startStr.User;
-      var oSItemsXmlData = new KSWebAPI_Parameters();
+      var parameters = new KSWebAPI_Parameters();
       decimal os_cislo;
-      oSItemsXmlData.ItemGroup = "VyplListky";
-      oSItemsXmlData.Items = "OsCislo,Obdobi";
+      parameters.ItemGroup = "VyplListky";
+      parameters.Items = "OsCislo,Obdobi";
       var dt = DateTime.Now.Date.AddMonths(-24);
       os_cislo = startStr.Os_cislo.Value;
-      oSItemsXmlData.JsonSearchCriteria = "[{ \"Item\": \"OsCislo\", \"Operator\": \"=\", \"Value\": " + os_cislo.ToString() + " },\"and\", {\"Item\":\"Obdobi\", \"Operator\": \">=\", \"Value\": \"" + dt.ToString("yyyy-MM-dd") + "\"} ]";
+      parameters.JsonSearchCriteria = "[{ \"Item\": \"OsCislo\", \"Operator\": \"=\", \"Value\": " + os_cislo.ToString() + " },\"and\", {\"Item\":\"Obdobi\", \"Operator\": \">=\", \"Value\": \"" + dt.ToString("yyyy-MM-dd") + "\"} ]";
       DataTable tbl_output_vyplatnilistky_list = null;
       try
       {
-        tbl_output_vyplatnilistky_list = GetDataRequest(oSItemsXmlData, User);
+        tbl_output_vyplatnilistky_list = GetDataRequest(parameters, User);
       }
       catch (Exception ex)
       {
@@ -50,14 +50,14 @@ namespace AlriDor.AS.WCF
         return new JavaScriptSerializer().Serialize(_exerp_vyp);
       } // try
 
-      oSItemsXmlData = new KSWebAPI_Parameters();
-      oSItemsXmlData.ItemGroup = "KumulacePoVyuctovani";
-      oSItemsXmlData.Items = "OsCislo,Datum,Hruba,Cista";
-      oSItemsXmlData.JsonSearchCriteria = "[{ \"Item\": \"OsCislo\", \"Operator\": \"=\", \"Value\": " + os_cislo.ToString() + " },\"and\", {\"Item\":\"Datum\", \"Operator\": \">=\", \"Value\": \"" + dt.ToString("yyyy-MM-dd") + "\"} ]";
+      parameters = new KSWebAPI_Parameters();
+      parameters.ItemGroup = "KumulacePoVyuctovani";
+      parameters.Items = "OsCislo,Datum,Hruba,Cista";
+      parameters.JsonSearchCriteria = "[{ \"Item\": \"OsCislo\", \"Operator\": \"=\", \"Value\": " + os_cislo.ToString() + " },\"and\", {\"Item\":\"Datum\", \"Operator\": \">=\", \"Value\": \"" + dt.ToString("yyyy-MM-dd") + "\"} ]";
       DataTable tbl_output_kumulace_po_vyuctovani = null;
       try
       {
-        tbl_output_kumulace_po_vyuctovani = GetDataRequest(oSItemsXmlData, User);
+        tbl_output_kumulace_po_vyuctovani = GetDataRequest(parameters, User);
       }
       catch (Exception ex)
       {
@@ -71,10 +71,10 @@ namespace AlriDor.AS.WCF
       for (int i = 0; i < tbl_output_kumulace_po_vyuctovani.Rows.Count; i++)
         dt_kumulace_po_vyuctovani_konverze.ImportRow(tbl_output_kumulace_po_vyuctovani.Rows[i]);
 
-      var list__ = tbl_output_vyplatnilistky_list.AsEnumerable().Select(p => new { Obdobi = p.Field<DateTime>("Obdobi"), Rok = p.Field<DateTime>("Obdobi").Year, Mesic = p.Field<DateTime>("Obdobi").ToString("MMMM"), Brutto = dt_kumulace_po_vyuctovani_konverze.AsEnumerable().Where(aa => aa.Field<Decimal>("OsCislo") == os_cislo && aa.Field<DateTime>("Datum") == p.Field<DateTime>("Obdobi")).Select(aaa => aaa.Field<Decimal?>("Hruba")).DefaultIfEmpty(default(decimal)).FirstOrDefault(), Netto = dt_kumulace_po_vyuctovani_konverze.AsEnumerable().Where(aa => aa.Field<Decimal>("OsCislo") == os_cislo && aa.Field<DateTime>("Datum") == p.Field<DateTime>("Obdobi")).Select(aaa => aaa.Field<Decimal?>("Cista")).DefaultIfEmpty(default(decimal)).FirstOrDefault() }).GroupBy((x) => x.Obdobi.Year).Select(listky2 => new { Rok = (int)listky2.Key, Listky = listky2.OrderByDescending(x => x.Obdobi).ToList() }).OrderByDescending(x => x.Rok);
+      var listkyPoRocich = tbl_output_vyplatnilistky_list.AsEnumerable().Select(p => new { Obdobi = p.Field<DateTime>("Obdobi"), Rok = p.Field<DateTime>("Obdobi").Year, Mesic = p.Field<DateTime>("Obdobi").ToString("MMMM"), Brutto = dt_kumulace_po_vyuctovani_konverze.AsEnumerable().Where(aa => aa.Field<Decimal>("OsCislo") == os_cislo && aa.Field<DateTime>("Datum") == p.Field<DateTime>("Obdobi")).Select(aaa => aaa.Field<Decimal?>("Hruba")).DefaultIfEmpty(default(decimal)).FirstOrDefault(), Netto = dt_kumulace_po_vyuctovani_konverze.AsEnumerable().Where(aa => aa.Field<Decimal>("OsCislo") == os_cislo && aa.Field<DateTime>("Datum") == p.Field<DateTime>("Obdobi")).Select(aaa => aaa.Field<Decimal?>("Cista")).DefaultIfEmpty(default(decimal)).FirstOrDefault() }).GroupBy((x) => x.Obdobi.Year).Select(listky2 => new { Rok = (int)listky2.Key, Listky = listky2.OrderByDescending(x => x.Obdobi).ToList() }).OrderByDescending(x => x.Rok);
 
       var oJS = new KSWebAPI_Response();
-      oJS.Data = new JavaScriptSerializer().Serialize(list__);
+      oJS.Data = new JavaScriptSerializer().Serialize(listkyPoRocich);
       oJS.StatusCode = "200";
       OnOperationContractEnd();
       return new JavaScriptSerializer().Serialize(oJS);
@@ -89,16 +89,16 @@ namespace AlriDor.AS.WCF
       if (startStr.Error)
         return startStr.ErrorText;
       var User = startStr.User;
-      DataTable output_vyplatnilistky_rup;
+      DataTable output_rozvrhy_smen;
       var osItem = new KSWebAPI_Parameters();
       osItem.ItemGroup = "RozvrhySmen";
       osItem.Items = "OsCislo,CisloPom, Datum, Delka, Svatek, Zacatek";
       osItem.JsonSearchCriteria = "[{ \"Item\": \"OsCislo\", \"Operator\": \"=\", \"Value\": " + oscislo.ToString() + " },\"and\", {\"Item\":\"CisloPom\", \"Operator\": \"=\", \"Value\": \"" + cislopom.ToString() + "\"} ]";
       osItem.JsonOptions = "{ \"DatumOd\": \"" + datumod.ToString("yyyy-MM-dd 000000") + "\" ,\"DatumDo\": \"" + datumdo.ToString("yyyy-MM-dd 000000") + "\"} ";
-      output_vyplatnilistky_rup = null;
+      output_rozvrhy_smen = null;
       try
       {
-        output_vyplatnilistky_rup = GetDataRequest(osItem, User);
+        output_rozvrhy_smen = GetDataRequest(osItem, User);
       }
       catch (Exception ex)
       {
@@ -108,9 +108,9 @@ namespace AlriDor.AS.WCF
 
       var vlastnosti = new StringBuilder();
       var events = new StringBuilder();
-      for (var i = 0; i < output_vyplatnilistky_rup.Rows.Count; i++)
+      for (var i = 0; i < output_rozvrhy_smen.Rows.Count; i++)
       {
-        var dr = output_vyplatnilistky_rup.Rows[i];
+        var dr = output_rozvrhy_smen.Rows[i];
         var datum = Convert.ToDateTime(dr["Datum"]);
         var delka = dr["Delka"].SafeDecimal(0);
 
@@ -129,7 +129,7 @@ namespace AlriDor.AS.WCF
         vlastnosti.Append(",\"end\":\"" + end_ + "\"");
 
         events.Append("{" + vlastnosti.ToString() + "}");
-        if (i + 1 < output_vyplatnilistky_rup.Rows.Count)
+        if (i + 1 < output_rozvrhy_smen.Rows.Count)
           events.Append(",");
       }
       string rData = "[" + events.ToString() + "]";
@@ -267,10 +267,10 @@ namespace AlriDor.AS.WCF
       param.ItemGroup = "SluzCestyCiselnikStravovaniZahranicni";
       param.Items = "Zeme,ZemeDisplay";
 
-      DataTable output_vyplatnilistky_vyp_list = null;
+      DataTable output_zeme_stravovani = null;
       try
       {
-        output_vyplatnilistky_vyp_list = GetDataRequest(param, token);
+        output_zeme_stravovani = GetDataRequest(param, token);
       }
       catch (Exception ex)
       {
@@ -280,7 +280,7 @@ namespace AlriDor.AS.WCF
 
       var oJS = new KSWebAPI_Response();
       var o = new KSData(APIType.WebAPI, "");
-      oJS.Data = o.GetJson(output_vyplatnilistky_vyp_list, Newtonsoft.Json.DateFormatHandling.MicrosoftDateFormat);
+      oJS.Data = o.GetJson(output_zeme_stravovani, Newtonsoft.Json.DateFormatHandling.MicrosoftDateFormat);
       oJS.StatusCode = "200";
 
       OnOperationContractEnd();

@@ -928,7 +928,7 @@ namespace AlriDor.AS.WCF
         #endregion helper
 
         //zaokrouhli hodnotu na 2 desetinna mista a omezi ji na nejvyse 999.99
-        internal static decimal? dn(decimal? value)
+        internal static decimal? zaokrouhliAOmez(decimal? value)
         {
             if (value == null)
             {
