@@ -234,24 +234,24 @@ namespace AlriDor.AS.WCF {
 
 
             //projedu dt a pokud ho mam v dt2 pak priradim hodnoty
-                foreach (var row in dt.Rows)
+                foreach (DataRow row in dt.Rows)
                 {
                     DataRow hodnoty = null;
 
-                    foreach (var row2 in dt2.Rows)
+                    foreach (DataRow row2 in dt2.Rows)
                     {
                         // IdPoz is compared as Int32 on both sides because the two item groups
                         // need not return the same numeric type.
-                        if (Convert.ToInt32(((DataRow)row)["IdPoz"]) == Convert.ToInt32(((DataRow)row2)["IdPoz"]))
+                        if (Convert.ToInt32(row["IdPoz"]) == Convert.ToInt32(row2["IdPoz"]))
                         {
-                           hodnoty = (DataRow)row2;
+                           hodnoty = row2;
                            break;
                         }
                     }
                     if (hodnoty != null)
                     {
-                        ((DataRow)row)["SysStav"] = ((DataRow)hodnoty)["SysStav"];
-                        ((DataRow)row)["Storno"] = ((DataRow)hodnoty)["Storno"];
+                        row["SysStav"] = hodnoty["SysStav"];
+                        row["Storno"] = hodnoty["Storno"];
                     }
                 }
           

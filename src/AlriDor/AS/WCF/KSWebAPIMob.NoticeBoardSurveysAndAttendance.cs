@@ -132,7 +132,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User;
             decimal? os_cislo = opstart.Os_cislo;
 
-            if (Globals.Zastupovany != (decimal)0)
+            if (Globals.Zastupovany != 0)
             {
                 KSWebAPI_Response result3 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result3);
@@ -201,7 +201,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User;
             decimal? os_cislo = opstart.Os_cislo;
 
-            if (Globals.Zastupovany != (decimal)0)
+            if (Globals.Zastupovany != 0)
             {
                 KSWebAPI_Response result3 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result3);
@@ -398,7 +398,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen((int)Permissions.Anketa) || Globals.Zastupovany != (decimal)0)
+                || !PravaAkce.PristupPovolen((int)Permissions.Anketa) || Globals.Zastupovany != 0)
             {
                 KSWebAPI_Response result2 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result2);

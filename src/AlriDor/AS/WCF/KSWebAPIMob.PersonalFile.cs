@@ -117,7 +117,7 @@ namespace AlriDor.AS.WCF
                 }
                 // FirstOrDefault yields null when the workplace number has no catalogue entry, and
                 // povFunkce is then serialized as null.
-                povFunkce = dtPraMisto.AsEnumerable().Where(aa => aa.Field<string>("CisPracmist") == pracMistoCislo).Select((Func<DataRow, string>)(aa => aa.Field<string>("NazPracmist"))).FirstOrDefault<string>();
+                povFunkce = dtPraMisto.AsEnumerable().Where(aa => aa.Field<string>("CisPracmist") == pracMistoCislo).Select(aa => aa.Field<string>("NazPracmist")).FirstOrDefault();
                 short cislopom = Convert.ToInt16(dtPomer.Rows[0]["CisloPom"]);
                 parameters = new KSWebAPI_Parameters();
                 parameters.ItemGroup = "Dovolena";
