@@ -609,9 +609,8 @@ namespace AlriDor.AS.WCF
                 data.Add("OsCislo", os_cislo.ToString());
                 data.Add("CisloPom", cisloPom.ToString());
                 data.Add("Kod", jsondata["Kod"]);
-                DateTime tt = dtime;
 
-                data.Add("Cas", tt.ToString("yyyy-MM-dd HHmmss"));
+                data.Add("Cas", dtime.ToString("yyyy-MM-dd HHmmss"));
                 data.Add("NazevZarizeni", "MobiApp");
                     var jsonString = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(data);
 

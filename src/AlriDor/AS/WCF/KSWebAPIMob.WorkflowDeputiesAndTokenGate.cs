@@ -79,9 +79,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             WorkflowStavy workflow = new WorkflowStavy();
@@ -114,9 +113,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         /// <summary>
@@ -149,9 +147,8 @@ namespace AlriDor.AS.WCF
                 KSWebAPI_Response response = _getGeneralErrorResponse("Požadavek neexistuje, nebo k němu nemá přihlášený uživatel přístup");
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string responseString = serializer.Serialize(response);
 
-                return responseString;
+                return serializer.Serialize(response);
             }
             if (pozadavekExpiroval == true)
             {
@@ -172,9 +169,8 @@ namespace AlriDor.AS.WCF
                 response.Data = ks.GetJson(new ExpiraceError { referencniDatum = expiraceIdPoz.ReferencniDatum.Value, platnostDo = expiraceIdPoz.PlatnostDo.Value, obdobiPopisek = expiraceIdPoz.PlatnostDoSpec == ExpiraceDatumSpec.KONECNE_DATUM ? "datum" : "obdobi" }, DateFormatHandling.MicrosoftDateFormat);
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string responseString = serializer.Serialize(response);
 
-                return responseString;
+                return serializer.Serialize(response);
             }
 
             var pars = new KSWebAPI_Parameters();
@@ -204,9 +200,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response3 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response3);
 
-                return responseString2;
+                return serializer2.Serialize(response3);
             }
 
             response2.StatusCode = "200";
@@ -214,9 +209,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializerfinal = new JavaScriptSerializer();
-            string responseStringFinal = serializerfinal.Serialize(response2);
 
-            return responseStringFinal;
+            return serializerfinal.Serialize(response2);
         }
 
         /// <summary>
@@ -243,9 +237,8 @@ namespace AlriDor.AS.WCF
                 // error. The HTTP status is not changed.
                 var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(permResponse);
 
-                return responseStringFinal;
+                return serializerFinal.Serialize(permResponse);
             }
 
             var response = new KSWebAPI_Response();
@@ -259,9 +252,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             response.StatusCode = "200";
@@ -269,9 +261,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         /// <summary>
@@ -295,9 +286,8 @@ namespace AlriDor.AS.WCF
             {
                 var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(permResponse);
 
-                return responseStringFinal;
+                return serializerFinal.Serialize(permResponse);
             }
 
             var response = new KSWebAPI_Response();
@@ -311,9 +301,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             response.StatusCode = "200";
@@ -321,9 +310,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         /// <summary>
@@ -353,9 +341,8 @@ namespace AlriDor.AS.WCF
             {
                 var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(permResponse);
 
-                return responseStringFinal;
+                return serializerFinal.Serialize(permResponse);
             }
 
             KSWebAPI_Response response;
@@ -367,9 +354,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             // A null result from zapnoutZastup means the switch was refused. It is reported
@@ -379,9 +365,8 @@ namespace AlriDor.AS.WCF
                 var respo = this._ProcessException(new Exception("Zástup nelze zapnout"), user);
 
                 JavaScriptSerializer serializerRespo = new JavaScriptSerializer();
-                string responseStringRespo = serializerRespo.Serialize(respo);
 
-                return responseStringRespo;
+                return serializerRespo.Serialize(respo);
             }
 
             // Session state is switched only after the database change succeeds, so the session
@@ -392,9 +377,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         public string ZastupyVypnutiRequest()
@@ -412,9 +396,8 @@ namespace AlriDor.AS.WCF
             {
                 var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(permResponse);
 
-                return responseStringFinal;
+                return serializerFinal.Serialize(permResponse);
             }
 
             KSWebAPI_Response response;
@@ -426,9 +409,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             if (response == null)
@@ -436,9 +418,8 @@ namespace AlriDor.AS.WCF
                 var respo = this._ProcessException(new Exception("Zástup nelze vypnout"), user);
 
                 JavaScriptSerializer serializerRespo = new JavaScriptSerializer();
-                string responseStringRespo = serializerRespo.Serialize(respo);
 
-                return responseStringRespo;
+                return serializerRespo.Serialize(respo);
             }
 
             // The session is reset only if, after the update, no active deputy is found at all
@@ -449,9 +430,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         // Use this to add custom onEnd processing. Will be called after all service method have been processed.
@@ -846,9 +826,8 @@ namespace AlriDor.AS.WCF
             }
             else
             {
-                string json = Newtonsoft.Json.JsonConvert.SerializeObject(permissions);
                 
-                return json ;
+                return Newtonsoft.Json.JsonConvert.SerializeObject(permissions);
             }
 
         }
