@@ -916,11 +916,9 @@ namespace AlriDor.AS.WCF
 
             value = decimal.Round(value.Value, 2, MidpointRounding.AwayFromZero);
 
-            // The decimal(99999, 0, 0, false, 2) constructor means 99999 scaled by 10^2, which is
-            // 999.99.
-            if (value > new decimal(99999, 0, 0, false, 2))
+            if (value > 999.99m)
             {
-                return new decimal(99999, 0, 0, false, 2);
+                return 999.99m;
             }
 
             return value;
