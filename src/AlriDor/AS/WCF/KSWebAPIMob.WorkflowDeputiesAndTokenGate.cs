@@ -79,9 +79,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             WorkflowStavy workflow = new WorkflowStavy();
@@ -114,9 +113,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         /// <summary>
@@ -149,9 +147,8 @@ namespace AlriDor.AS.WCF
                 KSWebAPI_Response response = _getGeneralErrorResponse("Požadavek neexistuje, nebo k němu nemá přihlášený uživatel přístup");
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string responseString = serializer.Serialize(response);
 
-                return responseString;
+                return serializer.Serialize(response);
             }
             if (pozadavekExpiroval == true)
             {
@@ -172,9 +169,8 @@ namespace AlriDor.AS.WCF
                 response.Data = ks.GetJson(new ExpiraceError { referencniDatum = expiraceIdPoz.ReferencniDatum.Value, platnostDo = expiraceIdPoz.PlatnostDo.Value, obdobiPopisek = expiraceIdPoz.PlatnostDoSpec == ExpiraceDatumSpec.KONECNE_DATUM ? "datum" : "obdobi" }, DateFormatHandling.MicrosoftDateFormat);
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string responseString = serializer.Serialize(response);
 
-                return responseString;
+                return serializer.Serialize(response);
             }
 
             var pars = new KSWebAPI_Parameters();
@@ -204,9 +200,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response3 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response3);
 
-                return responseString2;
+                return serializer2.Serialize(response3);
             }
 
             response2.StatusCode = "200";
@@ -214,9 +209,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializerfinal = new JavaScriptSerializer();
-            string responseStringFinal = serializerfinal.Serialize(response2);
 
-            return responseStringFinal;
+            return serializerfinal.Serialize(response2);
         }
 
         /// <summary>
@@ -237,15 +231,14 @@ namespace AlriDor.AS.WCF
 
             string cas = DateTime.Now.ToString("yyyy-MM-dd HHmmss");
 
-            if (!PravaAkce.PristupPovolen(112)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
                 // A missing permission is answered with StatusCode "204" and a message, not an
                 // error. The HTTP status is not changed.
-                var respoonse = this._getMissingPermissionResponse();
+                var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(respoonse);
 
-                return responseStringFinal;
+                return serializerFinal.Serialize(permResponse);
             }
 
             var response = new KSWebAPI_Response();
@@ -259,9 +252,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             response.StatusCode = "200";
@@ -269,14 +261,13 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         /// <summary>
         /// Returns the caller's currently active deputy entry, together with the UI permission list
-        /// built by _getUIPermisions.
+        /// built by _getUIPermissions.
         /// </summary>
         public string GetAktivniZastupRequests()
         {
@@ -291,13 +282,12 @@ namespace AlriDor.AS.WCF
 
             string cas = DateTime.Now.ToString("yyyy-MM-dd HHmmss");
 
-            if (!PravaAkce.PristupPovolen(112)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
-                var respoonse = this._getMissingPermissionResponse();
+                var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(respoonse);
 
-                return responseStringFinal;
+                return serializerFinal.Serialize(permResponse);
             }
 
             var response = new KSWebAPI_Response();
@@ -305,15 +295,14 @@ namespace AlriDor.AS.WCF
             try
             {
 
-                response.Data = Zastupy.GetAktivniZastup(osCislo, user, this.GetDataRequest, _getUIPermisions);
+                response.Data = Zastupy.GetAktivniZastup(osCislo, user, this.GetDataRequest, _getUIPermissions);
             }
             catch (Exception ex)
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             response.StatusCode = "200";
@@ -321,9 +310,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         /// <summary>
@@ -349,13 +337,12 @@ namespace AlriDor.AS.WCF
             decimal osCislo = opconStart.Os_cislo.Value;
 
 
-            if (!PravaAkce.PristupPovolen(112)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
-                var respoonse = this._getMissingPermissionResponse();
+                var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(respoonse);
 
-                return responseStringFinal;
+                return serializerFinal.Serialize(permResponse);
             }
 
             KSWebAPI_Response response;
@@ -367,9 +354,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             // A null result from zapnoutZastup means the switch was refused. It is reported
@@ -379,9 +365,8 @@ namespace AlriDor.AS.WCF
                 var respo = this._ProcessException(new Exception("Zástup nelze zapnout"), user);
 
                 JavaScriptSerializer serializerRespo = new JavaScriptSerializer();
-                string responseStringRespo = serializerRespo.Serialize(respo);
 
-                return responseStringRespo;
+                return serializerRespo.Serialize(respo);
             }
 
             // Session state is switched only after the database change succeeds, so the session
@@ -392,9 +377,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         public string ZastupyVypnutiRequest()
@@ -408,13 +392,12 @@ namespace AlriDor.AS.WCF
             decimal osCislo = opconStart.Os_cislo.Value;
 
 
-            if (!PravaAkce.PristupPovolen(112)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu)) //112 - je definována  příslušná role pro přístup na na osoby, které mohu zastupovat 
             {
-                var respoonse = this._getMissingPermissionResponse();
+                var permResponse = this._getMissingPermissionResponse();
                 JavaScriptSerializer serializerFinal = new JavaScriptSerializer();
-                string responseStringFinal = serializerFinal.Serialize(respoonse);
 
-                return responseStringFinal;
+                return serializerFinal.Serialize(permResponse);
             }
 
             KSWebAPI_Response response;
@@ -426,9 +409,8 @@ namespace AlriDor.AS.WCF
             {
                 KSWebAPI_Response response2 = this._ProcessException(ex, user);
                 JavaScriptSerializer serializer2 = new JavaScriptSerializer();
-                string responseString2 = serializer2.Serialize(response2);
 
-                return responseString2;
+                return serializer2.Serialize(response2);
             }
 
             if (response == null)
@@ -436,9 +418,8 @@ namespace AlriDor.AS.WCF
                 var respo = this._ProcessException(new Exception("Zástup nelze vypnout"), user);
 
                 JavaScriptSerializer serializerRespo = new JavaScriptSerializer();
-                string responseStringRespo = serializerRespo.Serialize(respo);
 
-                return responseStringRespo;
+                return serializerRespo.Serialize(respo);
             }
 
             // The session is reset only if, after the update, no active deputy is found at all
@@ -449,9 +430,8 @@ namespace AlriDor.AS.WCF
             OnOperationContractEnd();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string responseString = serializer.Serialize(response);
 
-            return responseString;
+            return serializer.Serialize(response);
         }
 
         // Use this to add custom onEnd processing. Will be called after all service method have been processed.
@@ -577,7 +557,7 @@ namespace AlriDor.AS.WCF
                     }
                     else
                     {
-                        // A value of 0 means no one is being represented. _aktivniZastupOsCischlo
+                        // A value of 0 means no one is being represented. _aktivniZastupOsCislo
                         // uses the same convention.
                         Globals.Zastupovany = 0;
                         _nactiRole(Globals.User);
@@ -811,34 +791,34 @@ namespace AlriDor.AS.WCF
         /// Builds the JSON array of feature flags for the mobile UI, for example
         /// ["zastupy","dovolena_wf"]. Some flags also need the extension to be active.
         /// </summary>
-        private string _getUIPermisions()
+        private string _getUIPermissions()
         {
 
-            List<String> permitions = new List<string>();
-            if (PravaAkce.PristupPovolen(364)  && this._isExtensionActive("VYVESKA"))
-                permitions.Add("vyveska");
-            if (PravaAkce.PristupPovolen(366)  && this._isExtensionActive("ANKETY_VYVESKA"))
-                permitions.Add("ankety");
-            if (PravaAkce.PristupPovolen(112))
-                permitions.Add("zastupy");
-            if (PravaAkce.PristupPovolen(182))
-                permitions.Add("sluzebni_cesta_vytvorit_wf");
-            if (PravaAkce.PristupPovolen(361))
-                permitions.Add("dovolena_wf");
-            if (PravaAkce.PristupPovolen(180))
-                permitions.Add("nepritomnost_wf");
-            if (PravaAkce.PristupPovolen(303))
-                permitions.Add("zmena_uctu_wf");
-            if (PravaAkce.PristupPovolen(215))
-                permitions.Add("osobni_udaje_wf");
-            if (PravaAkce.PristupPovolen(515))
-                permitions.Add("jubilea");
-            if (PravaAkce.PristupPovolen(14) && this._isExtensionActive("DOCHAZKA_D4"))
-                permitions.Add("dochazka_terminal");
-            if (PravaAkce.PristupPovolen(16) && this._isExtensionActive("DOCHAZKA_D4"))
-                permitions.Add("dochazka_sumace");
+            List<String> permissions = new List<string>();
+            if (PravaAkce.PristupPovolen((int)Permissions.Vyveska)  && this._isExtensionActive("VYVESKA"))
+                permissions.Add("vyveska");
+            if (PravaAkce.PristupPovolen((int)Permissions.Anketa)  && this._isExtensionActive("ANKETY_VYVESKA"))
+                permissions.Add("ankety");
+            if (PravaAkce.PristupPovolen((int)Permissions.ZapnutiZastupu))
+                permissions.Add("zastupy");
+            if (PravaAkce.PristupPovolen((int)Permissions.SluzebniCestyVytvoritWF))
+                permissions.Add("sluzebni_cesta_vytvorit_wf");
+            if (PravaAkce.PristupPovolen((int)Permissions.DovolenaWF))
+                permissions.Add("dovolena_wf");
+            if (PravaAkce.PristupPovolen((int)Permissions.NepritomnostWF))
+                permissions.Add("nepritomnost_wf");
+            if (PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
+                permissions.Add("zmena_uctu_wf");
+            if (PravaAkce.PristupPovolen((int)Permissions.ZmenaOsUdajuWF))
+                permissions.Add("osobni_udaje_wf");
+            if (PravaAkce.PristupPovolen((int)Permissions.Jubilea))
+                permissions.Add("jubilea");
+            if (PravaAkce.PristupPovolen((int)Permissions.DochTerminal) && this._isExtensionActive("DOCHAZKA_D4"))
+                permissions.Add("dochazka_terminal");
+            if (PravaAkce.PristupPovolen((int)Permissions.DochSumace) && this._isExtensionActive("DOCHAZKA_D4"))
+                permissions.Add("dochazka_sumace");
             
-            if (permitions.Count == 0)
+            if (permissions.Count == 0)
             {
                 // An empty list still serializes as the JSON array "[]", never as null or an empty
                 // string.
@@ -846,9 +826,8 @@ namespace AlriDor.AS.WCF
             }
             else
             {
-                string json = Newtonsoft.Json.JsonConvert.SerializeObject(permitions);
                 
-                return json ;
+                return Newtonsoft.Json.JsonConvert.SerializeObject(permissions);
             }
 
         }
@@ -928,7 +907,7 @@ namespace AlriDor.AS.WCF
         #endregion helper
 
         //zaokrouhli hodnotu na 2 desetinna mista a omezi ji na nejvyse 999.99
-        internal static decimal? dn(decimal? value)
+        internal static decimal? zaokrouhliAOmez(decimal? value)
         {
             if (value == null)
             {
@@ -937,11 +916,9 @@ namespace AlriDor.AS.WCF
 
             value = decimal.Round(value.Value, 2, MidpointRounding.AwayFromZero);
 
-            // The decimal(99999, 0, 0, false, 2) constructor means 99999 scaled by 10^2, which is
-            // 999.99.
-            if (value > new decimal(99999, 0, 0, false, 2))
+            if (value > 999.99m)
             {
-                return new decimal(99999, 0, 0, false, 2);
+                return 999.99m;
             }
 
             return value;

@@ -234,24 +234,24 @@ namespace AlriDor.AS.WCF {
 
 
             //projedu dt a pokud ho mam v dt2 pak priradim hodnoty
-                foreach (var row in dt.Rows)
+                foreach (DataRow row in dt.Rows)
                 {
                     DataRow hodnoty = null;
 
-                    foreach (var row2 in dt2.Rows)
+                    foreach (DataRow row2 in dt2.Rows)
                     {
                         // IdPoz is compared as Int32 on both sides because the two item groups
                         // need not return the same numeric type.
-                        if (Convert.ToInt32(((DataRow)row)["IdPoz"]) == Convert.ToInt32(((DataRow)row2)["IdPoz"]))
+                        if (Convert.ToInt32(row["IdPoz"]) == Convert.ToInt32(row2["IdPoz"]))
                         {
-                           hodnoty = (DataRow)row2;
+                           hodnoty = row2;
                            break;
                         }
                     }
                     if (hodnoty != null)
                     {
-                        ((DataRow)row)["SysStav"] = ((DataRow)hodnoty)["SysStav"];
-                        ((DataRow)row)["Storno"] = ((DataRow)hodnoty)["Storno"];
+                        row["SysStav"] = hodnoty["SysStav"];
+                        row["Storno"] = hodnoty["Storno"];
                     }
                 }
           
@@ -549,7 +549,7 @@ namespace AlriDor.AS.WCF {
             #region "Pristupova prava"
 
             // Action right 303 guards every bank-account operation in this file.
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
            {
                KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                return new JavaScriptSerializer().Serialize(respNoPrav);
@@ -636,7 +636,7 @@ namespace AlriDor.AS.WCF {
 
             #region "Pristupova prava"
 
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
             {
                 KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                 return new JavaScriptSerializer().Serialize(respNoPrav);
@@ -696,7 +696,7 @@ namespace AlriDor.AS.WCF {
 
             #region "Pristupova prava"
 
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
             {
                 KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                 return new JavaScriptSerializer().Serialize(respNoPrav);
@@ -752,7 +752,7 @@ namespace AlriDor.AS.WCF {
 
             #region "Pristupova prava"
 
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
             {
                 KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                 return new JavaScriptSerializer().Serialize(respNoPrav);
@@ -797,7 +797,7 @@ namespace AlriDor.AS.WCF {
 
             #region "Pristupova prava"
 
-            if (!PravaAkce.PristupPovolen(303))
+            if (!PravaAkce.PristupPovolen((int)Permissions.ZmenaUctuWf))
             {
                 KSWebAPI_Response respNoPrav = this._getMissingPermissionResponse();
                 return new JavaScriptSerializer().Serialize(respNoPrav);

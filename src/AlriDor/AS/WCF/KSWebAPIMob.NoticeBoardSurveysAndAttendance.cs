@@ -45,7 +45,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("VYVESKA")
-                || !PravaAkce.PristupPovolen(364))
+                || !PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -87,7 +87,7 @@ namespace AlriDor.AS.WCF
 
 
             if (!_isExtensionActive("VYVESKA")
-                || !PravaAkce.PristupPovolen(364))
+                || !PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -132,14 +132,14 @@ namespace AlriDor.AS.WCF
             string user = opstart.User;
             decimal? os_cislo = opstart.Os_cislo;
 
-            if (Globals.Zastupovany != (decimal)0)
+            if (Globals.Zastupovany != 0)
             {
                 KSWebAPI_Response result3 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result3);
             }
 
             if (!_isExtensionActive("VYVESKA")
-                || !PravaAkce.PristupPovolen(364))
+                || !PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response result2 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result2);
@@ -201,14 +201,14 @@ namespace AlriDor.AS.WCF
             string user = opstart.User;
             decimal? os_cislo = opstart.Os_cislo;
 
-            if (Globals.Zastupovany != (decimal)0)
+            if (Globals.Zastupovany != 0)
             {
                 KSWebAPI_Response result3 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result3);
             }
 
             if (!_isExtensionActive("VYVESKA")
-                || !PravaAkce.PristupPovolen(364))
+                || !PravaAkce.PristupPovolen((int)Permissions.Vyveska))
             {
                 KSWebAPI_Response result2 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result2);
@@ -265,7 +265,7 @@ namespace AlriDor.AS.WCF
 
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen(366))
+                || !PravaAkce.PristupPovolen((int)Permissions.Anketa))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -306,7 +306,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen(366))
+                || !PravaAkce.PristupPovolen((int)Permissions.Anketa))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -353,7 +353,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen(366))
+                || !PravaAkce.PristupPovolen((int)Permissions.Anketa))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -398,7 +398,7 @@ namespace AlriDor.AS.WCF
             string user = opstart.User; decimal os_cislo = opstart.Os_cislo.Value;
 
             if (!_isExtensionActive("ANKETY_VYVESKA")
-                || !PravaAkce.PristupPovolen(366) || Globals.Zastupovany != (decimal)0)
+                || !PravaAkce.PristupPovolen((int)Permissions.Anketa) || Globals.Zastupovany != 0)
             {
                 KSWebAPI_Response result2 = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result2);
@@ -436,7 +436,7 @@ namespace AlriDor.AS.WCF
             decimal os_cislo = opstart.Os_cislo.Value;
             AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
-            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(14) )
+            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen((int)Permissions.DochTerminal) )
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -556,7 +556,7 @@ namespace AlriDor.AS.WCF
 
 
             KSWebAPI_Response result = new KSWebAPI_Response();
-            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(14))
+            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen((int)Permissions.DochTerminal))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
@@ -574,7 +574,7 @@ namespace AlriDor.AS.WCF
             {
 
                 // ziskání cisla platného poměru která jsou dány jako dotaz
-                short viscpo = 0;
+                short cisloPom = 0;
                 int kod = Convert.ToInt32(jsondata["Kod"]);
 
                 DateTime dtime = DateTime.Now;
@@ -593,12 +593,12 @@ namespace AlriDor.AS.WCF
                 if (Parametry.ParametrCti("PoPoměrech") == "a")
                 {
                     if (pomerydt.AsEnumerable().FirstOrDefault(r => r.Field<short>("CisloPom") == Convert.ToInt16(jsondata["CisloPom"])) != null)
-                        viscpo = Convert.ToInt16(jsondata["CisloPom"]);
+                        cisloPom = Convert.ToInt16(jsondata["CisloPom"]);
                 }
                 else
                 {
                     string Omez_Ruzne_Prac2, Omez_Ruzne_Proj2;
-                    Funkce.Prac_pom.Platny_Pomer(os_cislo.Value, dtime, out viscpo, out Omez_Ruzne_Prac2, out Omez_Ruzne_Proj2);
+                    Funkce.Prac_pom.Platny_Pomer(os_cislo.Value, dtime, out cisloPom, out Omez_Ruzne_Prac2, out Omez_Ruzne_Proj2);
                 }
             
                 KSWebAPI_Parameters par = new KSWebAPI_Parameters();
@@ -607,11 +607,10 @@ namespace AlriDor.AS.WCF
 
                 var data = new Dictionary<string, string>();
                 data.Add("OsCislo", os_cislo.ToString());
-                data.Add("CisloPom", viscpo.ToString());
+                data.Add("CisloPom", cisloPom.ToString());
                 data.Add("Kod", jsondata["Kod"]);
-                DateTime tt = dtime;
 
-                data.Add("Cas", tt.ToString("yyyy-MM-dd HHmmss"));
+                data.Add("Cas", dtime.ToString("yyyy-MM-dd HHmmss"));
                 data.Add("NazevZarizeni", "MobiApp");
                     var jsonString = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(data);
 
@@ -655,12 +654,12 @@ namespace AlriDor.AS.WCF
             AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
 
-            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(14))
+            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen((int)Permissions.DochTerminal))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
             }
-            DateTime asap = DateTime.Today;
+            DateTime datum = DateTime.Today;
             var result = new KSWebAPI_Response();
             try
             {
@@ -677,7 +676,7 @@ namespace AlriDor.AS.WCF
                     }
                 }
 
-                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.denniData(user, GetDataRequest, asap, os_cislo, cisloPom);
+                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.denniData(user, GetDataRequest, datum, os_cislo, cisloPom);
             }
             catch (Exception ex)
             {
@@ -708,13 +707,13 @@ namespace AlriDor.AS.WCF
             AlriDor.KSDataAPI.KSData data = new AlriDor.KSDataAPI.KSData(AlriDor.KSDataAPI.APIType.MobilApp);
 
 
-            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen(16))
+            if (!_isExtensionActive("DOCHAZKA_D4") || !PravaAkce.PristupPovolen((int)Permissions.DochSumace))
             {
                 KSWebAPI_Response result_ = this._getMissingPermissionResponse();
                 return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(result_);
             }
             DateTime today = DateTime.Today;
-            DateTime asap = WCFLib.KSWebAPI.MobileApp.Misc.parseObdobiString(obdobi);
+            DateTime datum = WCFLib.KSWebAPI.MobileApp.Misc.parseObdobiString(obdobi);
             var result = new KSWebAPI_Response();
             try
             {
@@ -723,7 +722,7 @@ namespace AlriDor.AS.WCF
                 Int16 cisloPom = (-1);
                 AlriDor.Funkce.Prac_pom.Platny_Pomer_Den(os_cislo, today, ref cisloPom);
 
-                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.mesicniData(user, GetDataRequest, asap, os_cislo, -1 );
+                result.Data = WCFLib.KSWebAPI.MobileApp.Dochazka.mesicniData(user, GetDataRequest, datum, os_cislo, -1 );
             }
             catch (Exception ex)
             {
