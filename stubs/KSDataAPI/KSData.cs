@@ -1,5 +1,5 @@
 // Stand-in for the HR system's data API (AlriDor.KSDataAPI.KSData). An item group is a table of the
-// SQLite database whose name starts with a capital letter (the tables of stubs/ksdata.sql) and its
+// SQLite database whose name starts with a capital letter (the tables of stubs/stubs.sql) and its
 // items are the table's columns. Search criteria become a parameterised WHERE; writes go through
 // one transaction, which is rolled back when DataValidationOnly is set. There is no rights model:
 // every column of an item group can be read and written.
