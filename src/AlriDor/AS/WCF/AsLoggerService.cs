@@ -12,7 +12,7 @@ namespace AlriDor.AS.WCF;
 
 public class AsLoggerService
 {
-  public static List<Seance> SeznamUzivatelu = (List<Seance>) null;
+  public static List<Seance> SeznamUzivatelu = null;
 
   public static AsCredential LogIn(
     string pMachineName,
@@ -38,13 +38,13 @@ public class AsLoggerService
     int pInstanceNumber)
   {
     if (pInstanceNumber != 0)
-      return (Seance) null;
+      return null;
     int id = Process.GetCurrentProcess().Id;
     DateTime now = DateTime.Now;
     DateTime dateTime = DateTime.Now;
     string controllCheck = AsLoggerService.GetControllCheck(pMachineName, pMachineProcId, pUserName, pDbConnectName);
     if (pControllCheckFromUser != controllCheck)
-      return (Seance) null;
+      return null;
     Guid userGuid = Guid.NewGuid();
     if (AsLoggerService.SeznamUzivatelu == null)
       AsLoggerService.SeznamUzivatelu = new List<Seance>();
@@ -53,7 +53,7 @@ public class AsLoggerService
     {
       flag = false;
       Guid tmpUserGuid = userGuid;
-      if (((IEnumerable<Seance>) AsLoggerService.SeznamUzivatelu.Where<Seance>((Func<Seance, bool>) (x => x.UserGuid == tmpUserGuid && x.ControllCheckFromUser == pControllCheckFromUser))).Count<Seance>() != 0)
+      if (AsLoggerService.SeznamUzivatelu.Where<Seance>(x => x.UserGuid == tmpUserGuid && x.ControllCheckFromUser == pControllCheckFromUser).Count<Seance>() != 0)
       {
         flag = true;
         userGuid = new Guid();
@@ -79,7 +79,7 @@ public class AsLoggerService
     AsCredential asCredential = new AsCredential(pSmallCheckSum, pUserGuid);
     try
     {
-      List<Seance> list = AsLoggerService.SeznamUzivatelu.Where<Seance>((Func<Seance, bool>) (x => x.ControllCheckFromUser == asCredential.SmallCheckSum && x.UserGuid == asCredential.UserGuid)).ToList<Seance>();
+      List<Seance> list = AsLoggerService.SeznamUzivatelu.Where<Seance>(x => x.ControllCheckFromUser == asCredential.SmallCheckSum && x.UserGuid == asCredential.UserGuid).ToList<Seance>();
       switch (list.Count<Seance>())
       {
         case 0:
@@ -87,7 +87,7 @@ public class AsLoggerService
         case 1:
           return AsLoggerService.SeznamUzivatelu.Remove(list.FirstOrDefault<Seance>());
         default:
-          throw new AsCredentialException(string.Format("Při odpojení uživatele z AS, bylo nalezeno více shodných přihlašovacíh tokenů Hash={0} Guid={1}", (object) asCredential.SmallCheckSum, (object) asCredential.UserGuid));
+          throw new AsCredentialException(string.Format("Při odpojení uživatele z AS, bylo nalezeno více shodných přihlašovacíh tokenů Hash={0} Guid={1}", asCredential.SmallCheckSum, asCredential.UserGuid));
       }
     }
     catch (Exception ex)
@@ -117,7 +117,7 @@ public class AsLoggerService
   {
     try
     {
-      List<Seance> list = AsLoggerService.SeznamUzivatelu.Where<Seance>((Func<Seance, bool>) (x => x.ControllCheckFromUser == pSmallCheckSum && x.UserGuid == pUserGuid)).ToList<Seance>();
+      List<Seance> list = AsLoggerService.SeznamUzivatelu.Where<Seance>(x => x.ControllCheckFromUser == pSmallCheckSum && x.UserGuid == pUserGuid).ToList<Seance>();
       switch (list.Count<Seance>())
       {
         case 0:
@@ -126,7 +126,7 @@ public class AsLoggerService
           Seance seance = list.FirstOrDefault<Seance>();
           if (seance == null)
             return false;
-          if (seance.LastActivity.AddSeconds((double) pTimeOffsetToDisconnect) < DateTime.Now)
+          if (seance.LastActivity.AddSeconds(pTimeOffsetToDisconnect) < DateTime.Now)
           {
             AsLoggerService.SeznamUzivatelu.Remove(seance);
             return false;
