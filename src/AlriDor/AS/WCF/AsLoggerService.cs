@@ -52,8 +52,7 @@ public class AsLoggerService
     do
     {
       flag = false;
-      Guid tmpUserGuid = userGuid;
-      if (AsLoggerService.SeznamUzivatelu.Where<Seance>(x => x.UserGuid == tmpUserGuid && x.ControllCheckFromUser == pControllCheckFromUser).Count<Seance>() != 0)
+      if (AsLoggerService.SeznamUzivatelu.Where<Seance>(x => x.UserGuid == userGuid && x.ControllCheckFromUser == pControllCheckFromUser).Count<Seance>() != 0)
       {
         flag = true;
         userGuid = new Guid();
