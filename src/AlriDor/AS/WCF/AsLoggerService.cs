@@ -41,24 +41,24 @@ public class AsLoggerService
       return null;
     int id = Process.GetCurrentProcess().Id;
     DateTime now = DateTime.Now;
-    DateTime dateTime = DateTime.Now;
+    DateTime lastActivity = DateTime.Now;
     string controllCheck = AsLoggerService.GetControllCheck(pMachineName, pMachineProcId, pUserName, pDbConnectName);
     if (pControllCheckFromUser != controllCheck)
       return null;
     Guid userGuid = Guid.NewGuid();
     if (AsLoggerService.SeznamUzivatelu == null)
       AsLoggerService.SeznamUzivatelu = new List<Seance>();
-    bool flag;
+    bool guidInUse;
     do
     {
-      flag = false;
+      guidInUse = false;
       if (AsLoggerService.SeznamUzivatelu.Where<Seance>(x => x.UserGuid == userGuid && x.ControllCheckFromUser == pControllCheckFromUser).Count<Seance>() != 0)
       {
-        flag = true;
+        guidInUse = true;
         userGuid = new Guid();
       }
     }
-    while (flag);
+    while (guidInUse);
     return new Seance()
     {
       ProcessId = id,
@@ -67,7 +67,7 @@ public class AsLoggerService
       UserName = pUserName,
       DbConnectName = pDbConnectName,
       StartSession = now,
-      LastActivity = dateTime,
+      LastActivity = lastActivity,
       ControllCheckFromUser = pControllCheckFromUser,
       UserGuid = userGuid
     };
