@@ -13,8 +13,8 @@ public class Security
 {
   public static void Authenticate(string aUserName, string aPassword)
   {
-    string str1 = "1";
-    string str2 = "2";
+    string storedHash = "1";
+    string passwordHash = "2";
     try
     {
       string aSql = "SELECT heslo, pws FROM webapi_users WHERE uzivatel = @userName";
@@ -24,9 +24,9 @@ public class Security
       DataTable data = SqlPrikaz.ExecuteCommand(aSql, true, ref aPar);
       if (data.Rows.Count > 0)
       {
-        str1 = GetNullOrData.GetString(data.Rows[0]["heslo"]);
-        string str3 = GetNullOrData.GetString(data.Rows[0]["pws"]);
-        str2 = HashAndCryptoClass.GenerateSaltedHashBase64(aPassword, str3);
+        storedHash = GetNullOrData.GetString(data.Rows[0]["heslo"]);
+        string salt = GetNullOrData.GetString(data.Rows[0]["pws"]);
+        passwordHash = HashAndCryptoClass.GenerateSaltedHashBase64(aPassword, salt);
       }
     }
     catch (Exception ex)
@@ -36,7 +36,7 @@ public class Security
       FaultException faultException = new FaultException("Vyskytla se chyba při ověřování uživatele!");
       throw faultException;
     }
-    if (!(str2 != str1))
+    if (!(passwordHash != storedHash))
       return;
     KSWebAPIAudit.WriteAuthenticate(aUserName, "Neznámé uživatelské jméno nebo chybné heslo!", true);
     FaultException faultException1 = new FaultException("Neznámé uživatelské jméno nebo chybné heslo!");
