@@ -18,9 +18,8 @@ public class Security
     try
     {
       string aSql = "SELECT heslo, pws FROM webapi_users WHERE uzivatel = @userName";
-      ParametryPrikazu parametryPrikazu = new ParametryPrikazu();
-      ((ParamsCollection) parametryPrikazu).Add(new KSParameter("userName", (object) aUserName));
-      ParametryPrikazu aPar = parametryPrikazu;
+      ParametryPrikazu aPar = new ParametryPrikazu();
+      aPar.Add(new KSParameter("userName", aUserName));
       DataTable data = SqlPrikaz.ExecuteCommand(aSql, true, ref aPar);
       if (data.Rows.Count > 0)
       {
@@ -33,14 +32,12 @@ public class Security
     {
       KSWebAPIAudit.WriteAuthenticate(aUserName, "Vyskytla se chyba při ověřování uživatele! " + ex.Message, true);
       new AsServerException(ex, EventLogEntryType.Error);
-      FaultException faultException = new FaultException("Vyskytla se chyba při ověřování uživatele!");
-      throw faultException;
+      throw new FaultException("Vyskytla se chyba při ověřování uživatele!");
     }
     if (!(passwordHash != storedHash))
       return;
     KSWebAPIAudit.WriteAuthenticate(aUserName, "Neznámé uživatelské jméno nebo chybné heslo!", true);
-    FaultException faultException1 = new FaultException("Neznámé uživatelské jméno nebo chybné heslo!");
-    throw faultException1;
+    throw new FaultException("Neznámé uživatelské jméno nebo chybné heslo!");
   }
 
   public static string AuthenticateRestApi(string aUserName, string aPassword)
