@@ -34,7 +34,7 @@ public class Security
       new AsServerException(ex, EventLogEntryType.Error);
       throw new FaultException("Vyskytla se chyba při ověřování uživatele!");
     }
-    if (!(passwordHash != storedHash))
+    if (passwordHash == storedHash)
       return;
     KSWebAPIAudit.WriteAuthenticate(aUserName, "Neznámé uživatelské jméno nebo chybné heslo!", true);
     throw new FaultException("Neznámé uživatelské jméno nebo chybné heslo!");
