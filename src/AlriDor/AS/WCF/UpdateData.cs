@@ -16,24 +16,24 @@ public class UpdateData
   {
     KSWebAPI_Response ksWebApiResponse = new KSWebAPI_Response();
     IIdentity primaryIdentity = ServiceSecurityContext.Current.PrimaryIdentity;
-    string name1 = primaryIdentity.Name;
+    string uzivatel = primaryIdentity.Name;
     string itemGroup = aParam.ItemGroup;
-    string name2 = aParam.JsonChangeData;
-    string name3 = aParam.JsonSearchCriteria;
+    string jsonChangeData = aParam.JsonChangeData;
+    string jsonSearchCriteria = aParam.JsonSearchCriteria;
     KSData ksData = new KSData(APIType.WebAPI, "");
     try
     {
-      ksData.WriteData(itemGroup, name2, name3, OperationType.Update, null);
+      ksData.WriteData(itemGroup, jsonChangeData, jsonSearchCriteria, OperationType.Update, null);
     }
     catch (Exception ex1)
     {
-      string str = "Chyba při načítání údajů z databáze. Více informací naleznete v EventLogu u správce webové služby.";
+      string sqlServerStr = "Chyba při načítání údajů z databáze. Více informací naleznete v EventLogu u správce webové služby.";
       ksWebApiResponse.ErrorMessage = ex1.Message;
       ksWebApiResponse.StatusCode = "500";
       if (ex1 is SqlException)
       {
-        ksWebApiResponse.ErrorMessage = str;
-        AsServerException asServerException = new AsServerException("Uživatel '" + name1 + "'. " + str, ex1, ex1.StackTrace, EventLogEntryType.Error);
+        ksWebApiResponse.ErrorMessage = sqlServerStr;
+        AsServerException asServerException = new AsServerException("Uživatel '" + uzivatel + "'. " + sqlServerStr, ex1, ex1.StackTrace, EventLogEntryType.Error);
       }
       else
       {
@@ -41,8 +41,8 @@ public class UpdateData
         {
           if (innerException is SqlException)
           {
-            ksWebApiResponse.ErrorMessage = str;
-            AsServerException asServerException = new AsServerException("Uživatel '" + name1 + "'. " + str, ex1, ex1.StackTrace, EventLogEntryType.Error);
+            ksWebApiResponse.ErrorMessage = sqlServerStr;
+            AsServerException asServerException = new AsServerException("Uživatel '" + uzivatel + "'. " + sqlServerStr, ex1, ex1.StackTrace, EventLogEntryType.Error);
             break;
           }
         }
