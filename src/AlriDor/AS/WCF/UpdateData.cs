@@ -15,8 +15,7 @@ public class UpdateData
   public KSWebAPI_Response Update(KSWebAPI_Parameters aParam)
   {
     KSWebAPI_Response ksWebApiResponse = new KSWebAPI_Response();
-    IIdentity primaryIdentity = ServiceSecurityContext.Current.PrimaryIdentity;
-    string uzivatel = primaryIdentity.Name;
+    string uzivatel = ServiceSecurityContext.Current.PrimaryIdentity.Name;
     string itemGroup = aParam.ItemGroup;
     string jsonChangeData = aParam.JsonChangeData;
     string jsonSearchCriteria = aParam.JsonSearchCriteria;
