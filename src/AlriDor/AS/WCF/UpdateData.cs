@@ -4,7 +4,6 @@ using System;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using System.Security.Principal;
 using System.ServiceModel;
 
 #nullable disable
