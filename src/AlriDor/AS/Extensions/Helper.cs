@@ -151,14 +151,14 @@ namespace AlriDor.AS.Extensions
                 string vterina = cas.Substring(4, 2);
 
                 int roky = int.Parse(rok);
-                int roks = int.Parse(mesic);
-                int roku = int.Parse(den);
+                int mesice = int.Parse(mesic);
+                int dny = int.Parse(den);
 
                 int hodiny = int.Parse(hodina);
                 int minuty = int.Parse(minuta);
                 int vteriny = int.Parse(vterina);
 
-                return new DateTime(roky, roks, roku, hodiny, minuty, vteriny);
+                return new DateTime(roky, mesice, dny, hodiny, minuty, vteriny);
             }
             catch (Exception exc)
             {
