@@ -449,12 +449,12 @@ namespace AlriDor.AS.Extensions
                 }
 
                 // Unlike FindUsersInRole, this is an exact match after trimming and upper-casing.
-                var result_deny_zepovolnych_zakazniku = from XmlNode zakaznik in l_funkcevse_zakazniku
+                var result_uzivatel_v_roli = from XmlNode zakaznik in l_funkcevse_zakazniku
                                                        select
                                                            (zakaznik.InnerText.Trim().ToUpper() ==
                                                             username.ToUpper().Trim());
 
-                return result_deny_zepovolnych_zakazniku.Any(result => result == true);
+                return result_uzivatel_v_roli.Any(result => result == true);
             }
             catch (Exception exception)
             {
