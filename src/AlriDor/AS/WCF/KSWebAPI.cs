@@ -373,7 +373,6 @@ namespace AlriDor.AS.WCF
 
         private DataTable _GetDataRequest(KSWebAPI_Parameters aParam, string aUser = "")
         {
-            DataTable aData = new DataTable();
             KSData ksData = new KSData(this.APIType);
 
             string itemGroup = aParam.ItemGroup;
@@ -389,9 +388,7 @@ namespace AlriDor.AS.WCF
 
             string[] items = Array.ConvertAll(aParam.Items.Split(','), p => p.Trim());
 
-            aData = ksData.GetData(aUser, itemGroup, items, jsonSearchCriteria, jsonOptions);
-
-            return aData;
+            return ksData.GetData(aUser, itemGroup, items, jsonSearchCriteria, jsonOptions);
         }
 
         private void _ClearCache()
