@@ -151,14 +151,14 @@ namespace AlriDor.AS.Extensions
                 string vterina = cas.Substring(4, 2);
 
                 int roky = int.Parse(rok);
-                int roks = int.Parse(mesic);
-                int roku = int.Parse(den);
+                int mesice = int.Parse(mesic);
+                int dny = int.Parse(den);
 
                 int hodiny = int.Parse(hodina);
                 int minuty = int.Parse(minuta);
                 int vteriny = int.Parse(vterina);
 
-                return new DateTime(roky, roks, roku, hodiny, minuty, vteriny);
+                return new DateTime(roky, mesice, dny, hodiny, minuty, vteriny);
             }
             catch (Exception exc)
             {
@@ -449,12 +449,12 @@ namespace AlriDor.AS.Extensions
                 }
 
                 // Unlike FindUsersInRole, this is an exact match after trimming and upper-casing.
-                var result_deny_zepovolnych_zakazniku = from XmlNode zakaznik in l_funkcevse_zakazniku
+                var result_uzivatel_v_roli = from XmlNode zakaznik in l_funkcevse_zakazniku
                                                        select
                                                            (zakaznik.InnerText.Trim().ToUpper() ==
                                                             username.ToUpper().Trim());
 
-                return result_deny_zepovolnych_zakazniku.Any(result => result == true);
+                return result_uzivatel_v_roli.Any(result => result == true);
             }
             catch (Exception exception)
             {

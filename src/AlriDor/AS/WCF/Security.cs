@@ -13,34 +13,31 @@ public class Security
 {
   public static void Authenticate(string aUserName, string aPassword)
   {
-    string str1 = "1";
-    string str2 = "2";
+    string storedHash = "1";
+    string passwordHash = "2";
     try
     {
       string aSql = "SELECT heslo, pws FROM webapi_users WHERE uzivatel = @userName";
-      ParametryPrikazu parametryPrikazu = new ParametryPrikazu();
-      ((ParamsCollection) parametryPrikazu).Add(new KSParameter("userName", (object) aUserName));
-      ParametryPrikazu aPar = parametryPrikazu;
+      ParametryPrikazu aPar = new ParametryPrikazu();
+      aPar.Add(new KSParameter("userName", aUserName));
       DataTable data = SqlPrikaz.ExecuteCommand(aSql, true, ref aPar);
       if (data.Rows.Count > 0)
       {
-        str1 = GetNullOrData.GetString(data.Rows[0]["heslo"]);
-        string str3 = GetNullOrData.GetString(data.Rows[0]["pws"]);
-        str2 = HashAndCryptoClass.GenerateSaltedHashBase64(aPassword, str3);
+        storedHash = GetNullOrData.GetString(data.Rows[0]["heslo"]);
+        string salt = GetNullOrData.GetString(data.Rows[0]["pws"]);
+        passwordHash = HashAndCryptoClass.GenerateSaltedHashBase64(aPassword, salt);
       }
     }
     catch (Exception ex)
     {
       KSWebAPIAudit.WriteAuthenticate(aUserName, "Vyskytla se chyba při ověřování uživatele! " + ex.Message, true);
       new AsServerException(ex, EventLogEntryType.Error);
-      FaultException faultException = new FaultException("Vyskytla se chyba při ověřování uživatele!");
-      throw faultException;
+      throw new FaultException("Vyskytla se chyba při ověřování uživatele!");
     }
-    if (!(str2 != str1))
+    if (passwordHash == storedHash)
       return;
     KSWebAPIAudit.WriteAuthenticate(aUserName, "Neznámé uživatelské jméno nebo chybné heslo!", true);
-    FaultException faultException1 = new FaultException("Neznámé uživatelské jméno nebo chybné heslo!");
-    throw faultException1;
+    throw new FaultException("Neznámé uživatelské jméno nebo chybné heslo!");
   }
 
   public static string AuthenticateRestApi(string aUserName, string aPassword)

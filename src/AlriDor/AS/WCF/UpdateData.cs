@@ -4,7 +4,6 @@ using System;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using System.Security.Principal;
 using System.ServiceModel;
 
 #nullable disable
@@ -15,25 +14,24 @@ public class UpdateData
   public KSWebAPI_Response Update(KSWebAPI_Parameters aParam)
   {
     KSWebAPI_Response ksWebApiResponse = new KSWebAPI_Response();
-    IIdentity primaryIdentity = ServiceSecurityContext.Current.PrimaryIdentity;
-    string name1 = primaryIdentity.Name;
+    string uzivatel = ServiceSecurityContext.Current.PrimaryIdentity.Name;
     string itemGroup = aParam.ItemGroup;
-    string name2 = aParam.JsonChangeData;
-    string name3 = aParam.JsonSearchCriteria;
+    string jsonChangeData = aParam.JsonChangeData;
+    string jsonSearchCriteria = aParam.JsonSearchCriteria;
     KSData ksData = new KSData(APIType.WebAPI, "");
     try
     {
-      ksData.WriteData(itemGroup, name2, name3, OperationType.Update, null);
+      ksData.WriteData(itemGroup, jsonChangeData, jsonSearchCriteria, OperationType.Update, null);
     }
     catch (Exception ex1)
     {
-      string str = "Chyba při načítání údajů z databáze. Více informací naleznete v EventLogu u správce webové služby.";
+      string sqlServerStr = "Chyba při načítání údajů z databáze. Více informací naleznete v EventLogu u správce webové služby.";
       ksWebApiResponse.ErrorMessage = ex1.Message;
       ksWebApiResponse.StatusCode = "500";
       if (ex1 is SqlException)
       {
-        ksWebApiResponse.ErrorMessage = str;
-        AsServerException asServerException = new AsServerException("Uživatel '" + name1 + "'. " + str, ex1, ex1.StackTrace, EventLogEntryType.Error);
+        ksWebApiResponse.ErrorMessage = sqlServerStr;
+        AsServerException asServerException = new AsServerException("Uživatel '" + uzivatel + "'. " + sqlServerStr, ex1, ex1.StackTrace, EventLogEntryType.Error);
       }
       else
       {
@@ -41,8 +39,8 @@ public class UpdateData
         {
           if (innerException is SqlException)
           {
-            ksWebApiResponse.ErrorMessage = str;
-            AsServerException asServerException = new AsServerException("Uživatel '" + name1 + "'. " + str, ex1, ex1.StackTrace, EventLogEntryType.Error);
+            ksWebApiResponse.ErrorMessage = sqlServerStr;
+            AsServerException asServerException = new AsServerException("Uživatel '" + uzivatel + "'. " + sqlServerStr, ex1, ex1.StackTrace, EventLogEntryType.Error);
             break;
           }
         }
