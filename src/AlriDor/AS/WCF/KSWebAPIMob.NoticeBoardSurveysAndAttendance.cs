@@ -602,7 +602,6 @@ namespace AlriDor.AS.WCF
                 }
             
                 KSWebAPI_Parameters par = new KSWebAPI_Parameters();
-                par = new KSWebAPI_Parameters();
                 par.ItemGroup = "ImportPruchodu";
 
                 var data = new Dictionary<string, string>();
@@ -762,7 +761,6 @@ namespace AlriDor.AS.WCF
             // provedeni inserteuu
 
             KSWebAPI_Parameters par = new KSWebAPI_Parameters();
-            par = new KSWebAPI_Parameters();
             par.ItemGroup = "PozadavkyStornoNepritomnosti";
 
              var data = new Dictionary<string, string>();

@@ -193,7 +193,6 @@ namespace AlriDor.AS.WCF
       var o = new KSData(APIType.WebAPI, "");
       var o_obdobi = new DateTime(Convert.ToInt32(obdobi.Split('-')[1]), Convert.ToInt32(obdobi.Split('-')[0]), 1);
       var osItem = new KSWebAPI_Parameters();
-      osItem = new KSWebAPI_Parameters();
       osItem.ItemGroup = "VyplListky";
       osItem.Items = "OsCislo,Obdobi,Listek";
       osItem.JsonSearchCriteria = "[{ \"Item\": \"OsCislo\", \"Operator\": \"=\", \"Value\": " + os_cislo.ToString() + " }, \"and\", { \"Item\": \"Obdobi\", \"Operator\": \"=\", \"Value\": \"" + o_obdobi.ToString("yyyy-MM-dd") + "\" }]";

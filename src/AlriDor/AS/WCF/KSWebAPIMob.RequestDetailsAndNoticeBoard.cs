@@ -798,8 +798,6 @@ namespace AlriDor.AS.WCF
 
 
             KSWebAPI_Parameters kswebapi = new KSWebAPI_Parameters();
-
-            kswebapi = new KSWebAPI_Parameters();
             kswebapi.ItemGroup = "PozadavkyZmenaOsobnichUdaju";
 
             Dictionary<string, string> jsonData = new Dictionary<string, string>();

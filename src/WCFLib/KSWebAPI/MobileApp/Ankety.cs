@@ -188,8 +188,6 @@ namespace WCFLib.KSWebAPI.MobileApp
                 return null;
 
             KSWebAPI_Parameters webApiParams = new KSWebAPI_Parameters();
-
-            webApiParams = new KSWebAPI_Parameters();
             webApiParams.ItemGroup = "Ankety";
             webApiParams.Items = "ImgData, Id, ImgPripona, DatumOd, DatumDo";
             webApiParams.JsonSearchCriteria = "[{ \"Item\": \"Id\", \"Operator\": \"=\", \"Value\": " + Convert.ToInt32(id_anketa).ToString() + " }]";

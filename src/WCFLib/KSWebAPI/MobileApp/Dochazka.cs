@@ -120,8 +120,6 @@ namespace WCFLib.KSWebAPI.MobileApp
         {
             DateTime obdobiPrvni = obdobi.PrvniDen();
             KSWebAPI_Parameters webApiParams = new KSWebAPI_Parameters();
-
-            webApiParams = new KSWebAPI_Parameters();
             webApiParams.ItemGroup = "Dochazka2024";
             webApiParams.Items = "OsCislo, CisloPom, Obdobi, Data";
             webApiParams.JsonSearchCriteria = "";
